@@ -1,0 +1,62 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Normetix.AiUsage.Core;
+
+public sealed record ModelCatalogEntry
+{
+    public string Id { get; init; } = "";
+    public string? DisplayName { get; init; }
+    public string? UpgradeModel { get; init; }
+    public long? RetirementAt { get; init; }
+    public bool IsVisible { get; init; }
+    public bool SupportsText { get; init; }
+    public bool SupportsImages { get; init; }
+    public IReadOnlyList<string> SupportedReasoningEfforts { get; init; } = [];
+}
+
+public sealed record ModelRecommendation
+{
+    public string State { get; init; } = "insufficient_evidence";
+    public string ReasonCode { get; init; } = "insufficient_evidence";
+    public string? Model { get; init; }
+    public string? ReasoningEffort { get; init; }
+    public double? Confidence { get; init; }
+    public IReadOnlyList<string> Evidence { get; init; } = [];
+    public DataOrigin Origin { get; init; }
+        = DataOrigin.Missing("Local non-content thread aggregates");
+
+    [JsonIgnore]
+    public bool IsAvailable => State == "available"
+        && !string.IsNullOrWhiteSpace(Model)
+        && !string.IsNullOrWhiteSpace(ReasoningEffort);
+}
+
+public sealed record ModelApplyRequest
+{
+    public string ThreadId { get; init; } = "";
+    public string ExpectedModel { get; init; } = "";
+    public string ExpectedReasoningEffort { get; init; } = "";
+}
+
+public sealed record ModelApplyBatchResult
+{
+    public int RequestedCount { get; init; }
+    public int AppliedCount { get; init; }
+    public int SkippedCount { get; init; }
+    public int FailedCount { get; init; }
+    public int ActiveWriterCount { get; init; }
+    public int RecommendationChangedCount { get; init; }
+    public bool IdentityChanged { get; init; }
+}
+
+public sealed record TurnInfo
+{
+    public string Id { get; init; } = "";
+    public string Status { get; init; } = "unknown";
+    public DateTimeOffset? StartedAt { get; init; }
+    public DateTimeOffset? CompletedAt { get; init; }
+    public long? DurationMs { get; init; }
+    public TokenTotals? Tokens { get; init; }
+    public DataOrigin Origin { get; init; } = new();
+}

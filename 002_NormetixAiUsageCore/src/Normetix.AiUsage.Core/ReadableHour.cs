@@ -1,0 +1,13 @@
+namespace Normetix.AiUsage.Core;
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+public sealed record ReadableHour(
+    DateTimeOffset Start,
+    DateTimeOffset End,
+    IReadOnlyDictionary<string, long> Threads)
+{
+    public long Tokens => Threads.Values.Aggregate(0L, (sum, value) => checked(sum + value));
+}
