@@ -22,6 +22,10 @@ public sealed record ManagedJobRegistrationResult
     public ManagedJob Job { get; init; } = new();
     public IReadOnlyList<string> BlockingRuleIds { get; init; } = [];
     public decimal ExistingReservedAmount { get; init; }
+
+    public static ManagedJobRegistrationResult Registered => new() { Accepted = true, Reason = "registered" };
+    public static ManagedJobRegistrationResult Conflict => new() { Reason = "policy state changed since evaluation" };
+    public static ManagedJobRegistrationResult Blocked => new() { Reason = "reservation exceeds the remaining allowance" };
 }
 
 public sealed record PolicyStateReleaseResult

@@ -70,9 +70,9 @@ public static class SafeHorizonBudget
   var end=now.AddHours(hours)<reset?now.AddHours(hours):reset;var remaining=100m-(decimal)used;
   var allowed=remaining*(1-reserve/100)*(decimal)(end-now).Ticks/(decimal)(reset-now).Ticks;
   var rule=new LimitRule{AccountKey=account,RuleName=$"‏محدودیت {hours} ساعت — {bucket} / {kind}",Metric=UsageMetricKind.OfficialUsedPercent,QuotaBucketId=bucket,QuotaWindowKind=kind,ExpectedQuotaReset=resetUnix,Threshold=(decimal)used+allowed,EnforcementAction=LimitAction.BlockNewManagedProcessing,CurrentTurnBehaviour="continue",CoveredExecutionSources=["normetix-managed"]};
-  rule.Period=new(){Kind=UsageIntervalKind.CustomFixed,CustomStartUtc=now,CustomEndUtc=end,QuotaBucketId=bucket,QuotaWindowKind=kind};
-  rule.Notes=estimate is null?"‏بودجه توکنی قابل اعتماد هنوز قابل محاسبه نیست؛ محدودیت بر اساس سهمیه رسمی اعمال شد.":"‏سهمیهٔ رسمی به‌عنوان محافظ مکمل بودجهٔ توکنی اندازه‌گیری‌شده حفظ می‌شود.";
-  rule.Origin=DataOrigin.UserConfigured("official quota horizon budget",now,null);
+  rule=rule with{Period=new(){Kind=UsageIntervalKind.CustomFixed,CustomStartUtc=now,CustomEndUtc=end,QuotaBucketId=bucket,QuotaWindowKind=kind}};
+  rule=rule with{Notes=estimate is null?"‏بودجه توکنی قابل اعتماد هنوز قابل محاسبه نیست؛ محدودیت بر اساس سهمیه رسمی اعمال شد.":"‏سهمیهٔ رسمی به‌عنوان محافظ مکمل بودجهٔ توکنی اندازه‌گیری‌شده حفظ می‌شود."};
+  rule=rule with{Origin=DataOrigin.UserConfigured("official quota horizon budget",now,null)};
   return new(rule,remaining,allowed,end,reserve,estimate is null?null:decimal.Floor(allowed*estimate.TokensPerPoint),estimate);
  }
 }

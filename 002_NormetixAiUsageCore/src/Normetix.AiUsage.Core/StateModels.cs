@@ -1,51 +1,9 @@
 namespace Normetix.AiUsage.Core;
 
-public enum DataFreshness
-{
-    Fresh,
-    Stale,
-    Missing
-}
-
-public sealed record DataOrigin(
-    DataFreshness Freshness, string Method, DateTimeOffset? ObservedUtc, DateTimeOffset MonitorObservedUtc)
-{
-    public static DataOrigin Live(string method, DateTimeOffset? source, DateTimeOffset observed) =>
-        new(DataFreshness.Fresh, method, source, observed);
-
-    public static DataOrigin Missing(string method, DateTimeOffset? observed) =>
-        new(DataFreshness.Missing, method, null, (observed ?? DateTimeOffset.UtcNow).ToUniversalTime());
-    public static DataOrigin Stale(string method, DateTimeOffset? source, DateTimeOffset observed) =>
-        new(DataFreshness.Stale, method, source, observed);
-}
-
-public sealed record RollingTokenActivity
-{
-    public DateTimeOffset? FirstSeenUtc { get; init; }
-    public DateTimeOffset? LastSeenUtc { get; init; }
-    public TimeSpan Window { get; init; } = TimeSpan.FromHours(12);
-    public DataOrigin Origin { get; init; } = DataOrigin.Missing("local root-thread token counter deltas", null);
-}
-
-public sealed record ModelCatalogEntry(
-    string Id, string Model, string DisplayName, string Description, string ConfigurationProvider,
-    string[] InputModalities, ReasoningEffortOption[] ReasoningEfforts, string? DefaultReasoningEffort,
-    bool IsDefault);
-
-public sealed record ActivityObservation(
-    DateTimeOffset ObservedUtc, long Tokens, string Hash, string Kind = "manual");
-
-public sealed record DurableStorageHealth(
-    bool Configured, bool Available, string Mode, DateTimeOffset? LastSaveUtc, string? Error)
-{
-    public static DurableStorageHealth Disabled(string mode) =>
-        new(false, false, mode, null, null);
-}
-
 public sealed record MonitorState
 {
     public DurableStorageHealth StorageHealth { get; init; } =
-        DurableStorageHealth.Disabled("memory only");
+        new("", "", "disabled", null, "memory only");
     public ConnectionState Connection { get; init; } = new();
     public AccountSnapshot? Snapshot { get; init; }
     public IReadOnlyList<ThreadInfo> Threads { get; init; } = Array.Empty<ThreadInfo>();

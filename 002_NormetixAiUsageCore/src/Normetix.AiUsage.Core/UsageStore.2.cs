@@ -25,7 +25,7 @@ public sealed partial class UsageStore
         if (rows.Read()) throw new InvalidDataException("Local database relationship validation failed.");
     }
 
-    private static void ValidateSchema(SqliteConnection connection, SqliteTransaction transaction)
+    private static void ValidateSchema(SqliteConnection connection, SqliteTransaction? transaction = null)
     {
         var version = Convert.ToInt32(Scalar(connection, transaction, "PRAGMA user_version;")!, CultureInfo.InvariantCulture);
         if (version != 3) throw new InvalidDataException("The migrated local database version is not correct.");

@@ -193,10 +193,10 @@ public sealed partial class UsageStore
     private static LimitWindow? ProtectWindow(LimitWindow? window)
     {
         if (window is null) return null;
-        var protectedWindow = window with { };
-        protectedWindow.UsedPercent = window.UsedPercent is { } value && double.IsFinite(value) && value >= 0 ? value : null;
-        protectedWindow.WindowDurationMins = window.WindowDurationMins > 0 ? window.WindowDurationMins : null;
-        protectedWindow.ResetsAt = CountdownIsValid(window.ResetsAt) ? window.ResetsAt : null;
+        var protectedWindow = window with {
+        UsedPercent = window.UsedPercent is { } value && double.IsFinite(value) && value >= 0 ? value : null,
+        WindowDurationMins = window.WindowDurationMins > 0 ? window.WindowDurationMins : null,
+        ResetsAt = CountdownIsValid(window.ResetsAt) ? window.ResetsAt : null };
         return protectedWindow;
     }
     private static AccountSnapshot ProtectSnapshot(AccountSnapshot snapshot)
@@ -209,9 +209,8 @@ public sealed partial class UsageStore
                 AuthType = Metadata(snapshot.Account.AuthType, 80),
                 PlanType = OptionalMetadata(snapshot.Account.PlanType, 80),
                 Origin = ProtectOrigin(snapshot.Account.Origin)
-            }
-        };
-        protectedSnapshot.Buckets = snapshot.Buckets
+            },
+        Buckets = snapshot.Buckets
             .Select(bucket => bucket with
             {
                 LimitId = Metadata(bucket.LimitId, 256),
@@ -228,9 +227,9 @@ public sealed partial class UsageStore
             .GroupBy(bucket => bucket.LimitId, StringComparer.Ordinal)
             .Select(group => group.Last())
             .OrderBy(bucket => bucket.LimitId, StringComparer.Ordinal)
-            .ToArray();
-        protectedSnapshot.AvailableResetCredits = NonNegative(snapshot.AvailableResetCredits);
-        protectedSnapshot.Activity = snapshot.Activity with
+            .ToArray(),
+        AvailableResetCredits = NonNegative(snapshot.AvailableResetCredits),
+        Activity = snapshot.Activity with
         {
             LifetimeTokens = NonNegative(snapshot.Activity.LifetimeTokens),
             PeakDailyTokens = NonNegative(snapshot.Activity.PeakDailyTokens),
@@ -238,11 +237,12 @@ public sealed partial class UsageStore
             CurrentStreakDays = NonNegative(snapshot.Activity.CurrentStreakDays),
             LongestStreakDays = NonNegative(snapshot.Activity.LongestStreakDays),
             Origin = ProtectOrigin(snapshot.Activity.Origin)
-        };
-        protectedSnapshot.DailyUsage = snapshot.DailyUsage?
+        },
+        DailyUsage = snapshot.DailyUsage?
             .Select(day => day with { StartDate = Metadata(day.StartDate, 32), Tokens = NonNegative(day.Tokens) })
-            .ToArray();
-        protectedSnapshot.CodexVersion = Metadata(snapshot.CodexVersion, 128);
+            .ToArray() ?? [],
+        CodexVersion = Metadata(snapshot.CodexVersion, 128)
+        };
         return protectedSnapshot;
     }
 
@@ -330,6 +330,8 @@ public sealed partial class UsageStore
             "INSERT INTO thread_observations(account_key,thread_id,observed_at_ticks,total_tokens,observed_delta,attribution_eligible,origin) VALUES($account,$thread,$at,$total,$delta,$eligible,$origin);",
             ("$account", accountKey), ("$thread", thread.Id), ("$at", at.UtcTicks), ("$total", currentTotal), ("$delta", delta), ("$eligible", eligible ? 1 : 0), ("$origin", JsonSerializer.Serialize(origin, ProductInfo.Json)));
     }
+
+    private static bool CountdownIsValid(long? resetsAt) => resetsAt is > 0 and < 32_503_680_000;
 
     internal static long? MaximumKnown(long? first, long? second)
     {

@@ -24,9 +24,9 @@ public sealed partial class UsageStore
         ValidateAccountKey(accountKey); ValidateLimit(maxRows);
         return Read(connection =>
         {
-            using var command = Command(connection, null, "SELECT payload,payload_sha256 FROM (SELECT id,collected_at_ticks,payload,payload_sha256 FROM snapshots WHERE account_key=$account ORDER BY collected_at_ticks DESC,id DESC LIMIT $limit) ORDER BY collected_at_ticks,id;", ("$account", accountKey), ("$limit", maxRows));
+            using var command = Command(connection, null, "SELECT account_key,observed_at_ticks,limit_id,window_kind,used_percent,window_duration_minutes,resets_at FROM (SELECT * FROM window_observations WHERE account_key=$account ORDER BY observed_at_ticks DESC,id DESC LIMIT $limit) ORDER BY observed_at_ticks,id;", ("$account", accountKey), ("$limit", maxRows));
             using var reader = command.ExecuteReader(); var result = new List<WindowObservation>();
-            while (reader.Read()) { var payload = reader.GetString(0); if (PayloadHash(payload) != reader.GetString(1)) throw new InvalidDataException("Snapshot checksum mismatch."); var snapshot = Deserialize<AccountSnapshot>(payload); result.Add(new WindowObservation { AccountKey = snapshot.Account.AccountKey, At = snapshot.CollectedAt, Windows = snapshot.Windows, Status = snapshot.Status }); }
+            while (reader.Read()) result.Add(new WindowObservation { AccountKey = reader.GetString(0), At = FromTicks(reader.GetInt64(1)), LimitId = reader.GetString(2), WindowKind = reader.GetString(3), UsedPercent = reader.IsDBNull(4) ? null : reader.GetDouble(4), WindowDurationMins = reader.IsDBNull(5) ? null : reader.GetInt64(5), ResetsAt = reader.IsDBNull(6) ? null : reader.GetInt64(6) });
             return result;
         });
     }
@@ -103,42 +103,9 @@ public sealed partial class UsageStore
     }
 
     public IReadOnlyList<LocalTokenObservation> LoadTokenHistory(string accountKey, int maxRows = 20_000)
-    {
-        ValidateAccountKey(accountKey); ValidateLimit(maxRows);
-        return Read(connection =>
-        {
-            using var command = Command(connection, null,
-                "SELECT payload,payload_sha256 FROM (" +
-                "SELECT id,collected_at_ticks,payload,payload_sha256 FROM snapshots WHERE account_key=$account " +
-                "ORDER BY collected_at_ticks DESC,id DESC LIMIT $limit) " +
-                "ORDER BY collected_at_ticks,id;", ("$account", accountKey), ("$limit", maxRows));
-            using var reader = command.ExecuteReader();
-            var result = new List<LocalTokenObservation>();
-            while (reader.Read())
-            {
-                var payload = reader.GetString(0);
-                if (!string.Equals(PayloadHash(payload), reader.GetString(1), StringComparison.Ordinal))
-                    throw new InvalidDataException("Local token-history integrity validation failed; no replacement value was invented.");
-                var snapshot = Deserialize<AccountSnapshot>(payload);
-                if (snapshot.Activity.LifetimeTokens is null && snapshot.Activity.TokenDataLatency is null)
-                    continue;
-                var when = snapshot.Activity.TokenDataLatency is null
-                    ? snapshot.CollectedAt
-                    : snapshot.CollectedAt - snapshot.Activity.TokenDataLatency.Value;
-                result.Add(new LocalTokenObservation
-                {
-                    AccountKey = snapshot.Account.AccountKey,
-                    At = when,
-                    LifetimeTokens = snapshot.Activity.LifetimeTokens,
-                    TokenDataLatency = snapshot.Activity.TokenDataLatency,
-                    Origin = snapshot.Activity.Origin
-                });
-            }
+        => LoadTokenHistoryInterval(accountKey, DateTimeOffset.MinValue, DateTimeOffset.MaxValue, maxRows);
 
-            return result;
-        });
-    }
-
+    // Root-thread counter rows from thread_observations, each with the time of the preceding row of its thread.
     public IReadOnlyList<LocalTokenObservation> LoadTokenHistoryInterval(string accountKey, DateTimeOffset startUtc, DateTimeOffset endUtc, int maxRows = 200_000)
     {
         ValidateAccountKey(accountKey); ValidateLimit(maxRows);
@@ -147,22 +114,20 @@ public sealed partial class UsageStore
         return Read(connection =>
         {
             using var command = Command(connection, null,
-                "SELECT payload,payload_sha256 FROM (" +
-                "SELECT id,collected_at_ticks,payload,payload_sha256 FROM snapshots WHERE account_key=$account " +
-                "AND collected_at_ticks>=$start AND collected_at_ticks<=$end " +
-                "ORDER BY collected_at_ticks DESC,id DESC LIMIT $limit) ORDER BY collected_at_ticks,id;",
+                "SELECT account_key,thread_id,observed_at_ticks,previous_at_ticks,total_tokens,observed_delta,attribution_eligible,origin FROM (" +
+                "SELECT *,LAG(observed_at_ticks) OVER (PARTITION BY thread_id ORDER BY observed_at_ticks,id) AS previous_at_ticks FROM thread_observations WHERE account_key=$account) " +
+                "WHERE observed_at_ticks>=$start AND observed_at_ticks<=$end ORDER BY observed_at_ticks DESC,id DESC LIMIT $limit;",
                 ("$account", accountKey), ("$start", start.UtcTicks), ("$end", end.UtcTicks), ("$limit", maxRows));
             using var reader = command.ExecuteReader();
             var result = new List<LocalTokenObservation>();
             while (reader.Read())
-            {
-                var payload = reader.GetString(0);
-                if (!string.Equals(PayloadHash(payload), reader.GetString(1), StringComparison.Ordinal)) throw new InvalidDataException("Local token-history integrity validation failed; no replacement value was invented.");
-                var snapshot = Deserialize<AccountSnapshot>(payload);
-                if (snapshot.Activity.LifetimeTokens is null && snapshot.Activity.TokenDataLatency is null) continue;
-                var when = snapshot.Activity.TokenDataLatency is null ? snapshot.CollectedAt : snapshot.CollectedAt - snapshot.Activity.TokenDataLatency.Value;
-                result.Add(new LocalTokenObservation { AccountKey = snapshot.Account.AccountKey, At = when, LifetimeTokens = snapshot.Activity.LifetimeTokens, TokenDataLatency = snapshot.Activity.TokenDataLatency, Origin = snapshot.Activity.Origin });
-            }
+                result.Add(new LocalTokenObservation
+                {
+                    AccountKey = reader.GetString(0), ThreadId = reader.GetString(1), At = FromTicks(reader.GetInt64(2)),
+                    PreviousAt = reader.IsDBNull(3) ? null : FromTicks(reader.GetInt64(3)), TotalTokens = reader.IsDBNull(4) ? null : reader.GetInt64(4),
+                    ObservedDelta = reader.IsDBNull(5) ? null : reader.GetInt64(5), AttributionEligible = reader.GetInt64(6) == 1, Origin = Deserialize<DataOrigin>(reader.GetString(7))
+                });
+            result.Reverse();
             return result;
         });
     }
@@ -269,7 +234,7 @@ ON CONFLICT(id) DO UPDATE SET account_key=excluded.account_key,start_at_ticks=ex
                 if (!string.Equals(existing.AccountKey, clean.AccountKey, StringComparison.Ordinal) || !string.Equals(existing.ManagedJobId, clean.ManagedJobId, StringComparison.Ordinal) || !string.Equals(existing.ThreadId, clean.ThreadId, StringComparison.Ordinal) || !string.Equals(existing.TurnId, clean.TurnId, StringComparison.Ordinal))
                     throw new InvalidDataException("A token event id cannot be reused for another owned turn.");
                 var tools = existing.ToolUsage.Concat(clean.ToolUsage).GroupBy(pair => pair.Key, StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.Max(pair => pair.Value), StringComparer.Ordinal);
-                var merged = clean with { TimestampUtc = existing.TimestampUtc, Model = existing.Model ?? clean.Model, ServiceTier = existing.ServiceTier ?? clean.ServiceTier, ContextClass = existing.ContextClass ?? clean.ContextClass, InputTokens = Max(existing.InputTokens, clean.InputTokens), CachedInputTokens = Max(existing.CachedInputTokens, clean.CachedInputTokens), CacheWriteTokens = Max(existing.CacheWriteTokens, clean.CacheWriteTokens), OutputTokens = Max(existing.OutputTokens, clean.OutputTokens), ReasoningTokens = Max(existing.ReasoningTokens, clean.ReasoningTokens), TotalTokens = Max(existing.TotalTokens, clean.TotalTokens), ToolUsage = tools, Exact = existing.Exact && clean.Exact };
+                var merged = clean with { TimestampUtc = existing.TimestampUtc, Model = existing.Model ?? clean.Model, ServiceTier = existing.ServiceTier ?? clean.ServiceTier, ContextClass = existing.ContextClass ?? clean.ContextClass, InputTokens = MaximumKnown(existing.InputTokens, clean.InputTokens), CachedInputTokens = MaximumKnown(existing.CachedInputTokens, clean.CachedInputTokens), CacheWriteTokens = MaximumKnown(existing.CacheWriteTokens, clean.CacheWriteTokens), OutputTokens = MaximumKnown(existing.OutputTokens, clean.OutputTokens), ReasoningTokens = MaximumKnown(existing.ReasoningTokens, clean.ReasoningTokens), TotalTokens = MaximumKnown(existing.TotalTokens, clean.TotalTokens), ToolUsage = tools, Exact = existing.Exact && clean.Exact };
                 if (string.Equals(Serialize(existing), Serialize(merged), StringComparison.Ordinal)) { transaction.Commit(); return; }
                 clean = merged;
             }

@@ -16,6 +16,8 @@ public sealed record UsageOverride
     public string Reason { get; init; } = "";
     public string ApplicationVersion { get; init; } = "";
     public string ManagedJobId { get; init; } = "";
+    public string Interface { get; init; } = "app-server";
+    public bool Active { get; init; } = true;
 
     public bool IsActive(DateTimeOffset at)
         => at >= StartUtc && (!ExpiresAtUtc.HasValue || at < ExpiresAtUtc.Value) && (!RemainingManagedTasks.HasValue || RemainingManagedTasks.Value > 0);
@@ -41,6 +43,13 @@ public sealed record ManagedJob
     public decimal ReservedAmount { get; init; }
     public UsageMetricKind? ReservedMetric { get; init; }
     public bool EphemeralThread { get; init; }
+    public string Interface { get; init; } = "app-server";
+    public int ActiveLatchesAtRegistration { get; init; }
+    public int ActiveOverridesAtRegistration { get; init; }
+    public int ConcurrentImmediateJobsAtRegistration { get; init; }
+    public PolicyEnforcement Enforcement { get; init; }
+    public ManagedJobConcurrency Concurrency { get; init; }
+    public DataOrigin Origin { get; init; } = new();
 }
 
 public sealed record ManagedRunRequest

@@ -19,7 +19,7 @@ public sealed partial class UsageStore
             connection,
             transaction: null,
             clean,
-            insertUnregisteredAsRegistered: true));
+            update: true));
     }
 
     /// <summary>Loads one guarded runner record, or returns null for an unknown opaque ID.</summary>

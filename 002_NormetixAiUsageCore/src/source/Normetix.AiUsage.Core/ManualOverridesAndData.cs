@@ -90,19 +90,38 @@ public sealed partial class UsageStore
                     connection,
                     transaction,
                     safe,
-                    insertUnregisteredAsRegistered: false);
+                    update: false);
             }
 
             PersistManagedJob(
                 connection,
                 transaction,
                 clean,
-                insertUnregisteredAsRegistered: false);
+                update: false);
             transaction.Commit();
             return ManagedJobRegistrationResult.Registered;
         });
     }
 
+
+    private static int ActivePolicyLatchCount(SqliteConnection connection, SqliteTransaction transaction, string accountKey)
+        => Convert.ToInt32(Scalar(connection, transaction, "SELECT COUNT(*) FROM policy_latches WHERE account_key=$account AND active=1;", ("$account", accountKey)));
+
+    private static int ActiveUsageOverrideCount(SqliteConnection connection, SqliteTransaction transaction, string accountKey, string executionInterface, DateTimeOffset atUtc)
+        => ReadActiveOverrides(connection, transaction, accountKey, atUtc).Count(item => item.Interface == executionInterface);
+
+    private static int ImmediateJobCountInSameWindow(SqliteConnection connection, SqliteTransaction transaction, ManagedJob job)
+        => Convert.ToInt32(Scalar(connection, transaction,
+            "SELECT COUNT(*) FROM managed_jobs WHERE account_key=$account AND id<>$id AND status IN ($registered,$starting,$running);",
+            ("$account", job.AccountKey), ("$id", job.Id), ("$registered", (int)ManagedJobStatus.Registered),
+            ("$starting", (int)ManagedJobStatus.Starting), ("$running", (int)ManagedJobStatus.Running)));
+
+    // Every remaining allowance seen by the evaluation must still cover the active reservations plus this one.
+    private static bool ReserveImmediateJobCapacity(SqliteConnection connection, SqliteTransaction transaction, ManagedJob job, IReadOnlyDictionary<string, decimal> atomicRemainingAllowances)
+    {
+        var reserved = ReadActiveReservation(connection, transaction, job.AccountKey, job.ReservedMetric) + job.ReservedAmount;
+        return atomicRemainingAllowances.Values.All(remaining => reserved <= remaining);
+    }
 
     /// <summary>Creates or refreshes a rollover policy latch.</summary>
     public bool LatchPolicy(PolicyLatch latch)
@@ -227,7 +246,7 @@ public sealed partial class UsageStore
             connection,
             transaction: null,
             clean,
-            insertUnregisteredAsRegistered: true));
+            update: true));
     }
 
     /// <summary>
@@ -250,7 +269,7 @@ public sealed partial class UsageStore
                 """
                 SELECT payload,active FROM usage_overrides
                 WHERE account_key=$account AND ($active=0 OR (active=1 AND expires_at_ticks>$at))
-                ORDER BY granted_at_ticks DESC,id DESC LIMIT $limit;
+                ORDER BY start_at_ticks DESC,id DESC LIMIT $limit;
                 """,
                 ("$account", accountKey),
                 ("$active", activeOnly ? 1 : 0),

@@ -185,7 +185,7 @@ public sealed partial class UsageStore
             }
             if (_readOnly)
             {
-                using var connection = OpenConnection(false, immutable: true);
+                using var connection = OpenConnection(readOnly: true);
                 var version = Convert.ToInt32(Scalar(connection, null, "PRAGMA user_version;"), CultureInfo.InvariantCulture);
                 var application = Convert.ToInt32(Scalar(connection, null, "PRAGMA application_id;"), CultureInfo.InvariantCulture);
                 if (version != CurrentSchemaVersion) throw new InvalidDataException("Read-only cache requires the current schema; no migration was attempted.");

@@ -75,8 +75,8 @@ public sealed partial class UsageStore
         using var command = Command(connection, transaction,
             "SELECT reserved_amount_text FROM managed_jobs WHERE account_key=$account AND reserved_metric=$metric\n" +
             "    AND status IN ($registered,$starting,$running);",
-            ("$account", accountKey), ("$metric", (int)metric.Value), ("$registered", (int)JobStatus.Registered),
-            ("$starting", (int)JobStatus.Starting), ("$running", (int)JobStatus.Running));
+            ("$account", accountKey), ("$metric", (int)metric.Value), ("$registered", (int)ManagedJobStatus.Registered),
+            ("$starting", (int)ManagedJobStatus.Starting), ("$running", (int)ManagedJobStatus.Running));
         using var reader = command.ExecuteReader(); decimal total = 0;
         while (reader.Read()) total += ParseDecimal(reader.GetString(0));
         return total;
