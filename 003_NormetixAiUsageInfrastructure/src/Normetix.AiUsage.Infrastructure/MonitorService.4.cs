@@ -9,7 +9,7 @@ namespace Normetix.AiUsage.Infrastructure;
 
 public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
 {
-    public async Task<ThreadDetails> LoadThreadDetailsAsync(string threadId, CancellationToken cancellationToken)
+    public async Task<ThreadDetails> LoadThreadAsync(string threadId, CancellationToken cancellationToken)
     {
         var local = State.Threads.FirstOrDefault(thread => thread.Id == threadId)
             ?? throw new ArgumentException("Unknown local thread.", nameof(threadId));
@@ -39,7 +39,7 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
             {
                 stage = "thread/turns/list";
                 var turnsPayload = await _rpc.CallAsync("thread/turns/list",
-                    new { threadId, limit = 100, cursor, sortDirection = "notLoaded" }, refreshCts.Token);
+                    new { threadId, limit = 100, cursor, itemsView = "notLoaded" }, refreshCts.Token);
                 foreach (var turn in UsageParser.Turns(turnsPayload, accountRequested)) loaded[turn.Id] = turn;
                 cursor = UsageParser.Text(turnsPayload, "nextCursor");
                 if (cursor is null) break;
@@ -104,7 +104,7 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
             return new ThreadDetails
             {
                 Thread = updated,
-                Turns = loaded.Values.OrderByDescending(turn => turn.CreatedAt).ToList(),
+                Turns = loaded.Values.OrderByDescending(turn => turn.StartedAt).ToList(),
                 HasMoreTurns = cursorIntegrity,
                 Note = "\u200Fمتن ورودی و خروجی نوبت\u200Cها خوانده یا ذخیره نمی\u200Cشود. نبود توکن هر نوبت به معنی مصرف صفر نیست."
             };

@@ -63,5 +63,8 @@ public static class UsageParser {
   if(groups.ValueKind!=JsonValueKind.Array||groups.GetArrayLength()==0) return null;
   return new(){Input=Sum("inputTokens"),CachedInput=Sum("cachedInputTokens"),Output=Sum("outputTokens"),Total=Sum("totalTokens"),MayIncludeInheritedHistory=true,Origin=new(){Kind="Estimated",Source="account/usage/read(threadId)",CollectedAt=at,Note="\u200Fبرآورد سرویس برای مسیر صورتحساب گفتگو؛ معادل درصد محدودیت نیست. میزان اطمینان عددی ارائه نشده است."}};
  }
+ public static IReadOnlyList<ModelCatalogEntry> Models(JsonElement response) { var data=Child(response,"data"); if(data.ValueKind!=JsonValueKind.Array) return [];
+  return data.EnumerateArray().Where(m=>!string.IsNullOrEmpty(Text(m,"id"))).Select(m=>{ var modalities=Child(m,"inputModalities"); var efforts=Child(m,"supportedReasoningEfforts"); bool Has(string kind)=>modalities.ValueKind!=JsonValueKind.Array||modalities.EnumerateArray().Any(x=>x.ValueKind==JsonValueKind.String&&x.GetString()==kind);
+   return new ModelCatalogEntry{Id=Text(m,"id")!,DisplayName=CleanName(Text(m,"displayName")),UpgradeModel=Text(m,"upgrade"),RetirementAt=Integer(m,"retirementAt"),IsVisible=Boolean(m,"hidden")!=true,SupportsText=Has("text"),SupportsImages=Has("image"),SupportedReasoningEfforts=efforts.ValueKind!=JsonValueKind.Array?[]:efforts.EnumerateArray().Select(e=>Text(e,"reasoningEffort")).OfType<string>().ToList()}; }).ToList(); }
  internal static string? CleanName(string? raw) { if(string.IsNullOrWhiteSpace(raw)) return null; var trimmed=raw.Trim(); return trimmed.Length is <=160 && trimmed.All(c=>!char.IsControl(c)) && Privacy.Sanitize(trimmed)==trimmed ? trimmed : null; }
 }
