@@ -37,6 +37,27 @@ public sealed record ModelApplyRequest
     public string ThreadId { get; init; } = "";
     public string ExpectedModel { get; init; } = "";
     public string ExpectedReasoningEffort { get; init; } = "";
+    public string ExecutionSource { get; init; } = "app-server-api";
+}
+
+public enum ProductionFreshness { Fresh, Stale, Missing }
+
+public enum ModelApplyOutcome { Succeeded, Failed, MixedRequest, DuplicateRequest, AmbiguousVerification }
+
+public enum ModelApplyMode { AppServerApi, RejectedStale }
+
+public sealed record ModelApplyResult
+{
+    public ModelApplyRequest Request { get; init; } = new();
+    public bool Success { get; init; }
+    public ModelApplyOutcome Outcome { get; init; }
+    public string Message { get; init; } = "";
+
+    public static ModelApplyResult Succeeded(ModelApplyRequest request, string message)
+        => new() { Request = request, Success = true, Outcome = ModelApplyOutcome.Succeeded, Message = message };
+
+    public static ModelApplyResult FailedResult(ModelApplyRequest request, string message, ModelApplyOutcome outcome = ModelApplyOutcome.Failed)
+        => new() { Request = request, Outcome = outcome, Message = message };
 }
 
 public sealed record ModelApplyBatchResult
@@ -48,6 +69,11 @@ public sealed record ModelApplyBatchResult
     public int ActiveWriterCount { get; init; }
     public int RecommendationChangedCount { get; init; }
     public bool IdentityChanged { get; init; }
+    public ModelApplyMode Mode { get; init; }
+    public DateTimeOffset ObservedAtUtc { get; init; }
+    public IReadOnlyList<ModelApplyResult> Results { get; init; } = [];
+
+    public static ModelApplyBatchResult Empty(DateTimeOffset observedAt, ModelApplyMode mode) => new() { ObservedAtUtc = observedAt, Mode = mode };
 }
 
 public sealed record TurnInfo

@@ -33,6 +33,8 @@ public sealed record ThreadInfo
     public string? Project { get; init; }
     public string? Model { get; init; }
     public string? ReasoningEffort { get; init; }
+    public string? ServiceTier { get; init; }
+    public DateTimeOffset? ReadReceiptObservedAtUtc { get; init; }
     public DateTimeOffset? CreatedAt { get; init; }
     public DateTimeOffset? UpdatedAt { get; init; }
     public string Status { get; init; } = "unknown";

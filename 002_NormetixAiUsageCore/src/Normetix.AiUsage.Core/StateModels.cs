@@ -36,4 +36,14 @@ public sealed record MonitorState
         EnforcementCoverageKind.MonitoringOnly;
     public bool ManagedQueuePaused { get; init; }
     public DateTimeOffset? LastPolicyEvaluationUtc { get; init; }
+    public ProductionHealth Health { get; init; } = new();
+    public DateTimeOffset? LastSuccessfulScanAt { get; init; }
+    public ProductionFreshness LastFreshness { get; init; } = ProductionFreshness.Missing;
+    public string? LastFreshnessReason { get; init; }
+}
+
+public sealed record ProductionHealth
+{
+    public string? ValidationError { get; init; }
+    public DateTimeOffset? LastValidatedAt { get; init; }
 }

@@ -21,4 +21,11 @@ public interface IMonitorService : IAsyncDisposable
     Task<string> ExportAsync(string format, CancellationToken cancellationToken = default);
     Task DeleteHistoryAsync(CancellationToken cancellationToken = default);
     EmpiricalTokenRate? EstimateQuotaTokenRate(string bucketId, string windowKind);
+    bool HasActivatableManagedProcess { get; }
+    MetricMeasurement MeasureRule(LimitRule rule, AccountSnapshot snapshot, MonitorState? stateOverride = null, PlanPeriod? planOverride = null);
+    Task SaveLimitRuleAsync(LimitRule rule, CancellationToken cancellationToken = default);
+    Task SavePlanPeriodAsync(PlanPeriod period, CancellationToken cancellationToken = default);
+    Task<UsageOverride> CreateOverrideAsync(string? ruleId, TimeSpan? duration, bool oneManagedTask, string? reason, CancellationToken cancellationToken);
+    Task<ManagedJob> RunManagedAsync(ManagedRunRequest request, CancellationToken cancellationToken = default);
+    Task<ModelApplyBatchResult> ApplyModelRecommendationsAsync(IReadOnlyCollection<ModelApplyRequest> requests, CancellationToken cancellationToken);
 }

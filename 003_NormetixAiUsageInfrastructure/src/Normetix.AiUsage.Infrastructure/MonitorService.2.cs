@@ -114,7 +114,7 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                 persistedRules,
                 metricSnapshot,
                 _store.LoadPolicyLatches(usage.AccountKey, true, 5000),
-                _store.LoadUsageOverrides(usage.AccountKey, true, null, 5000));
+                _store.LoadUsageOverrides(usage.AccountKey, true, null, 5000).Concat(_launchOverrides.GetValueOrDefault(usage.ManagedJobId) ?? []).ToArray());
             evaluation = ResolveLatchReleaseTimes(evaluation, persistedRules, account);
             foreach (PolicyLatch latch in evaluation.NewLatches)
                 latchedNow |= _store.LatchPolicy(latch);
@@ -151,4 +151,172 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
             }
         }
     }
+
+    private readonly SemaphoreSlim _policyGate = new(1, 1);
+    private readonly ManagedCodexRunner _managedRunner = new();
+    private readonly System.Collections.Concurrent.ConcurrentBag<Task> _evaluations = [];
+    // A one-task override is consumed when its job registers; it still covers that job until it ends.
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, IReadOnlyList<UsageOverride>> _launchOverrides = new(StringComparer.Ordinal);
+
+    public bool HasActivatableManagedProcess => AppServerClient.FindCodex() is not null;
+
+    public async Task SaveLimitRuleAsync(LimitRule rule, CancellationToken cancellationToken = default)
+    {
+        var account = State.Snapshot?.Account.AccountKey ?? throw new InvalidOperationException("No live account identity is available.");
+        await _policyGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            _store.SaveLimitRule(string.IsNullOrEmpty(rule.AccountKey) ? rule with { AccountKey = account } : rule);
+            Publish(WithPolicyState(State, account));
+            _log.Write("policy_rule_saved", rule.Metric + " " + rule.EnforcementAction);
+        }
+        finally { _policyGate.Release(); }
+    }
+
+    public async Task SavePlanPeriodAsync(PlanPeriod period, CancellationToken cancellationToken = default)
+    {
+        var account = State.Snapshot?.Account.AccountKey ?? throw new InvalidOperationException("No live account identity is available.");
+        await _policyGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            _store.SavePlanPeriod(period with
+            {
+                AccountKey = string.IsNullOrEmpty(period.AccountKey) ? account : period.AccountKey,
+                ConfirmationTimestampUtc = period.ConfirmationTimestampUtc == default ? DateTimeOffset.UtcNow : period.ConfirmationTimestampUtc
+            });
+            Publish(WithPolicyState(State, account));
+            _log.Write("plan_period_saved", period.PlanTier);
+        }
+        finally { _policyGate.Release(); }
+    }
+
+    /// <summary>
+    /// Runs one prompt as a managed job: preflight against the rules, atomic registration with its
+    /// reservation, the turn itself, and every token notification stored and evaluated on the way.
+    /// </summary>
+    public async Task<ManagedJob> RunManagedAsync(ManagedRunRequest request, CancellationToken cancellationToken = default)
+    {
+        AccountSnapshot snapshot = State.Snapshot ?? throw new InvalidOperationException("No live account identity is available.");
+        string account = snapshot.Account.AccountKey;
+        ManagedJob job;
+        await _policyGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            DateTimeOffset now = DateTimeOffset.UtcNow;
+            _store.ReleasePolicyStateAtReset(account, now);
+            IReadOnlyList<LimitRule> rules = _store.LoadLimitRules(account, true, 1000);
+            UsageMetricKind? reservedMetric = request.ReserveAmount > 0 ? request.ReserveMetric : null;
+            PolicyMetricSnapshot metrics = BuildPolicySnapshot(rules, snapshot,
+                ActiveReservedAmount(account, request.ReserveMetric) + request.ReserveAmount, request.ReserveMetric);
+            IReadOnlyList<UsageOverride> overrides = _store.LoadUsageOverrides(account, true, now, 5000);
+            PolicyDecision decision = ResolveLatchReleaseTimes(UsagePolicyMath.EvaluatePolicy(
+                rules, metrics, _store.LoadPolicyLatches(account, true, 5000), overrides), rules, snapshot);
+            foreach (PolicyLatch latch in decision.NewLatches) _store.LatchPolicy(latch);
+            if (!decision.CanLaunch)
+            {
+                RecordPolicyDecision(account, null!, rules, metrics, decision);
+                Publish(WithPolicyState(State, account));
+                throw new ManagedExecutionFailure("policy_blocked");
+            }
+            job = new ManagedJob
+            {
+                AccountKey = account, Status = ManagedJobStatus.Registered, RegisteredAtUtc = now, Model = request.Model,
+                ReasoningEffort = request.ReasoningEffort, ServiceTier = request.ServiceTier, SourceHost = Environment.MachineName,
+                ReservedAmount = request.ReserveAmount, ReservedMetric = reservedMetric, EphemeralThread = request.EphemeralThread,
+                ActiveLatchesAtRegistration = _store.LoadPolicyLatches(account, true, 5000).Count,
+                ActiveOverridesAtRegistration = overrides.Count(item => item.Interface == "app-server" && item.IsActive(now)),
+                ConcurrentImmediateJobsAtRegistration = _store.LoadManagedJobs(account).Count(item => item.Status is ManagedJobStatus.Registered or ManagedJobStatus.Starting or ManagedJobStatus.Running),
+                Origin = DataOrigin.Local("managed run registration", now)
+            };
+            Dictionary<string, decimal> allowances = rules
+                .Where(rule => rule.IsHardStop && rule.Metric == reservedMetric && metrics.RuleMeasurements.GetValueOrDefault(rule.Id)?.Value is not null)
+                .ToDictionary(rule => rule.Id, rule => rule.Threshold - metrics.RuleMeasurements[rule.Id].Value!.Value, StringComparer.Ordinal);
+            ManagedJobRegistrationResult registration = _store.TryRegisterManagedJob(job, null, null, allowances);
+            if (!registration.Accepted) throw new ManagedExecutionFailure("registration_refused");
+            _launchOverrides[job.Id] = overrides;
+        }
+        finally { _policyGate.Release(); }
+
+        ManagedJob claimed = _store.TryClaimManagedJob(job.Id) ?? throw new ManagedExecutionFailure("claim_lost");
+        Publish(WithPolicyState(State, account));
+        ManagedJob finished;
+        try
+        {
+            var (threadId, turnId, status) = await _managedRunner.RunAsync(claimed, request, started => _store.SaveManagedJob(started), usage =>
+            {
+                _store.SaveTokenEvent(usage);
+                QueueManagedTokenEvaluation(usage);
+            }, cancellationToken).ConfigureAwait(false);
+            await Task.WhenAll(_evaluations.ToArray()).ConfigureAwait(false);
+            UsageLimitEvent? stop = _store.LoadLimitEvents(account).LastOrDefault(item => item.ManagedJobId == job.Id && item.Decision == PolicyDecisionKind.Blocked);
+            finished = claimed with
+            {
+                Status = status switch { TurnStates.Completed => ManagedJobStatus.Completed, TurnStates.Interrupted => ManagedJobStatus.Interrupted, "cancelled" => ManagedJobStatus.Cancelled, _ => ManagedJobStatus.Failed },
+                ThreadId = threadId, TurnId = turnId, FinishedAtUtc = DateTimeOffset.UtcNow, StopRuleId = stop?.RuleId,
+                FinalReason = stop is not null && status == TurnStates.Interrupted ? "policy_interrupt" : status
+            };
+        }
+        catch (Exception error) when (error is RpcFailure or ManagedExecutionFailure)
+        {
+            finished = claimed with { Status = ManagedJobStatus.Failed, FinishedAtUtc = DateTimeOffset.UtcNow, FinalReason = error is RpcFailure failure ? failure.Code : ((ManagedExecutionFailure)error).Category };
+        }
+        _launchOverrides.TryRemove(job.Id, out _);
+        _store.SaveManagedJob(finished);
+        Publish(WithPolicyState(State, account));
+        _log.Write("managed_run_finished", finished.Status + " " + finished.FinalReason);
+        return finished;
+    }
+
+    private MonitorState WithPolicyState(MonitorState state, string accountKey)
+    {
+        DateTimeOffset now = DateTimeOffset.UtcNow;
+        IReadOnlyList<PolicyLatch> latches = _store.LoadPolicyLatches(accountKey, false, 500);
+        IReadOnlyList<UsageOverride> overrides = _store.LoadUsageOverrides(accountKey, false, null, 500);
+        HashSet<string> overridden = overrides.Where(item => item.Active && item.IsActive(now)).Select(item => item.RuleId).ToHashSet(StringComparer.Ordinal);
+        UsageSourceCoverage? coverage = _store.LoadSourceCoverage(accountKey, 50).FirstOrDefault(item => item.ExecutionSource == "normetix-managed");
+        return state with
+        {
+            LimitRules = _store.LoadLimitRules(accountKey), PolicyLatches = latches, UsageOverrides = overrides,
+            ManagedJobs = _store.LoadManagedJobs(accountKey, 500), RecentTokenEvents = _store.LoadTokenEvents(accountKey, now.AddDays(-7), null, 5000),
+            PricingProfiles = _store.LoadPricingProfiles(null, 1000), ActivePlanPeriod = _store.LoadActivePlanPeriod(accountKey, now),
+            EnforcementCoverage = coverage?.Coverage ?? EnforcementCoverageKind.MonitoringOnly,
+            ManagedQueuePaused = latches.Any(latch => latch.Active && (latch.ReleaseAtUtc is null || latch.ReleaseAtUtc > now) && !overridden.Contains(latch.RuleId)),
+            LastPolicyEvaluationUtc = now
+        };
+    }
+
+    private PolicyMetricSnapshot BuildPolicySnapshot(IReadOnlyCollection<LimitRule> rules, AccountSnapshot account, decimal reservedAmount, UsageMetricKind? reservedMetric)
+        => new()
+        {
+            AtUtc = DateTimeOffset.UtcNow,
+            RuleMeasurements = rules.ToDictionary(rule => rule.Id, rule => MeasureRule(rule, account), StringComparer.Ordinal),
+            ActiveReservedAmount = reservedAmount,
+            ActiveReservedMetric = reservedMetric
+        };
+
+    private decimal ActiveReservedAmount(string account, UsageMetricKind metric)
+        => _store.LoadManagedJobs(account)
+            .Where(job => job.ReservedMetric == metric && job.Status is ManagedJobStatus.Registered or ManagedJobStatus.Starting or ManagedJobStatus.Running)
+            .Sum(job => job.ReservedAmount);
+
+    // A latch stays until its interval resets: the official reset, the plan or custom end, or, for a
+    // rolling interval, until the reaching usage has left the window.
+    private PolicyDecision ResolveLatchReleaseTimes(PolicyDecision decision, IReadOnlyList<LimitRule> rules, AccountSnapshot account)
+        => decision with
+        {
+            NewLatches = decision.NewLatches.Select(latch =>
+            {
+                if (latch.ReleaseAtUtc is not null || rules.FirstOrDefault(rule => rule.Id == latch.RuleId) is not { } rule) return latch;
+                ResolvedUsageInterval interval = UsagePolicyMath.ResolveInterval(rule.Period, latch.ReachedAtUtc, State.ActivePlanPeriod, FindRuleWindow(rule, account));
+                DateTimeOffset? release = IsRollingInterval(rule.Period.Kind) ? latch.ReachedAtUtc + interval.Elapsed : interval.ForecastEndUtc;
+                return release > latch.ReachedAtUtc ? latch with { ReleaseAtUtc = release } : latch;
+            }).ToArray()
+        };
+
+    private static bool IsRollingInterval(UsageIntervalKind kind)
+        => kind is UsageIntervalKind.CurrentRollingFiveHours or UsageIntervalKind.Last24Hours or UsageIntervalKind.Last7Days
+            or UsageIntervalKind.RollingHours or UsageIntervalKind.RollingDays;
+
+    private static bool AccountKeysEqual(string? left, string? right)
+        => left is not null && string.Equals(left, right, StringComparison.Ordinal);
 }

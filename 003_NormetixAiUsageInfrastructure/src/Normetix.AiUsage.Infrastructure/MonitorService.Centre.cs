@@ -38,19 +38,19 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
         _deploymentShareProbe = deploymentShareProbe;
         _log = new RuntimeLog(Path.Combine(DataDirectory, "monitor.log"));
         _salt = LoadOrCreateSalt(Path.Combine(DataDirectory, "account-salt.dat"));
-        _replica = new DurableReplica(DataDirectory, replicaRoot);
-        try { _replica.Open(); }
-        catch (DurableStorageException exception) { _log.Write("replica_unavailable", exception.FailureCode); }
+        var replica = new DurableReplica(DataDirectory, replicaRoot);
+        try { replica.Open(); _replica = replica; }
+        catch (DurableStorageException exception) { _log.Write("replica_unavailable", exception.FailureCode); replica.Dispose(); }
         _store = new UsageStore(DataDirectory);
         _store.Initialize();
         _settings = _store.LoadSettings();
         var cached = _store.LoadLatestSnapshot(_settings.ExpectedAccountKey);
-        _state = new MonitorState { StorageHealth = _replica.Health, Connection = _settings.Paused ? ConnectionState.Paused : ConnectionState.Connecting };
+        _state = new MonitorState { StorageHealth = replica.Health, Connection = _settings.Paused ? ConnectionState.Paused : ConnectionState.Connecting };
         if (cached is not null)
         {
             _accountKey = cached.Account.AccountKey;
             var catalog = _store.LoadCatalog(cached.Account.AccountKey);
-            _state = WithHistory(_state with { Snapshot = MarkStale(cached), Threads = catalog.Threads, Schedules = catalog.Schedules, LastSuccess = cached.CollectedAt }, cached.Account.AccountKey);
+            _state = WithPolicyState(WithHistory(_state with { Snapshot = MarkStale(cached), Threads = catalog.Threads, Schedules = catalog.Schedules, LastSuccess = cached.CollectedAt }, cached.Account.AccountKey), cached.Account.AccountKey);
         }
     }
 
@@ -134,13 +134,17 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                 AssertAccountEpoch(epoch);
                 _store.SaveSnapshot(snapshot);
                 _store.SaveCatalog(account.AccountKey, local.Threads, local.Schedules);
+                // Every managed run goes through this program, so its token ledger is complete from the first live scan on.
+                if (!_store.LoadSourceCoverage(account.AccountKey).Any(item => item.ExecutionSource == "normetix-managed"))
+                    _store.SaveSourceCoverage(new UsageSourceCoverage { AccountKey = account.AccountKey, ExecutionSource = "normetix-managed", Coverage = EnforcementCoverageKind.FullForManagedProcessing, ObservedAtUtc = at, Note = "Managed runs are started, metered and interrupted by this program.", Origin = DataOrigin.Local("managed runner", at) });
                 var saved = _store.LoadCatalog(account.AccountKey);
-                Publish(WithHistory(State with
+                Publish(WithPolicyState(WithHistory(State with
                 {
                     Snapshot = snapshot, Threads = saved.Threads, Schedules = saved.Schedules, ModelCatalog = catalog, ModelCatalogOrigin = catalogOrigin,
                     CoverageNotes = local.Notes, ThreadCoverageComplete = true, Connection = ConnectionState.Live, Error = null, LastSuccess = at,
-                    CodexPath = _rpc.CodexPath, CodexVersion = _rpc.UserAgent, IsRefreshing = false, StorageHealth = BackupReplica()
-                }, account.AccountKey));
+                    CodexPath = _rpc.CodexPath, CodexVersion = _rpc.UserAgent, IsRefreshing = false, StorageHealth = BackupReplica(),
+                    LastSuccessfulScanAt = at, LastFreshness = ProductionFreshness.Fresh, LastFreshnessReason = null
+                }, account.AccountKey), account.AccountKey));
             }
             _failures = 0;
             _log.Write("refreshed", snapshot.Buckets.Count + " buckets, " + local.Threads.Count + " threads");
@@ -268,8 +272,6 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
         Volatile.Write(ref _state, state);
         StateChanged?.Invoke(this, state);
     }
-
-    private void RaiseAlert(string title, string message) => AlertRaised?.Invoke(this, new MonitorAlert(title, message));
 
     private MonitorState WithHistory(MonitorState state, string account)
     {

@@ -6,7 +6,7 @@ namespace Normetix.AiUsage.Infrastructure;
 
 public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
 {
-    public async Task<ModelApplyBatchResult> ApplyModelAsync(
+    public async Task<ModelApplyBatchResult> ApplyModelRecommendationsAsync(
         IReadOnlyCollection<ModelApplyRequest> requests,
         CancellationToken cancellationToken)
     {
@@ -46,16 +46,15 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
 
             try
             {
-                await EnsureConnectedAsync(cancellationToken);
-                if (_client is null)
+                await EnsureRpcAsync(cancellationToken);
+                if (_rpc is null)
                 {
                     throw new InvalidOperationException("codex app-server is not connected.");
                 }
 
-                var read = await _client.RequestAsync(
+                var read = await _rpc!.CallAsync(
                     "thread/read",
                     new { threadId = request.ThreadId, includeTurns = false },
-                    TimeSpan.FromSeconds(10),
                     cancellationToken);
                 string? invariantError = null;
                 if (StateReducer.TryReadThread(read, out var thread, out _) &&
@@ -84,13 +83,13 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
             bool appliedReasoning;
             try
             {
-                await _client!.RequestAsync("thread/resume", new
+                await _rpc!.CallAsync("thread/resume", new
                 {
                     threadId = request.ThreadId,
                     model = request.ExpectedModel,
                     excludeTurns = true,
                     persistExtendedHistory = false,
-                }, TimeSpan.FromSeconds(10), cancellationToken);
+                }, cancellationToken);
                 appliedModel = true;
             }
             catch (Exception error)
@@ -104,12 +103,12 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
 
             try
             {
-                await _client!.RequestAsync("thread/read", new
+                await _rpc!.CallAsync("thread/read", new
                 {
                     threadId = request.ThreadId,
                     includeTurns = false,
-                }, TimeSpan.FromSeconds(10), cancellationToken);
-                await _client.RequestAsync("thread/resume", new
+                }, cancellationToken);
+                await _rpc!.CallAsync("thread/resume", new
                 {
                     threadId = request.ThreadId,
                     model = request.ExpectedModel,
@@ -117,7 +116,7 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                         $"Use reasoning effort {request.ExpectedReasoningEffort} for this thread unless the user requests a different effort.",
                     excludeTurns = true,
                     persistExtendedHistory = false,
-                }, TimeSpan.FromSeconds(10), cancellationToken);
+                }, cancellationToken);
                 appliedReasoning = true;
             }
             catch
@@ -125,11 +124,11 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                 appliedReasoning = false;
             }
 
-            var remote = await _client.RequestAsync("thread/read", new
+            var remote = await _rpc!.CallAsync("thread/read", new
             {
                 threadId = request.ThreadId,
                 includeTurns = false,
-            }, TimeSpan.FromSeconds(10), cancellationToken);
+            }, cancellationToken);
             if (!StateReducer.TryReadThread(remote, out var readThread, out var readError))
             {
                 _state = _state with
@@ -182,27 +181,25 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                 continue;
             }
 
-            if (_database is not null)
+            if (State.Snapshot?.Account.AccountKey is { } receiptAccount)
             {
                 var executionSource = string.Equals(request.ExecutionSource, "notification", StringComparison.OrdinalIgnoreCase)
                     ? "notification"
                     : "app-server-api";
-                await _database.RecordJobAsync(new ManagedJob(
-                    Privacy.CreateOpaqueId("model-apply-receipt"),
-                    ManagedJobStatus.Completed,
-                    readThread.ReadReceiptObservedAtUtc ?? observedAt,
-                    readThread.ReadReceiptObservedAtUtc ?? observedAt,
-                    readThread.ReadReceiptObservedAtUtc ?? observedAt,
-                    readThread.Model,
-                    readThread.ReasoningEffort,
-                    readThread.ServiceTier,
-                    executionSource,
-                    null,
-                    null,
-                    readThread.Tokens?.Total ?? 0,
-                    readThread.Tokens?.Total is > 0 ? UsageMetricKind.TotalTokens : null,
-                    readThread.Tokens?.TotalOrigin ?? DataOrigin.ESTIMATE),
-                    cancellationToken);
+                _store.SaveManagedJob(new ManagedJob {
+                    Id = Privacy.CreateOpaqueId("model-apply-receipt"), AccountKey = receiptAccount,
+                    Status = ManagedJobStatus.Completed,
+                    RegisteredAtUtc = readThread.ReadReceiptObservedAtUtc ?? observedAt,
+                    StartedAtUtc = readThread.ReadReceiptObservedAtUtc ?? observedAt,
+                    FinishedAtUtc = readThread.ReadReceiptObservedAtUtc ?? observedAt,
+                    Model = readThread.Model ?? "",
+                    ReasoningEffort = readThread.ReasoningEffort ?? "",
+                    ServiceTier = readThread.ServiceTier ?? "standard",
+                    ExecutionSource = executionSource,
+                    ThreadId = readThread.Id,
+                    ReservedAmount = readThread.Tokens?.Total ?? 0,
+                    ReservedMetric = readThread.Tokens?.Total is > 0 ? UsageMetricKind.TotalTokens : null,
+                    Origin = readThread.Tokens?.Origin ?? new DataOrigin { Kind = "Estimated", Source = "thread/read" } });
             }
 
             var threadId = request.ThreadId;
@@ -223,6 +220,7 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
             }
         }
 
+        Publish(State.Snapshot is { } current ? WithPolicyState(State, current.Account.AccountKey) : State);
         if (results.Count == 0)
         {
             return ModelApplyBatchResult.Empty(
@@ -233,14 +231,14 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
         }
 
         var successful = results.Where(result => result.Success).ToArray();
-        return new ModelApplyBatchResult(
-            Requested: results.Count,
-            Succeeded: successful.Length,
-            Failed: results.Count - successful.Length,
-            Mode: freshness == ProductionFreshness.Fresh
+        return new ModelApplyBatchResult {
+            RequestedCount = results.Count,
+            AppliedCount = successful.Length,
+            FailedCount = results.Count - successful.Length,
+            Mode = freshness == ProductionFreshness.Fresh
                 ? ModelApplyMode.AppServerApi
                 : ModelApplyMode.RejectedStale,
-            ObservedAtUtc: observedAt,
-            Results: results);
+            ObservedAtUtc = observedAt,
+            Results = results };
     }
 }

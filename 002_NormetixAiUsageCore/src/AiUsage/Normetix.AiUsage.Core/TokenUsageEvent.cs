@@ -8,9 +8,9 @@ public sealed record TokenUsageEvent
     public string EventId { get; init; } = "";
     public string AccountKey { get; init; } = "";
 
-    public string ManagedJobId { get; init; } = "";
-    public string ThreadId { get; init; } = "";
-    public string TurnId { get; init; } = "";
+    public string? ManagedJobId { get; init; }
+    public string? ThreadId { get; init; }
+    public string? TurnId { get; init; }
 
     public DateTimeOffset TimestampUtc { get; init; }
 

@@ -15,7 +15,7 @@ public sealed record UsageOverride
     public string Host { get; init; } = "";
     public string Reason { get; init; } = "";
     public string ApplicationVersion { get; init; } = "";
-    public string ManagedJobId { get; init; } = "";
+    public string? ManagedJobId { get; init; }
     public string Interface { get; init; } = "app-server";
     public bool Active { get; init; } = true;
 

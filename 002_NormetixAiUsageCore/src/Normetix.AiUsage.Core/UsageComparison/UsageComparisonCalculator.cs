@@ -10,6 +10,13 @@ public static class PricingCalculator
         ArgumentNullException.ThrowIfNull(profile);
         if (!profile.AppliesAt(usage.TimestampUtc, usage.Model ?? "", usage.ServiceTier?? "standard", usage.ContextClass ?? "unknown")) return Unavailable("No pricing profile is effective at the event timestamp.");
         var longContext = string.Equals(usage.ContextClass, "long", StringComparison.OrdinalIgnoreCase);
+        if (mode == CostCalculationMode.MixedExactAndEstimated)
+        {
+            // Exact categories where the event has them, otherwise the conservative upper bound.
+            var exact = Calculate(usage, profile, CostCalculationMode.Exact, allocation);
+            var chosen = exact.ApiEquivalentCost.HasValue ? exact : Calculate(usage, profile, CostCalculationMode.ConservativeEstimate, allocation);
+            return chosen.ApiEquivalentCost.HasValue ? chosen with { Mode = mode } : chosen;
+        }
         var shortContext = string.Equals(usage.ContextClass, "short", StringComparison.OrdinalIgnoreCase) || longContext;
         var rates = longContext ? (profile.LongContextInputRatePerMillion, profile.LongContextCachedInputRatePerMillion, profile.LongContextCacheWriteRatePerMillion, profile.LongContextOutputRatePerMillion) : (profile.InputRatePerMillion, profile.CachedInputRatePerMillion, profile.CacheWriteRatePerMillion, profile.OutputRatePerMillion);
 

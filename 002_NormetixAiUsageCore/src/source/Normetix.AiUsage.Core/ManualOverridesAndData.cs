@@ -55,6 +55,9 @@ public sealed partial class UsageStore
                 return ManagedJobRegistrationResult.Blocked;
             }
 
+            foreach (var active in ReadActiveOverrides(connection, transaction, clean.AccountKey, at).Where(item => item.Interface == clean.Interface))
+                ConsumeOverride(connection, transaction, active);
+
             foreach (var latch in newLatches)
             {
                 _ = latch ?? throw new ArgumentException(
@@ -268,7 +271,7 @@ public sealed partial class UsageStore
                 null,
                 """
                 SELECT payload,active FROM usage_overrides
-                WHERE account_key=$account AND ($active=0 OR (active=1 AND expires_at_ticks>$at))
+                WHERE account_key=$account AND ($active=0 OR (active=1 AND (expires_at_ticks IS NULL OR expires_at_ticks>$at)))
                 ORDER BY start_at_ticks DESC,id DESC LIMIT $limit;
                 """,
                 ("$account", accountKey),

@@ -28,7 +28,7 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
         var origin = DataOrigin.Missing("managed policy measurement");
         decimal? value = null;
         var complete = false;
-        if (rule.Metric == UsageMetricKind.CurrentLimitUsedPercent)
+        if (rule.Metric == UsageMetricKind.OfficialUsedPercent)
         {
             if (ruleWindow?.UsedPercent is { } used)
             {
@@ -39,7 +39,7 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                 ? DataOrigin.Official("account/rateLimits/read", snapshot.CollectedAt)
                 : DataOrigin.Missing("account/rateLimits/read");
         }
-        else if (rule.Metric == UsageMetricKind.QuotaUsagePointsInPeriod)
+        else if (rule.Metric == UsageMetricKind.QuotaPercentagePointsConsumed)
         {
             if (rule.QuotaBucketId is not null)
             {
@@ -57,18 +57,18 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                     Formula = "sum nonnegative used-percent deltas by independent reset segment"
                 };
         }
-        else if (rule.Metric is UsageMetricKind.ExactOutputTokens
-            or UsageMetricKind.ExactInputTokens
-            or UsageMetricKind.ExactCachedInputTokens
-            or UsageMetricKind.ExactTotalTokens)
+        else if (rule.Metric is UsageMetricKind.OutputTokens
+            or UsageMetricKind.InputTokens
+            or UsageMetricKind.CachedInputTokens
+            or UsageMetricKind.TotalTokens)
         {
             var events = _store.LoadTokenEvents(
                 snapshot.Account.AccountKey, interval.StartUtc, interval.EndUtc, 20000).Where(item => item.Managed).ToArray();
             var values = events.Select(item => rule.Metric switch
             {
-                UsageMetricKind.ExactTotalTokens => item.TotalTokens,
-                UsageMetricKind.ExactInputTokens => item.InputTokens,
-                UsageMetricKind.ExactCachedInputTokens => item.CachedInputTokens,
+                UsageMetricKind.TotalTokens => item.TotalTokens,
+                UsageMetricKind.InputTokens => item.InputTokens,
+                UsageMetricKind.CachedInputTokens => item.CachedInputTokens,
                 _ => item.OutputTokens
             }).ToArray();
             var firstCoverage = _store.LoadSourceCoverage(snapshot.Account.AccountKey, 5000)
@@ -89,7 +89,7 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                     Note = complete ? null : "The selected interval begins before managed event coverage or contains an incomplete category."
                 };
         }
-        else if (rule.Metric == UsageMetricKind.EstimatedApiEquivalentCost)
+        else if (rule.Metric == UsageMetricKind.ApiEquivalentUsd)
         {
             var events = _store.LoadTokenEvents(
                     snapshot.Account.AccountKey, interval.StartUtc, interval.EndUtc, 20000)
@@ -127,13 +127,13 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
             complete = cost.Mode == CostCalculationMode.Exact;
             origin = cost.Origin;
         }
-        else if (rule.Metric == UsageMetricKind.ApiBillingSpend)
+        else if (rule.Metric == UsageMetricKind.ActualApiSpendUsd)
         {
             origin = DataOrigin.Missing(
                 "official API billing source",
                 "Actual API spend is independent from API-equivalent value and subscription price.");
         }
-        else if (rule.Metric == UsageMetricKind.QuotaBucketRemainingCredits)
+        else if (rule.Metric == UsageMetricKind.ChatGptCredits)
         {
             var credits = snapshot.Buckets.FirstOrDefault(item => item.LimitId == rule.QuotaBucketId)?.Credits?.Balance;
             if (decimal.TryParse(credits, System.Globalization.NumberStyles.Number,
@@ -148,13 +148,13 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                 origin = DataOrigin.Missing("account/rateLimits/read.credits");
             }
         }
-        else if (rule.Metric is UsageMetricKind.ForecastPercentPerHour
-            or UsageMetricKind.ForecastAtResetPercent)
+        else if (rule.Metric is UsageMetricKind.RecentBurnRate
+            or UsageMetricKind.ForecastAtPeriodEnd)
         {
             var history = state.History.Where(item => item.LimitId == rule.QuotaBucketId
                 && item.WindowKind == rule.QuotaWindowKind);
             var forecast = UsageMath.BuildForecast(history, now);
-            if (rule.Metric == UsageMetricKind.ForecastPercentPerHour)
+            if (rule.Metric == UsageMetricKind.RecentBurnRate)
             {
                 if (forecast.PercentPerHour is { } rate)
                 {
@@ -194,13 +194,13 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
     {
         return metric switch
         {
-            UsageMetricKind.CurrentLimitUsedPercent => "%",
-            UsageMetricKind.QuotaUsagePointsInPeriod => "pp",
-            UsageMetricKind.EstimatedApiEquivalentCost
-                or UsageMetricKind.ApiBillingSpend => "USD",
-            UsageMetricKind.QuotaBucketRemainingCredits => "credits",
-            UsageMetricKind.ForecastPercentPerHour => "pp/h",
-            UsageMetricKind.ForecastAtResetPercent => "pp",
+            UsageMetricKind.OfficialUsedPercent => "%",
+            UsageMetricKind.QuotaPercentagePointsConsumed => "pp",
+            UsageMetricKind.ApiEquivalentUsd
+                or UsageMetricKind.ActualApiSpendUsd => "USD",
+            UsageMetricKind.ChatGptCredits => "credits",
+            UsageMetricKind.RecentBurnRate => "pp/h",
+            UsageMetricKind.ForecastAtPeriodEnd => "pp",
             _ => "tokens"
         };
     }
@@ -251,16 +251,16 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
     }
     private void QueueManagedTokenEvaluation(TokenUsageEvent usage)
     {
-        _ = Task.Run(async () =>
+        _evaluations.Add(Task.Run(async () =>
         {
             try
             {
-                await EvaluateManagedTokenAsync(usage);
+                await PersistUsageAndManagedInterruptAsync(usage);
             }
             catch
             {
                 _log.Write("managed_policy_evaluation_failed", "sanitized");
             }
-        });
+        }));
     }
 }
