@@ -100,18 +100,18 @@ public sealed partial class MainWindow : Window, IDisposable
     var tokenObserved = UsagePolicyMath.CounterChange(
       _service.State.ActivityHistory, snapshot.Account.AccountKey, resolved.StartUtc, resolved.EndUtc);
     var rules = _service.State.LimitRules.Where(rule => rule.Enabled).ToArray();
-    var quotaLimit = RuleLimit(rules, UsageMetricKind.QuotaPoints, selectedBucket?.LimitId, _comparisonWindowKind, selection);
-    var tokenLimit = RuleLimit(rules, UsageMetricKind.Tokens, null, null, selection);
+    var quotaLimit = RuleLimit(rules, UsageMetricKind.QuotaPercentagePointsConsumed, selectedBucket?.LimitId, _comparisonWindowKind, selection);
+    var tokenLimit = RuleLimit(rules, UsageMetricKind.TotalTokens, null, null, selection);
     var costLimit = RuleLimit(rules, UsageMetricKind.ApiEquivalentUsd, null, null, selection);
     var quotaPoints = UsageComparisonCalculator.Measure(
-      UsageMetricKind.QuotaPoints, quotaObserved.Item1, quotaLimit, "pp",
+      UsageMetricKind.QuotaPercentagePointsConsumed, quotaObserved.Item1, quotaLimit, "pp",
       quotaObserved.Item2, quotaOrigin, resolved);
     MetricMeasurement tokenMeasure;
     if (tokenObserved.Item1 is { } tokenMin && tokenObserved.Item2 is { } tokenMax)
     {
       decimal? tokenUsed = tokenObserved.Item3 ? tokenMin : null;
       tokenMeasure = UsageComparisonCalculator.Measure(
-        UsageMetricKind.Tokens, tokenUsed, tokenLimit, "tokens", tokenObserved.Item3,
+        UsageMetricKind.TotalTokens, tokenUsed, tokenLimit, "tokens", tokenObserved.Item3,
         tokenObserved.Item4, resolved) with
       {
         Minimum = tokenMin,
@@ -123,7 +123,7 @@ public sealed partial class MainWindow : Window, IDisposable
     else
       tokenMeasure = new MetricMeasurement
       {
-        Metric = UsageMetricKind.Tokens,
+        Metric = UsageMetricKind.TotalTokens,
         Unit = "tokens",
         Origin = tokenObserved.Item4
       };
@@ -131,8 +131,8 @@ public sealed partial class MainWindow : Window, IDisposable
       item.AccountKey == snapshot.Account.AccountKey
       && item.TimestampUtc >= resolved.StartUtc
       && item.TimestampUtc < resolved.EndUtc).ToArray();
-    var mode = events.Length == 0 ? CostCalculationMode.Missing
-      : events.All(item => item.Exact) ? CostCalculationMode.Exact : CostCalculationMode.ExactInheritedCacheAllocation;
+    var mode = events.Length == 0 ? CostCalculationMode.Unavailable
+      : events.All(item => item.Exact) ? CostCalculationMode.Exact : CostCalculationMode.MixedExactAndEstimated;
     var cost = UsageComparisonCalculator.PriceEvents(events, _service.State.PricingProfiles, mode);
     var costMeasure = UsageComparisonCalculator.Measure(
       UsageMetricKind.ApiEquivalentUsd, cost.ApiEquivalentCost, costLimit, "USD",

@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window, IDisposable
         }
 
         // Establish genuine native layout before the detached capture measurement.
-        Navigate(history ? Page.History : Page.Usage);
+        Navigate(history ? Page.History : Page.Dashboard);
         UpdateLayout();
         if (!history)
         {
@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window, IDisposable
             // method's own first navigation. Re-establish the native dashboard
             // immediately before measuring so capture cannot validate a stale or
             // empty local ScrollViewer.
-            Navigate(history ? Page.History : Page.Usage);
+            Navigate(history ? Page.History : Page.Dashboard);
             RenderError();
             UpdateLayout();
 
@@ -495,9 +495,9 @@ public sealed partial class MainWindow : Window, IDisposable
             ?? throw new InvalidOperationException("The previous-day token activity card is missing from the native dashboard.");
         var visualText = VisualChildren<TextBlock>(activityCard).Select(text => text.Text.TrimStart('\u200F'))
             .ToHashSet(StringComparer.Ordinal);
-        var expectedValue = Number(expected.TotalTokens) ?? "در دسترس نیست";
+        var expectedValue = Number(expected.Tokens) ?? "در دسترس نیست";
         if (!visualText.Contains("فعالیت توکنی دیروز") || visualText.Contains("فعالیت توکنی امروز") ||
-            !visualText.Contains(expected.Date!) || !visualText.Contains(expectedValue))
+            !visualText.Contains(expected.Key) || !visualText.Contains(expectedValue))
         {
             throw new InvalidOperationException("The native previous-day label, date or token value does not match the exact official daily row.");
         }

@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window, IDisposable
         // Start disabled.
         _bulkRecommendationButton.IsEnabled = false;
         header.Children.Add(_bulkRecommendationButton);
-        var headerTitle = Text("مدل پیشنهادی", 11, secondary: true);
+        var headerTitle = Text("مدل پیشنهادی", 11, muted: true);
         headerTitle.HorizontalAlignment = HorizontalAlignment.Center;
         header.Children.Add(headerTitle);
 
@@ -208,8 +208,8 @@ public sealed partial class MainWindow : Window, IDisposable
         ? F("در دسترس نیست") : TimeSpan.FromMilliseconds(milliseconds.Value).ToString(@"d\.hh\:mm\:ss", CultureInfo.InvariantCulture);
     private static string ConnectionLabel(CoreApp.ConnectionState state) => F(state switch
     {
-        CoreApp.ConnectionState.Connected => "زنده و متصل", CoreApp.ConnectionState.Degraded => "دادهٔ قدیمی",
-        CoreApp.ConnectionState.Down => "خطای ارتباط", CoreApp.ConnectionState.Stopped => "پایش متوقف",
+        CoreApp.ConnectionState.Live => "زنده و متصل", CoreApp.ConnectionState.Degraded => "دادهٔ قدیمی",
+        CoreApp.ConnectionState.Offline => "خطای ارتباط", CoreApp.ConnectionState.Paused => "پایش متوقف",
         _ => "در حال اتصال"
     });
     private static string StatusText(string status) => F(status.ToLowerInvariant() switch

@@ -6,8 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
-using Normetix.AiUsage.App.Execution;
-using Normetix.AiUsage.App.Services;
 using Normetix.AiUsage.Core;
 using Normetix.AiUsage.Infrastructure;
 namespace Normetix.AiUsage.App;
@@ -20,7 +18,12 @@ public sealed partial class MainWindow : Window, IDisposable
         string Window,
         double? UsedPercent,
         double? RemainingPercent,
-        DateTimeOffset? ResetUtc);
+        DateTimeOffset? ResetUtc)
+    {
+        public static QuotaWindowSummary From(string bucket, string windowKind, string windowLabel, LimitWindow window) =>
+            new(bucket, windowKind, WindowLabel(window, windowLabel), window.UsedPercent, window.RemainingPercent,
+                window.ResetsAt is { } epoch ? DateTimeOffset.FromUnixTimeSeconds(epoch) : null);
+    }
 
     private sealed record QuotaWindowDisplayRow
     {

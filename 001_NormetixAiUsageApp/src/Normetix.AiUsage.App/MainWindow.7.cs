@@ -16,6 +16,7 @@ public sealed partial class MainWindow : Window, IDisposable
 {
     private sealed partial class ax
     {
+        public MainWindow abg; public AccountSnapshot? snapshot; public int hours; public (RateBucket bucket, string kind, LimitWindow window)[] candidates; public ComboBox select; public TextBox reserve; public StackPanel details; public TextBlock feedback; public Window dialog; public HorizonBudget? draft; public bool activating;
         internal void Refresh()
         {
             draft = null;

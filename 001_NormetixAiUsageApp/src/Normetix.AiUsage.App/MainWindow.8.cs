@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window, IDisposable
             ShowMessage("مقادیر محافظ باید نامنفی باشند، فاصلهٔ نمونه\u200Cبرداری باید مثبت باشد و آستانه\u200Cهای هشدار باید درصدهای معتبر تا صد باشند.", "قاعده ثبت نشد", MessageBoxImage.Warning);
             return;
         }
-        if ((_ruleMetricDraft is UsageMetricKind.ProductQuotaConsumedPercent or UsageMetricKind.ProductQuotaRemainingPercent or UsageMetricKind.SchedulerUtilizationPercent) && string.IsNullOrWhiteSpace(_ruleBucketIdDraft))
+        if ((_ruleMetricDraft is UsageMetricKind.OfficialUsedPercent or UsageMetricKind.QuotaPercentagePointsConsumed or UsageMetricKind.ChatGptCredits or UsageMetricKind.RecentBurnRate or UsageMetricKind.ForecastAtPeriodEnd) && string.IsNullOrWhiteSpace(_ruleBucketIdDraft))
         {
             ShowMessage("برای قاعدهٔ سهمیه باید یک سبد رسمی انتخاب شود.", "قاعده ثبت نشد", MessageBoxImage.Warning);
             return;
@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window, IDisposable
 
         DateTimeOffset? startUtc = null, endUtc = null, anchorUtc = null;
         TimeSpan? recurrenceLength = null;
-        if (_rulePeriodDraft == UsageIntervalKind.CustomRange)
+        if (_rulePeriodDraft == UsageIntervalKind.CustomFixed)
         {
             if (!TryTehranDate(_ruleCustomStartDraft, out var start) || !TryTehranDate(_ruleCustomEndDraft, out var end) || end <= start)
             {
@@ -52,7 +52,7 @@ public sealed partial class MainWindow : Window, IDisposable
             }
             startUtc = start; endUtc = end;
         }
-        else if (_rulePeriodDraft == UsageIntervalKind.RecurringDailyWindow)
+        else if (_rulePeriodDraft == UsageIntervalKind.CustomRecurring)
         {
             if (!TryTehranDate(_ruleRecurrenceAnchorDraft, out var anchor) || !decimal.TryParse(_ruleRecurrenceHoursDraft, NumberStyles.Number, CultureInfo.InvariantCulture, out var hours) || hours <= 0 || hours > 87840)
             {
@@ -64,20 +64,7 @@ public sealed partial class MainWindow : Window, IDisposable
         }
 
         var existing = _service.State.LimitRules.FirstOrDefault(item => item.Id == _editingRuleId);
-        var rule = existing is null
-            ? new LimitRule()
-            : existing with
-            {
-            };
-        rule.Id = _editingRuleId ?? Guid.NewGuid().ToString("N");
-        rule.AccountKey = _service.State.Snapshot?.Account.AccountKey ?? "";
-        rule.RuleName = _ruleNameDraft.Trim();
-        rule.Enabled = _ruleEnabledDraft;
-        rule.Metric = _ruleMetricDraft;
-        rule.QuotaBucketId = _ruleMetricDraft is UsageMetricKind.ProductQuotaConsumedPercent or UsageMetricKind.ProductQuotaRemainingPercent or UsageMetricKind.SchedulerUtilizationPercent ? _ruleBucketIdDraft : null;
-        rule.QuotaWindowKind = _ruleQuotaWindowDraft;
-        rule.Threshold = threshold;
-        rule.Period = new UsageIntervalSelection
+        var period = new UsageIntervalSelection
         {
             Kind = _rulePeriodDraft,
             Length = _ruleLengthDraft,
@@ -89,25 +76,37 @@ public sealed partial class MainWindow : Window, IDisposable
             RecurrenceAnchorUtc = anchorUtc,
             RecurrenceLength = recurrenceLength
         };
-        rule.TimeZoneId = _ruleTimeZoneDraft;
-        rule.WarningThresholdPercents = warningThresholds;
-        rule.EnforcementAction = _ruleActionDraft;
-        rule.CurrentTurnBehaviour = _ruleCurrentTurnDraft;
-        rule.CoveredExecutionSources = existing?.CoveredExecutionSources ?? new[] { "normetix-managed" };
-        rule.ResetBehaviour = _ruleResetDraft;
-        rule.TemporaryOverridePolicy = existing?.TemporaryOverridePolicy ?? "explicit_confirmation_and_audit";
-        rule.Priority = _rulePriorityDraft;
-        rule.Notes = _ruleNotesDraft.Trim();
-        rule.GroupId = _ruleGroupDraft;
-        rule.GroupMode = _ruleGroupModeDraft;
-        rule.PreflightReserve = preflight;
-        rule.MinimumRemainingBudget = minimumRemaining;
-        rule.SamplingInterval = TimeSpan.FromSeconds((double)samplingSeconds);
-        rule.EnforcementLatency = TimeSpan.FromSeconds((double)latencySeconds);
-        rule.MaximumOutputAllowance = existing?.MaximumOutputAllowance;
-        rule.MaximumPossibleOvershoot = maximumOvershoot;
-        rule.AllowEstimatedHardStop = _ruleAllowEstimatedHardStopDraft;
-        rule.Origin = DataOrigin.UserConfigured("Normetix AI Usage policy editor", DateTimeOffset.UtcNow);
+        var rule = (existing ?? new LimitRule()) with
+        {
+            Id = _editingRuleId ?? Guid.NewGuid().ToString("N"),
+            AccountKey = _service.State.Snapshot?.Account.AccountKey ?? "",
+            RuleName = _ruleNameDraft.Trim(),
+            Enabled = _ruleEnabledDraft,
+            Metric = _ruleMetricDraft,
+            QuotaBucketId = _ruleMetricDraft is UsageMetricKind.OfficialUsedPercent or UsageMetricKind.QuotaPercentagePointsConsumed or UsageMetricKind.ChatGptCredits or UsageMetricKind.RecentBurnRate or UsageMetricKind.ForecastAtPeriodEnd ? _ruleBucketIdDraft : null,
+            QuotaWindowKind = _ruleQuotaWindowDraft,
+            Threshold = threshold,
+            Period = period,
+            TimeZoneId = _ruleTimeZoneDraft,
+            WarningThresholdPercents = warningThresholds,
+            EnforcementAction = _ruleActionDraft,
+            CurrentTurnBehaviour = _ruleCurrentTurnDraft,
+            CoveredExecutionSources = existing?.CoveredExecutionSources ?? new[] { "normetix-managed" },
+            ResetBehaviour = _ruleResetDraft,
+            TemporaryOverridePolicy = existing?.TemporaryOverridePolicy ?? "explicit_confirmation_and_audit",
+            Priority = _rulePriorityDraft,
+            Notes = _ruleNotesDraft.Trim(),
+            GroupId = _ruleGroupDraft,
+            GroupMode = _ruleGroupModeDraft,
+            PreflightReserve = preflight,
+            MinimumRemainingBudget = minimumRemaining,
+            SamplingInterval = TimeSpan.FromSeconds((double)samplingSeconds),
+            EnforcementLatency = TimeSpan.FromSeconds((double)latencySeconds),
+            MaximumOutputAllowance = existing?.MaximumOutputAllowance,
+            MaximumPossibleOvershoot = maximumOvershoot,
+            AllowEstimatedHardStop = _ruleAllowEstimatedHardStopDraft,
+            Origin = DataOrigin.UserConfigured("Normetix AI Usage policy editor", DateTimeOffset.UtcNow)
+        };
         await _service.SaveLimitRuleAsync(rule);
         _ruleNameDraft = _ruleThresholdDraft = _ruleNotesDraft = _ruleGroupDraft = "";
         _editingRuleId = null;

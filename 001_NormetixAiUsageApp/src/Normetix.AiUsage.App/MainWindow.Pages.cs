@@ -157,7 +157,7 @@ public partial class MainWindow
         AddColumn(_chatGrid, "توکن کل رکورد", "Tokens", 145, true);
         AddColumn(_chatGrid, "مدل", "Model", 140, true);
         _chatGrid.Columns.Add(BuildRecommendationColumn());
-        _chatGrid.AddHandler(WPF.Primitives.ButtonBase.ClickEvent, new System.Windows.RoutedEventHandler(ChatRecommendationButtonClicked));
+        _chatGrid.AddHandler(WPF.Primitives.ButtonBase.ClickEvent, new System.Windows.RoutedEventHandler(RunModelButtonAsync));
         _chatGrid.IsEnabled = !_modelApplyRunning;
         AddColumn(_chatGrid, "آخرین تغییر", "Updated", 170, true);
         AddColumn(_chatGrid, "وضعیت", "Status", 110, false);

@@ -217,7 +217,7 @@ public sealed partial class MainWindow : Window, IDisposable
         panel.Children.Add(currentNote);
         currentNote.Visibility = Visibility.Collapsed;
         var observations = _service.State.History
-            .Where(h => h.BucketId == bucket.LimitId && h.WindowKind == kind)
+            .Where(h => h.LimitId == bucket.LimitId && h.WindowKind == kind)
             .OrderBy(h => h.At)
             .TakeLast(100)
             .ToArray();
@@ -277,7 +277,7 @@ public sealed partial class MainWindow : Window, IDisposable
         var freshAfter = TimeSpan.FromMinutes(Math.Clamp(_service.Settings.RefreshMinutes + 1, 2, 15));
         foreach (var view in _currentConsumptionViews)
         {
-            var measurement = CurrentConsumption.Measure(view.Observations, now, freshAfter, _service.State.Connection == ConnectionState.Online && !_service.Settings.Paused);
+            var measurement = CurrentConsumption.Measure(view.Observations, now, freshAfter, _service.State.Connection == ConnectionState.Live && !_service.Settings.Paused);
             view.Value.FlowDirection = measurement.PointsPerMinute is > 0 ? FlowDirection.LeftToRight : FlowDirection.RightToLeft;
             view.Value.FontSize = measurement.PointsPerMinute is > 0 ? 17 : 11;
             view.Value.Text = measurement.PointsPerMinute switch

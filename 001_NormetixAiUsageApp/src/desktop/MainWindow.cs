@@ -43,17 +43,8 @@ public sealed partial class MainWindow : Window, IDisposable
         foreach (var root in Sort(roots)) Add(root, 0);
         foreach (var orphan in dictionary.Values.Where(t => included.Contains(t.Id) && !added.Contains(t.Id)).OrderByDescending(t => t.UpdatedAt))
             rows.Add(new ChatRow(orphan, UsageMath.RecommendMinimumModel(orphan, _service.State.ModelCatalog), null, 0, !matches.Contains(orphan.Id), _modelApplyRunning, CurrentOrigin(orphan.Origin)) { Tokens72Value = _service.State.ConversationTokens72Hours.TryGetValue(orphan.Id, out var cached) ? cached : null });
-        _chatMatchCount = rows.Count(r => r.CanApply && matches.Contains(r.Thread.Id));
-        _chatRecommendationTargets = rows.Where(r => r.CanApply && matches.Contains(r.Thread.Id) && r.Thread.Origin is { AccountKey.Length: > 0 })
-            .Select(r => new ModelApplyRequest(r.Thread.Id, r.Thread.Origin!, r.Thread.Origin!.AccountKey!, r.CurrentModelDisplay, r.Recommendation, DateTimeOffset.UtcNow, Credential: null, PreviousModel: r.Thread.Model)).ToList();
-        _chatGrid.ItemsSource = rows; ClearSkeleton(_chatGrid);
+        _chatGrid!.ItemsSource = rows;
         if (rows.FirstOrDefault(r => r.Thread.Id == _selectedThreadId) is { } selectedRow) { _chatGrid.SelectedItem = selectedRow; _chatGrid.ScrollIntoView(selectedRow); }
-        RenderRecommendationSummary();
-        _chatEmpty.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-        if (rows.Count == 0) _chatEmptyText.Text = EmptyMessage(_lastOperation.Kind == MonitorOperationKind.Completed ? StateKind.Empty : _lastOperation.Kind);
-        ((Button)_chatGrid.FindName("LoadMoreButton")!).Visibility =
-            _chatRelayPagingComplete || (_service.State.SelectedSource != MonitorDataSource.Offline && !HasLocalChatHistory())
-                ? Visibility.Collapsed : Visibility.Visible;
     }
     async void RunModelButtonAsync(object sender, RoutedEventArgs args)
     {
@@ -98,12 +89,5 @@ public sealed partial class MainWindow : Window, IDisposable
     private void SettingsChecked(object sender, RoutedEventArgs e) => _settingsDirty = true;
     private void SettingsUnchecked(object sender, RoutedEventArgs e) => _settingsDirty = true;
 
-    private async Task SaveSettingsButtonAsync(object sender, RoutedEventArgs e)
-    {
-        if (!int.TryParse(_refresh.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int minutes) || minutes < 1 || minutes > 60) { ShowMessage("فاصلهٔ تازه‌سازی باید عدد صحیح بین یک و شصت دقیقه باشد.", "ورودی نامعتبر", MessageBoxImage.Warning); return; }
-        var settings = _service.Settings with { RefreshMinutes = minutes, Alert50 = _alert50.IsChecked == true, Alert75 = _alert75.IsChecked == true, Alert90 = _alert90.IsChecked == true, DarkMode = _darkMode.IsChecked == true, MinimizeToTray = _trayClose.IsChecked == true, StartWithWindows = _startup.IsChecked == true, Paused = _paused.IsChecked == true, TableFontSize = _tableFont.SelectedItem is int f ? f : 12, CompactTableRows = _compact.IsChecked == true, ExpandHistoryChart = _expandChart.IsChecked == true, ShowHoverDetails = _hoverDetails.IsChecked == true };
-        await _service.SaveSettingsAsync(settings);
-        _settingsDirty = false; _settingsDraft = _service.Settings; _historyChartExpanded = null; _dark = _service.Settings.DarkMode; Theme.Apply(this, _dark); _operationNotice = "تنظیمات ذخیره شد."; RenderState();
-    }
     void CancelSettingsChanges() { _settingsDirty = false; _settingsDraft = _service.Settings; RenderPage(); }
 }

@@ -45,119 +45,14 @@ public sealed partial class MainWindow : Window, IDisposable
         void Add(ThreadInfo thread, int depth)
         {
             if (!added.Add(thread.Id)) return;
-            var relationType = byIdForRows.TryGetValue(thread.ParentId ?? "", out var p) && p.ChatCategory == chat_category.account_title_generation
-                ? "account_title_generation"
-                : "context_root";
-            var generatedRole = thread.Origin.ReadbackTurnNumber;
-            if (thread.ParentId is null && relationType == "context_root") generatedRole = 0;
-            else if (thread.ParentId is { } rootId && relationType == "account_title_generation" && byIdForRows.TryGetValue(rootId, out var rootParent) && rootParent.Origin.ReadbackTurnNumber is { } rootRole) generatedRole = rootRole + 1;
-            else if (thread.ParentId is { } parentId && byIdForRows.TryGetValue(parentId, out var parent) && parent.Origin.ReadbackTurnNumber is { } parentRole) generatedRole = parentRole + 1;
-            var role = generatedRole;
-            string directRole;
-            if (thread.ParentId is null && relationType == "context_root")
+            var recommendation = UsageMath.RecommendMinimumModel(thread, _service.State.ModelCatalog);
+            var modelId = recommendation.Model;
+            var currentModel = modelId is null ? null : _service.State.ModelCatalog.FirstOrDefault(model => string.Equals(model.Id, modelId, StringComparison.OrdinalIgnoreCase))?.DisplayName;
+            rows.Add(new ChatRow(thread, recommendation, currentModel, Math.Min(depth, 12), !matches.Contains(thread.Id), _modelApplyRunning, CurrentOrigin(thread.Origin)) { Tokens72Value = Tokens72Of(thread) });
+            if (childGroups.TryGetValue(thread.Id, out var children))
             {
-                directRole = "context_root";
-            }
-            else if (thread.ParentId is { } directParentId
-                     && byIdForRows.TryGetValue(directParentId, out var directParent)
-                     && directParent.Origin.ReadbackTurnNumber is 0)
-            {
-                directRole = "first_user_turn";
-            }
-            else if (thread.Origin.ReadbackTurnNumber is { } exactTurn)
-            {
-                directRole = exactTurn == 0 ? "context_root" : exactTurn == 1 ? "first_user_turn" : $"user_turn_{exactTurn}";
-            }
-            else
-            {
-                directRole = "unavailable";
-            }
-            var typedRole = new TypedValue(directRole, StatusKind.Neutral);
-            var kind = thread.ChordKey switch
-            {
-                { Length: > 0 } chordKey when childGroups.TryGetValue(thread.ParentId ?? "", out var chordSiblings)
-                                              && chordSiblings.Where(t => t.ChordKey == chordKey).Take(2).Count() > 1 => ChatTreeKind.Chord,
-                _ when thread.ParentId is not null && byIdForRows.ContainsKey(thread.ParentId) => ChatTreeKind.Child,
-                _ => ChatTreeKind.Root
-            };
-            rows.Add(new ChatRow
-            {
-                ApplyRequest = new ModelApplyRequest(
-                    thread.Id,
-                    thread.Model ?? "",
-                    thread.Model is null || thread.Model.Equals("unknown", StringComparison.OrdinalIgnoreCase)
-                        ? null
-                        : thread.Model,
-                    string.IsNullOrWhiteSpace(thread.ReasoningEffort)
-                        ? null
-                        : thread.ReasoningEffort,
-                    thread.ProposedModel ?? "",
-                    thread.RecommendedIntelligenceTier ?? "",
-                    MapTier(thread.RecommendedCostTier),
-                    thread.RecommendedReasoningEffort ?? "high"),
-                LoadThreadDetailsCommand = new AppCommand(() => SelectThreadAsync(thread.Id))
-                {
-                    CanExecute = !_modelApplyRunning
-                },
-                ApplyModelRecommendationCommand = new AppCommand(ApplyModelRecommendationAsync)
-                {
-                    CanExecute = !_modelApplyRunning
-                        && thread.ReadbackClosed == true
-                        && thread.ActiveBusinessState == "false"
-                        && !string.IsNullOrWhiteSpace(thread.Origin.RecordId)
-                        && thread.DateBasis == "local_persisted_rollout_receipt"
-                        && thread.Origin.Kind == "Exact local record"
-                        && thread.Origin.CollectedAt.HasValue
-                        && thread.Origin.Confidence == "exact"
-                        && thread.ContextStateAuthentic == "true",
-                    LoadingText = null
-                },
-                ThreadId = thread.Id,
-                TreeKind = kind,
-                TreeBranchGeometry = kind is ChatTreeKind.Child or ChatTreeKind.Chord
-                    ? thread.DirectUserTurns is > 0
-                        ? $"نوبت {thread.DirectUserTurns:N0}"
-                        : thread.TreeSequence.HasValue ? $"توالی {thread.TreeSequence:N0}" : "ترتیب ناموجود"
-                    : "",
-                BranchDepth = depth,
-                ChatCategory = ChatCaption(thread.ChatCategory),
-                GeneratedChatRole = new TypedValue(
-                    thread.ChatCategory == chat_category.context_root ? 0.ToString("N0", CultureInfo.InvariantCulture)
-                    : role.HasValue ? role.Value.ToString("N0", CultureInfo.InvariantCulture) : "unknown",
-                    role.HasValue || thread.ChatCategory == chat_category.context_root ? StatusKind.Neutral : StatusKind.Info),
-                DirectChatRole = typedRole,
-                RelationType = relationType,
-                ActiveWriterAt = thread.LastContextAt ?? thread.UpdatedAt,
-                Title = SingleLinePreview(thread.Title),
-                Subagent = new TypedValue(thread.Subagent.Kind switch
-                    {
-                        SubagentKind.Subagent when string.IsNullOrWhiteSpace(thread.Subagent.AgentName) => SubagentBadge,
-                        SubagentKind.Subagent => thread.Subagent.AgentName,
-                        SubagentKind.Related => "Related",
-                        _ => "—"
-                    }, thread.Subagent.Kind == SubagentKind.Subagent ? StatusKind.Warning : StatusKind.Neutral),
-                CreatedAt = FormatLocal(thread.Origin.KnownCreatedAt ?? thread.CreatedAt),
-                UpdatedAt = FormatLocal(thread.UpdatedAt),
-                Tokens = TypedNumber(thread.TokensUsed),
-                Tokens72 = ClosedRootHandoff72Label(thread),
-                Tokens72Value = ClosedRootHandoff72Value(thread),
-                TokensCumulative = TypedNumber(thread.CumulativeTokens),
-                Model = new TypedValue(thread.Model is null ? "unknown" : ModelApplication.IntelligenceName(thread.Model), thread.Model is null ? StatusKind.Unknown : StatusKind.Neutral),
-                ModelEvidence = thread.Model is null ? "" : ModelApplication.IntelligenceEvidenceLabel(ModelApplication.IntelligenceEvidence(thread.Model, thread.Origin.Kind)),
-                ModelSource = $"{thread.Origin.Kind}؛ اعتماد: {ModelConfidenceLabel(thread.Origin.Confidence)}",
-                ModelApplyText = thread.ModelApplyText,
-                ModelApplyBrush = new ColorBrush(thread.ModelApplyKind),
-                Effort = new TypedValue(EffortLabel(thread.ReasoningEffort), thread.ReasoningEffort is null ? StatusKind.Unknown : StatusKind.Neutral),
-                Coverage = new TypedValue(CoverageLabel(thread.Coverage), thread.Coverage == "Complete" ? StatusKind.Verified : StatusKind.Warning),
-                Freshness = new TypedValue(FreshnessLabel(thread.ActiveContext.State), thread.ActiveContext.State == "fresh" ? StatusKind.Verified : StatusKind.Warning),
-                ActiveWriter = new TypedValue(ActiveWriterLabel(thread.ActiveBusinessState), thread.ActiveBusinessState == "true" ? StatusKind.Warning : thread.ActiveBusinessState == "false" && thread.ReadbackClosed == true ? StatusKind.Verified : StatusKind.Unknown)
-            });
-            if (thread.ParentId is not null && childGroups.TryGetValue(thread.ParentId, out var siblings))
-            {
-                foreach (var sibling in siblings.Where(t => string.Equals(t.ChordKey, thread.ChordKey, StringComparison.Ordinal))
-                                                 .OrderBy(SiblingSequence)
-                                                 .Take(20))
-                    Add(sibling, depth + 1);
+                foreach (var child in OrderForDisplay(children))
+                    Add(child, depth + 1);
             }
         }
 
@@ -169,11 +64,20 @@ public sealed partial class MainWindow : Window, IDisposable
                 // below ranked values rather than being implicitly compared as a
                 // numeric sentinel or inferred from an incomplete tree.
                 return threads
-                    .OrderByDescending(t => ClosedRootHandoff72Value(t).HasValue)
-                    .ThenByDescending(t => ClosedRootHandoff72Value(t));
+                    .OrderByDescending(t => Tokens72Of(t).HasValue)
+                    .ThenByDescending(t => Tokens72Of(t));
             }
-            return threads;
+            return _chatSort switch
+            {
+                "tokens" => threads.OrderByDescending(t => t.Tokens?.Total),
+                "title" => threads.OrderBy(t => t.Title, StringComparer.CurrentCultureIgnoreCase),
+                "created" => threads.OrderByDescending(t => t.CreatedAt),
+                _ => threads.OrderByDescending(t => t.UpdatedAt)
+            };
         }
+
+        long? Tokens72Of(ThreadInfo thread)
+            => _service.State.ConversationTokens72Hours.TryGetValue(thread.Id, out var cached) ? cached : null;
 
         foreach (var root in OrderForDisplay(visibleThreads.Where(t => included.Contains(t.Id)
                                                                        && (t.ParentId is null || !byIdForRows.ContainsKey(t.ParentId)))))
@@ -190,8 +94,8 @@ public sealed partial class MainWindow : Window, IDisposable
             rows = rows.OrderByDescending(row => row.Tokens72Value.HasValue).ThenByDescending(row => row.Tokens72Value).ToList();
         _chatGrid.ItemsSource = rows;
         _chatRecommendationTargets = rows
-            .Where(row => row.ApplyRequest.CanApplyRecommendation)
-            .Select(row => row.ApplyRequest)
+            .Where(row => row.CanApply)
+            .Select(row => new ModelApplyRequest { ThreadId = row.ThreadId, ExpectedModel = row.Recommendation.Model!, ExpectedReasoningEffort = row.Recommendation.ReasoningEffort! })
             .GroupBy(request => request.ThreadId, StringComparer.Ordinal)
             .Select(group => group.First())
             .ToArray();

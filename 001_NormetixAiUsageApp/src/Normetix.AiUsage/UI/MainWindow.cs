@@ -12,8 +12,8 @@ public sealed partial class MainWindow : Window, IDisposable
         var stack = new StackPanel(); stack.Children.Add(Text(_editingRuleId is null ? "ایجاد محدودیت" : "ویرایش محدودیت", 17, true, false)); stack.Children.Add(BuildRulePresetBar());
         var row = new WrapPanel();
         var name = new TextBox { Text = _ruleNameDraft, Width = 230, FlowDirection = FlowDirection.RightToLeft }; name.TextChanged += (_, _) => _ruleNameDraft = name.Text; row.Children.Add(Field("نام محدودیت", name));
-        var metric = OptionsCombo(SimpleMetricOptions(), _ruleMetricDraft.ToString(), 220); metric.SelectionChanged += (_, _) => { if (Enum.TryParse<UsageMetricKind>(((Option?)metric.SelectedItem)?.Key, out var parsedMetric)) { _ruleMetricDraft = parsedMetric; if (parsedMetric == UsageMetricKind.ProjectedUsedPercent) _rulePeriodDraft = UsageIntervalKind.QuotaWindow; RenderPage(); } }; row.Children.Add(Field("چه چیزی محدود شود؟", metric));
-        if (_ruleMetricDraft is UsageMetricKind.UsedPercent or UsageMetricKind.RemainingPercent or UsageMetricKind.ProjectedUsedPercent or UsageMetricKind.EstimatedRemainingPercent)
+        var metric = OptionsCombo(SimpleMetricOptions(), _ruleMetricDraft.ToString(), 220); metric.SelectionChanged += (_, _) => { if (Enum.TryParse<UsageMetricKind>(((Option?)metric.SelectedItem)?.Key, out var parsedMetric)) { _ruleMetricDraft = parsedMetric; if (parsedMetric == UsageMetricKind.ForecastAtPeriodEnd) _rulePeriodDraft = UsageIntervalKind.CurrentOfficialWindow; RenderPage(); } }; row.Children.Add(Field("چه چیزی محدود شود؟", metric));
+        if (_ruleMetricDraft is UsageMetricKind.OfficialUsedPercent or UsageMetricKind.QuotaPercentagePointsConsumed or UsageMetricKind.ChatGptCredits or UsageMetricKind.RecentBurnRate or UsageMetricKind.ForecastAtPeriodEnd)
         {
             var buckets = (_service.State.Snapshot?.Buckets ?? []).Select(id => new Option(id.LimitId, string.IsNullOrWhiteSpace(id.LimitName) ? id.LimitId : id.LimitName, string.IsNullOrWhiteSpace(id.LimitName))).ToArray();
             if (_ruleBucketIdDraft is null || buckets.All(option => option.Key != _ruleBucketIdDraft)) _ruleBucketIdDraft = _comparisonBucketId is not null && buckets.Any(option => option.Key == _comparisonBucketId) ? _comparisonBucketId : buckets.FirstOrDefault()?.Key;
@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window, IDisposable
         {
             if (!Enum.TryParse<LimitAction>(((Option?)action.SelectedItem)?.Key, out var parsedAction)) return;
             _ruleActionDraft = parsedAction;
-            _ruleCurrentTurnDraft = parsedAction == LimitAction.GracefulStop ? "graceful" : parsedAction is LimitAction.KillTurn or LimitAction.SuspendLabel ? "interrupt" : "continue";
+            _ruleCurrentTurnDraft = parsedAction == LimitAction.GracefullyStopCurrentManagedWork ? "graceful" : parsedAction is LimitAction.ImmediatelyInterruptCurrentManagedTurn or LimitAction.BlockNewWorkAndInterruptCurrentWork ? "interrupt" : "continue";
             RenderPage();
         };
         row.Children.Add(Field("بعد از رسیدن به حد", action)); stack.Children.Add(row);
@@ -53,7 +53,7 @@ public sealed partial class MainWindow : Window, IDisposable
         var latency = TechnicalTextBox(_ruleLatencySecondsDraft, 100); latency.TextChanged += (_, _) => _ruleLatencySecondsDraft = latency.Text; policyRow.Children.Add(Field("تأخیر اجرا", latency));
         var overshoot = TechnicalTextBox(_ruleMaximumOvershootDraft, 130); overshoot.TextChanged += (_, _) => _ruleMaximumOvershootDraft = overshoot.Text; policyRow.Children.Add(Field("اضافه‌مصرف", overshoot));
         var estimated = Check("توقف سخت با برآورد محافظه‌کارانه", _ruleAllowEstimatedHardStopDraft); estimated.Checked += (_, _) => _ruleAllowEstimatedHardStopDraft = true; estimated.Unchecked += (_, _) => _ruleAllowEstimatedHardStopDraft = false; policyRow.Children.Add(Field("برآورد", estimated));
-        if (_rulePeriodDraft == UsageIntervalKind.Custom)
+        if (_rulePeriodDraft == UsageIntervalKind.CustomFixed)
         {
             var customStart = TechnicalTextBox(_ruleCustomStartDraft, 175);
             var customEnd = TechnicalTextBox(_ruleCustomEndDraft, 175);
@@ -62,7 +62,7 @@ public sealed partial class MainWindow : Window, IDisposable
             policyRow.Children.Add(Field("شروع ثابت", customStart));
             policyRow.Children.Add(Field("پایان ثابت", customEnd));
         }
-        else if (_rulePeriodDraft == UsageIntervalKind.Recurring)
+        else if (_rulePeriodDraft == UsageIntervalKind.CustomRecurring)
         {
             var anchor = TechnicalTextBox(_ruleRecurrenceAnchorDraft, 175);
             var recurrenceHours = TechnicalTextBox(_ruleRecurrenceHoursDraft, 105);
@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window, IDisposable
         var notes = new TextBox { Text = _ruleNotesDraft, Width = 280, Height = 60, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, FlowDirection = FlowDirection.RightToLeft }; notes.TextChanged += (_, _) => _ruleNotesDraft = notes.Text; policyRow.Children.Add(Field("یادداشت", notes));
         advanced.Children.Add(policyRow); advanced.Children.Add(Text("منبع قابل‌کنترل: فقط پردازش مدیریت‌شدهٔ برنامه؛ بازنشانی در مرز معتبر بازه انجام می‌شود.", 11, false, true));
         stack.Children.Add(Disclosure("advanced-policy-settings", Text("تنظیمات پیشرفته"), advanced));
-        var actions = new WrapPanel(); actions.Children.Add(Button(_editingRuleId is null ? "ایجاد محدودیت" : "ذخیره تغییرات", SaveRuleDraftAsync, "ذخیرهٔ محدودیت")); actions.Children.Add(Button("بستن فرم", () => { _showRuleEditor = false; _editingRuleId = null; RenderPage(); })); stack.Children.Add(actions);
+        var actions = new WrapPanel(); actions.Children.Add(Button(_editingRuleId is null ? "ایجاد محدودیت" : "ذخیره تغییرات", SaveRuleAsync, "ذخیرهٔ محدودیت")); actions.Children.Add(Button("بستن فرم", () => { _showRuleEditor = false; _editingRuleId = null; RenderPage(); })); stack.Children.Add(actions);
         return Surface(stack);
     }
 
@@ -97,31 +97,31 @@ public sealed partial class MainWindow : Window, IDisposable
         {
             case "forecast":
                 _ruleNameDraft = "جلوگیری از اتمام زودهنگام";
-                _ruleMetricDraft = UsageMetricKind.EstimatedRemainingPercent;
+                _ruleMetricDraft = UsageMetricKind.ForecastAtPeriodEnd;
                 _ruleThresholdDraft = "100";
-                _rulePeriodDraft = UsageIntervalKind.QuotaWindow;
-                _ruleActionDraft = LimitAction.WarnOnly;
+                _rulePeriodDraft = UsageIntervalKind.CurrentOfficialWindow;
+                _ruleActionDraft = LimitAction.WarningOnly;
                 _ruleAllowEstimatedHardStopDraft = false;
                 break;
             case "daily-tokens":
-                _ruleNameDraft = "سقف توکن روزانه"; _ruleMetricDraft = UsageMetricKind.EffectiveTokens; _ruleThresholdDraft = "75000000"; _rulePeriodDraft = UsageIntervalKind.CalendarDay; _ruleActionDraft = LimitAction.BlockNewTurns; break;
+                _ruleNameDraft = "سقف توکن روزانه"; _ruleMetricDraft = UsageMetricKind.TotalTokens; _ruleThresholdDraft = "75000000"; _rulePeriodDraft = UsageIntervalKind.Today; _ruleActionDraft = LimitAction.BlockNewManagedProcessing; break;
             case "cost":
-                _ruleNameDraft = "سقف هزینه"; _ruleMetricDraft = UsageMetricKind.Cost; _ruleThresholdDraft = "10"; _rulePeriodDraft = UsageIntervalKind.CalendarDay; _ruleActionDraft = LimitAction.WarnOnly; break;
+                _ruleNameDraft = "سقف هزینه"; _ruleMetricDraft = UsageMetricKind.ApiEquivalentUsd; _ruleThresholdDraft = "10"; _rulePeriodDraft = UsageIntervalKind.Today; _ruleActionDraft = LimitAction.WarningOnly; break;
             case "warning":
-                _ruleNameDraft = "هشدار مصرف"; _ruleMetricDraft = UsageMetricKind.UsedPercent; _ruleThresholdDraft = "75"; _rulePeriodDraft = UsageIntervalKind.QuotaWindow; _ruleActionDraft = LimitAction.WarnOnly; break;
+                _ruleNameDraft = "هشدار مصرف"; _ruleMetricDraft = UsageMetricKind.OfficialUsedPercent; _ruleThresholdDraft = "75"; _rulePeriodDraft = UsageIntervalKind.CurrentOfficialWindow; _ruleActionDraft = LimitAction.WarningOnly; break;
             default:
-                _ruleNameDraft = "مصرف متعادل"; _ruleMetricDraft = UsageMetricKind.UsedPercent; _ruleThresholdDraft = "75"; _rulePeriodDraft = UsageIntervalKind.QuotaWindow; _ruleActionDraft = LimitAction.BlockNewTurns; break;
+                _ruleNameDraft = "مصرف متعادل"; _ruleMetricDraft = UsageMetricKind.OfficialUsedPercent; _ruleThresholdDraft = "75"; _rulePeriodDraft = UsageIntervalKind.CurrentOfficialWindow; _ruleActionDraft = LimitAction.BlockNewManagedProcessing; break;
         }
-        _ruleCurrentTurnDraft = _ruleActionDraft == LimitAction.GracefulStop ? "graceful" : _ruleActionDraft is LimitAction.KillTurn or LimitAction.SuspendLabel ? "interrupt" : "continue";
+        _ruleCurrentTurnDraft = _ruleActionDraft == LimitAction.GracefullyStopCurrentManagedWork ? "graceful" : _ruleActionDraft is LimitAction.ImmediatelyInterruptCurrentManagedTurn or LimitAction.BlockNewWorkAndInterruptCurrentWork ? "interrupt" : "continue";
         RenderPage();
     }
 
     private void ResetRuleDraft()
     {
         _editingRuleId = null;
-        _ruleNameDraft = ""; _ruleThresholdDraft = ""; _ruleMetricDraft = UsageMetricKind.EffectiveTokens;
-        _rulePeriodDraft = UsageIntervalKind.CalendarHours; _ruleLengthDraft = 24;
-        _ruleActionDraft = LimitAction.BlockNewTurns; _ruleGroupModeDraft = PolicyGroupMode.Any; _ruleGroupDraft = ""; _ruleNotesDraft = ""; _ruleEnabledDraft = true; _ruleCurrentTurnDraft = "continue"; _ruleWarningThresholdsDraft = "75,90"; _rulePreflightReserveDraft = "1"; _ruleMinimumRemainingDraft = "1"; _ruleSamplingSecondsDraft = "2"; _ruleLatencySecondsDraft = "3"; _ruleMaximumOvershootDraft = ""; _ruleAllowEstimatedHardStopDraft = false;
+        _ruleNameDraft = ""; _ruleThresholdDraft = ""; _ruleMetricDraft = UsageMetricKind.TotalTokens;
+        _rulePeriodDraft = UsageIntervalKind.RollingHours; _ruleLengthDraft = 24;
+        _ruleActionDraft = LimitAction.BlockNewManagedProcessing; _ruleGroupModeDraft = PolicyGroupMode.Any; _ruleGroupDraft = ""; _ruleNotesDraft = ""; _ruleEnabledDraft = true; _ruleCurrentTurnDraft = "continue"; _ruleWarningThresholdsDraft = "75,90"; _rulePreflightReserveDraft = "1"; _ruleMinimumRemainingDraft = "1"; _ruleSamplingSecondsDraft = "2"; _ruleLatencySecondsDraft = "3"; _ruleMaximumOvershootDraft = ""; _ruleAllowEstimatedHardStopDraft = false;
     }
 
     private void LoadRuleDraft(LimitRule rule)

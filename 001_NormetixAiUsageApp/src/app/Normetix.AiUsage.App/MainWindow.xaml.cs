@@ -21,7 +21,7 @@ public sealed partial class MainWindow : Window, IDisposable
     {
         MonitorState state = _service.State;
         AccountSnapshot snapshot = state.Snapshot;
-        if (snapshot is null || state.Connection != ConnectionState.Active)
+        if (snapshot is null || state.Connection != ConnectionState.Live)
         {
             ShowMessage("ابتدا دریافت سهمیهٔ رسمی را تازه‌سازی کنید.", "سهمیهٔ تازه لازم است", MessageBoxImage.Information);
             return;
@@ -60,49 +60,11 @@ public sealed partial class MainWindow : Window, IDisposable
         panel.Children.Add(select);
         panel.Children.Add(Field("ذخیرهٔ ایمنی؛ درصد", reserve));
         panel.Children.Add(details);
-        HorizonActivationDraft draft = null;
-        bool activating = false;
-        void Refresh()
-        {
-            if (select.SelectedIndex < 0 || select.SelectedIndex >= candidates.Length)
-            {
-                details.Children.Clear();
-                return;
-            }
-            if (!double.TryParse(reserve.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out double percent))
-            {
-                details.Children.Clear();
-                return;
-            }
-            HorizonProposal proposal;
-            (RateBucket bucket, string kind, LimitWindow window)  = candidates[select.SelectedIndex];
-            proposal = HorizonCalculator.Propose(hours, percent, bucket, kind, window, snapshot, DateTimeOffset.UtcNow);
-            draft = proposal.Draft;
-            HorizonPeakObservation peak = proposal.Peak;
-            feedback.Text = "";
-            details.Children.Clear();
-            details.Children.Add(Text($"سهمیهٔ آغاز: {proposal.WindowRemainingPercent:0.##} درصد", 12));
-            if (proposal.ConsumedPercent is { } consumed)
-                details.Children.Add(Text($"مصرف از آغاز مدار: {consumed:0.##} درصد", 12));
-            details.Children.Add(Text($"سقف کافی در اوج {hours} ساعت: {peak.PeakPercent:0.###} درصد؛ مدار: {proposal.TargetPercent:0.##} درصد", 11));
-            if (!proposal.Feasible)
-                details.Children.Add(Technical(detailed ? proposal.FailureReason ?? proposal.LimitingFactor ?? "" : BeginnerReason(proposal.FailureReason ?? proposal.LimitingFactor ?? "این اقدام ممکن نیست."), 11, color: Brushes.DarkRed));
-        }
+        ax horizon = new() { abg = this, hours = hours, snapshot = snapshot, candidates = candidates, select = select, reserve = reserve, details = details, feedback = feedback, dialog = dialog };
+        void Refresh() => horizon.Refresh();
         select.SelectionChanged += (_, _) => Refresh();
         reserve.TextChanged += (_, _) => Refresh();
-        panel.Children.Add(Button("فعال‌سازی", async () =>
-        {
-            if (draft is null || activating) return;
-            activating = true;
-            ApplyResult result = await _service.ActivateHorizonAsync(draft);
-            if (activating)
-            {
-                Refresh();
-                if (!result.Activated) feedback.Text = result.Message;
-                activating = false;
-            }
-            if (result.Activated) dialog.Close();
-        }));
+        panel.Children.Add(Button("فعال‌سازی", horizon.ActivateAsync));
         panel.Children.Add(feedback);
         dialog.Content = panel;
         Refresh();
@@ -188,7 +150,7 @@ public sealed partial class MainWindow : Window, IDisposable
         {
             MonitorState state = _service.State;
             TimeSpan pace = TimeSpan.FromMinutes(Math.Clamp(_service.Settings.RefreshMinutes + 1, 2, 15));
-            bool observationCurrent = state.Connection == ConnectionState.Active && !_service.Settings.Paused
+            bool observationCurrent = state.Connection == ConnectionState.Live && !_service.Settings.Paused
                 && state.LastSuccess is { } success && now >= success && now - success <= pace;
             TimeSpan? remaining = UsageMath.Countdown(window.ResetsAt, now);
             double? budget = QuotaBudget.SustainablePointsPerMinute(window.RemainingPercent, remaining, observationCurrent);
@@ -287,7 +249,7 @@ public sealed partial class MainWindow : Window, IDisposable
         grid.MouseDoubleClick += async (_, e) =>
         {
             DataGridRow row = e.OriginalSource is DependencyObject s ? FindParent<DataGridRow>(s) : null;
-            if (row?.Item is ThreadInfo thread) await OpenConversationDetailsAsync(thread.Id);
+            if (row?.Item is ChatRow chat) await OpenConversationDetailsAsync(chat.ThreadId);
         };
         AutomationProperties.SetName(grid, F("گفت‌وگوها؛ دابل‌کلیک روی عنوان برای جزئیات در پنجرهٔ جدا"));
     }

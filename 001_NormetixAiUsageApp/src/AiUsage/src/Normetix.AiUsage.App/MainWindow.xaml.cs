@@ -58,7 +58,7 @@ public sealed partial class MainWindow : QWindow, IDisposable
         panel.Children.Add(Field("واحد پول", currency));
         panel.Children.Add(Field("منبع طرح", source));
         panel.Children.Add(InfoField("زمان تأیید", DateText(current?.ConfirmationTimestampUtc ?? DateTimeOffset.UtcNow), 260));
-        panel.Children.Add(Text("این ثبت، تأیید کاربر است. پایان دوره از زمان بازنشانی سهمیه استخراج نمی‌شود.", 11, secondary: true));
+        panel.Children.Add(Text("این ثبت، تأیید کاربر است. پایان دوره از زمان بازنشانی سهمیه استخراج نمی‌شود.", 11, muted: true));
         QWindow dialog = new() { Owner = this, Title = F("ثبت دورهٔ اشتراک"), Width = 430, Height = 650, WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner, Content = new System.Windows.Controls.ScrollViewer { Content = panel }, FlowDirection = System.Windows.FlowDirection.RightToLeft, FontFamily = FontFamily, FontSize = FontSize };
         Theme.Apply(dialog, _dark);
         System.Windows.Controls.WrapPanel buttons = new();

@@ -8,6 +8,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
+using Normetix.AiUsage.App.Assets;
 using Normetix.AiUsage.Core;
 
 namespace Normetix.AiUsage.App;
@@ -100,7 +101,7 @@ public sealed partial class MainWindow : Window, IDisposable
             AddColumn(table, "آغاز مشاهده", nameof(HistoryRow.First), 120);
             AddColumn(table, "پایان مشاهده", nameof(HistoryRow.Last), 120);
             AddColumn(table, "تغییر مشاهده‌شده", nameof(HistoryRow.Change), 150);
-            AddColumn(table, "منشأ", nameof(HistoryRow.Provenance), 170, defaultOrder: false);
+            AddColumn(table, "منشأ", nameof(HistoryRow.Provenance), 170, technical: false);
             table.ItemsSource = rows;
             ConfigureResponsiveTable(table, 1.7, 1.7, .8, .7, 1, 1, 1.3, 1.2);
             table.Tag = "responsive-quota-history";
@@ -120,7 +121,7 @@ public sealed partial class MainWindow : Window, IDisposable
             var table = Table("فعالیت توکنی روزانه از منبع رسمی", 230);
             AddColumn(table, "تاریخ بازگشتی منبع", nameof(DailyRow.Date), 200);
             AddColumn(table, "فعالیت توکنی", nameof(DailyRow.Tokens), 220);
-            AddColumn(table, "منشأ", nameof(DailyRow.Provenance), 230, defaultOrder: false);
+            AddColumn(table, "منشأ", nameof(DailyRow.Provenance), 230, technical: false);
             table.ItemsSource = dailyRows.OrderByDescending(d => d.StartDate).Select(d => new DailyRow(d, CurrentOrigin(activityOrigin))).ToArray();
             ConfigureResponsiveTable(table, 1, 1.2, 1);
             daily.Children.Add(table);
@@ -172,19 +173,22 @@ public sealed partial class MainWindow : Window, IDisposable
         {
             try
             {
-                var update = new MonitorSettings(int.Parse(refresh.Text, CultureInfo.InvariantCulture), alert50.IsChecked == true, alert75.IsChecked == true, alert90.IsChecked == true, dark.IsChecked == true, tray.IsChecked == true, startup.IsChecked == true, paused.IsChecked == true, (int)tableFont.SelectedItem, compactRows.IsChecked == true, chartExpanded.IsChecked == true, hoverDetails.IsChecked == true);
-                await _service.UpdateSettingsAsync(update, _quota.LastResult, _cts.Token);
+                if (!int.TryParse(refresh.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int minutes) || minutes < 1 || minutes > 60) { ShowMessage("فاصلهٔ تازه‌سازی باید عدد صحیح بین یک و شصت دقیقه باشد.", "ورودی نامعتبر", MessageBoxImage.Warning); return; }
+                var update = _service.Settings with { RefreshMinutes = minutes, Alert50 = alert50.IsChecked == true, Alert75 = alert75.IsChecked == true, Alert90 = alert90.IsChecked == true, DarkMode = dark.IsChecked == true, MinimizeToTray = tray.IsChecked == true, StartWithWindows = startup.IsChecked == true, Paused = paused.IsChecked == true, TableFontSize = tableFont.SelectedItem is int f ? f : 12, CompactTableRows = compactRows.IsChecked == true, ExpandHistoryChart = chartExpanded.IsChecked == true, ShowHoverDetails = hoverDetails.IsChecked == true };
+                await _service.SaveSettingsAsync(update);
+                _settingsDirty = false;
+                _operationNotice = "تنظیمات ذخیره شد.";
                 _settingsDraft = _service.Settings;
                 _historyChartExpanded = _service.Settings.ExpandHistoryChart;
                 ApplyTheme();
                 ApplyStartup();
-                await _service.RefreshModelsAsync(_cts.Token);
+                await _service.RefreshModelsAsync();
                 RecordMilestoneAlerts(_service.State.Snapshot);
             }
             catch (Exception ex) when (ex is FormatException or ArgumentOutOfRangeException) { MessageBox.Show(this, "دورهٔ تازه‌سازی باید عددی باشد؛ اندازهٔ نوشتهٔ جدول باید میان ۱۱ تا ۱۶ باشد.", "تنظیمات پایش", MessageBoxButton.OK, MessageBoxImage.Warning); }
             catch (Exception ex) { MessageBox.Show(this, SafeMessage(ex, "ذخیرهٔ تنظیمات انجام نشد. پیکربندی حساب تغییر نکرد."), "تنظیمات پایش", MessageBoxButton.OK, MessageBoxImage.Warning); }
         }));
-        actions.Children.Add(Button("بازخوانی تنظیمات ذخیره‌شده", () => { _settingsDraft = null; RenderPage(); }));
+        actions.Children.Add(Button("بازخوانی تنظیمات ذخیره‌شده", () => { _settingsDraft = null; _settingsDirty = false; RenderPage(); }));
         content.Children.Add(actions);
         root.Children.Add(Surface(content, 18));
         return root;

@@ -150,7 +150,7 @@ public sealed partial class MainWindow
             RenderPage();
         };
         panel.Children.Add(Field("نمای نمودار", chart));
-        if (_comparisonInterval is UsageIntervalKind.RollingHours or UsageIntervalKind.RollingSevenDays)
+        if (_comparisonInterval is UsageIntervalKind.RollingHours or UsageIntervalKind.RollingDays)
         {
             var length = new TextBox { Text = _comparisonRollingLength.ToString(System.Globalization.CultureInfo.InvariantCulture), Width = 90, FlowDirection = FlowDirection.LeftToRight };
             length.LostKeyboardFocus += (_, _) =>
@@ -164,7 +164,7 @@ public sealed partial class MainWindow
             };
             panel.Children.Add(Field("طول بازه", length));
         }
-        else if (_comparisonInterval == UsageIntervalKind.Custom)
+        else if (_comparisonInterval == UsageIntervalKind.CustomFixed)
         {
             var customStart = TechnicalTextBox(_comparisonCustomStartDraft, 175);
             var customEnd = TechnicalTextBox(_comparisonCustomEndDraft, 175);
@@ -181,7 +181,7 @@ public sealed partial class MainWindow
             panel.Children.Add(Field("شروع", customStart));
             panel.Children.Add(Field("پایان", customEnd));
         }
-        else if (_comparisonInterval == UsageIntervalKind.Recurring)
+        else if (_comparisonInterval == UsageIntervalKind.CustomRecurring)
         {
             var anchor = TechnicalTextBox(_comparisonRecurrenceAnchorDraft, 175);
             var recurringLength = TechnicalTextBox(_comparisonRecurrenceLength.ToString(System.Globalization.CultureInfo.InvariantCulture), 95);

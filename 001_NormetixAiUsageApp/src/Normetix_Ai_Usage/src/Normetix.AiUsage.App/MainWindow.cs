@@ -64,7 +64,7 @@ public sealed partial class MainWindow
         stack.Children.Add(Text("پوشش توقف", 12, true));
         stack.Children.Add(Text(CoverageLabel(comparison.Coverage), 13, true));
         stack.Children.Add(Text("توقف فقط برای پردازش\u200Cهای مدیریت\u200Cشدهٔ این برنامه فعال است. فعالیت وب، موبایل، رایانهٔ دیگر و مشتری\u200Cهای شخص ثالث متوقف نمی\u200Cشود.", 11, false, true));
-        if (comparison.Coverage is AiUsage.Core.EnforcementCoverageKind.Unknown or AiUsage.Core.EnforcementCoverageKind.OutsideScopeDetected) stack.Children.Add(Text("▲ فعالیت خارج از پوشش شناسایی شد یا انتساب کامل نیست.", 12, true));
+        if (comparison.Coverage is AiUsage.Core.EnforcementCoverageKind.UnknownActivity) stack.Children.Add(Text("▲ فعالیت خارج از پوشش شناسایی شد یا انتساب کامل نیست.", 12, true));
         return Surface(stack, 18);
     }
 
@@ -90,23 +90,23 @@ public sealed partial class MainWindow
         var state = _service.State;
         var now = DateTimeOffset.UtcNow;
         var activeOverrides = state.UsageOverrides
-            .Where(item => item.IsValidAt(now))
-            .Select(item => item.RuleFingerprint)
+            .Where(item => item.IsActive(now))
+            .Select(item => item.RuleId)
             .ToHashSet(StringComparer.Ordinal);
         var activeLatches = state.PolicyLatches
-            .Where(item => item.IsActive && !activeOverrides.Contains(item.RuleFingerprint))
+            .Where(item => item.Active && (item.ReleaseAtUtc is null || now < item.ReleaseAtUtc) && !activeOverrides.Contains(item.RuleId))
             .ToArray();
-        var hasBlockingLatch = activeLatches.Any(item => item.BlocksStart(_service.HasActivatableManagedProcess));
-        var ruleCount = state.LimitRules.Count(item => item.Action == AiUsage.Core.LimitAction.WarnAndBlockStart);
+        var hasBlockingLatch = activeLatches.Length > 0 && _service.HasActivatableManagedProcess;
+        var ruleCount = state.LimitRules.Count(item => item.Enabled && item.IsHardStop);
         var snapshot = state.Snapshot;
         var nearest = snapshot is null ? null : state.LimitRules
-            .Where(item => item.Action == AiUsage.Core.LimitAction.WarnAndBlockStart)
-            .Select(item => new { Rule = item, Measurement = MeasurementFor(snapshot, item.Metric) })
-            .Where(item => item.Measurement.State == AiUsage.Core.MetricState.Measured)
+            .Where(item => item.Enabled && item.IsHardStop)
+            .Select(item => new { Rule = item, Measurement = MeasurementFor(snapshot, item) })
+            .Where(item => item.Measurement.NormalizedUtilizationPercent is not null)
             .OrderByDescending(item => item.Measurement.NormalizedUtilizationPercent)
             .Select(item => item.Rule)
             .FirstOrDefault();
-        var status = hasBlockingLatch || state.ManagedQueuePaused ? "شروع پردازش جدید متوقف است" : activeLatches.Length > 0 ? "محدودشده" : state.LimitRules.Any(item => item.Action == AiUsage.Core.LimitAction.WarnAndBlockStart) ? "امن" : "فقط پایش";
+        var status = hasBlockingLatch || state.ManagedQueuePaused ? "شروع پردازش جدید متوقف است" : activeLatches.Length > 0 ? "محدودشده" : ruleCount > 0 ? "امن" : "فقط پایش";
         var stack = new System.Windows.Controls.StackPanel();
         stack.Children.Add(Text("محافظ مصرف", 18, true));
         var fields = new System.Windows.Controls.WrapPanel();
@@ -116,7 +116,7 @@ public sealed partial class MainWindow
         fields.Children.Add(InfoField("قواعد فعال", ruleCount.ToString("N0", System.Globalization.CultureInfo.InvariantCulture), 110));
         fields.Children.Add(InfoField("نزدیک\u200Cترین حد", nearest is null ? null : $"{MetricLabel(nearest.Metric)} — {nearest.Threshold:0.##} {MetricUnit(nearest.Metric)}", 240));
         stack.Children.Add(fields);
-        if (state.EnforcementCoverage != AiUsage.Core.EnforcementCoverageKind.None) stack.Children.Add(Text("پوشش توقف فقط برای پردازش\u200Cهای مدیریت\u200Cشده قطعی است؛ فعالیت بیرون از برنامه فقط پایش می\u200Cشود.", 11, false, true));
+        if (state.EnforcementCoverage != AiUsage.Core.EnforcementCoverageKind.MonitoringOnly) stack.Children.Add(Text("پوشش توقف فقط برای پردازش\u200Cهای مدیریت\u200Cشده قطعی است؛ فعالیت بیرون از برنامه فقط پایش می\u200Cشود.", 11, false, true));
         return Surface(stack, 13);
     }
 }

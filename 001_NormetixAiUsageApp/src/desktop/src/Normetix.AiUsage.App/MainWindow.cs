@@ -21,7 +21,7 @@ public sealed partial class MainWindow : Window, IDisposable
         foreach (DataGridColumnHeader header in VisualChildren<DataGridColumnHeader>(_root))
             if (header.FlowDirection != FlowDirection.RightToLeft || header.HorizontalContentAlignment != HorizontalAlignment.Right)
                 throw new InvalidOperationException("A Persian table header is not RTL and right aligned.");
-        var controls = VisualChildren<Control>(_root).Where(value => value is Button or TextBox or ComboBox or DatePicker or CheckBox or DataGrid).ToArray();
+        var controls = VisualChildren<Control>(_root).Where(value => value is System.Windows.Controls.Button or TextBox or ComboBox or DatePicker or CheckBox or DataGrid).ToArray();
         foreach (var control in controls)
         {
             if (control.Visibility != Visibility.Visible || control.ActualWidth <= 0) continue;
@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window, IDisposable
     private void AssertChatRecommendationColumn()
     {
         var grid = _chatGrid ?? throw new InvalidOperationException("The native chat grid is missing.");
-        var model = grid.Columns.SingleOrDefault(column => column.Header as string == "مدل فعلی چت" || column.Header as string == "‏مدل فعلی چت")
+        var model = grid.Columns.SingleOrDefault(column => ((column.Header as TextBlock)?.Text ?? column.Header as string)?.TrimStart('\u200F') == "مدل")
             ?? throw new InvalidOperationException("The current-model column is missing from the native chat grid.");
         var recommendationColumn = grid.Columns.OfType<DataGridTemplateColumn>()
             .SingleOrDefault(column => column.Header is StackPanel header && VisualChildren<TextBlock>(header).Any(block => block.Text.TrimStart('\u200F') == "مدل پیشنهادی"))
@@ -96,7 +96,7 @@ public sealed partial class MainWindow : Window, IDisposable
 
     private DataOrigin CurrentOrigin(DataOrigin origin)
     {
-        if (origin.Kind == "Unavailable" || _service.State.Connection == ConnectionState.Available) return origin;
+        if (origin.Kind == "Unavailable" || _service.State.Connection == ConnectionState.Live) return origin;
         return origin with { Kind = "Stale", Note = F("این داده از آخرین دریافت باقی مانده و زنده نیست.") + "\nOriginal provenance: " + origin.Kind + (origin.Note is null ? "" : "\n" + origin.Note) };
     }
 
