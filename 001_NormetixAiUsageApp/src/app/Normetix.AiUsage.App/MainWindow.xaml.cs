@@ -178,12 +178,7 @@ public sealed partial class MainWindow : Window, IDisposable
         TextBlock health = Text("", 10, false, true);
         (string Limit, string Kind, LimitWindow Window)[] resets = buckets.SelectMany(bucket => new[] { (Limit: bucket.LimitId, Kind: "primary", Window: bucket.Primary), (Limit: bucket.LimitId, Kind: "secondary", Window: bucket.Secondary) })
             .Where(x => x.Window?.ResetsAt is not null).ToArray();
-        _insightTicks.Add(now =>
-        {
-            (string Limit, string Kind, LimitWindow Window, DateTimeOffset Next) next = resets.Select(x => (x.Limit, x.Kind, x.Window, Next: x.Window?.ResetsAt is { } epoch ? DateTimeOffset.FromUnixTimeSeconds(epoch) : now)).Where(x => x.Next > now).OrderBy(x => x.Next).FirstOrDefault();
-            reset.Text = next.Next > now ? F("زمان سنجیدهٔ بازنشانی رسمی " + ShortDuration(next.Next - now) + " دیگر — سابقهٔ رسمی فقط در پول استفاده قبلی همین برنامه دید می‌شود") : F("زمان بازنشانی منبع رسمی موجود نیست");
-            health.Text = F("در صورت لزوم: «بستن و بازدریافت»؛ این کار گفت‌وگوها یا سهمیه را پاک نمی‌کند");
-        });
+        _insightTicks.Add(new ResetHealthTicker { resets = resets, reset = reset, health = health, owner = this, rolling = rolling }.Update);
         StackPanel threads = new();
         threads.Children.Add(Text("گفت‌وگوهای پرمصرف اخیر؛ فقط افزایش قابل‌انتساب در پوشش محلی", 11, true));
         if (rolling.BoundaryAt is { } from && rolling.EndAt is { } until) threads.Children.Add(Technical(DateText(from) + " – " + DateText(until), 10));
