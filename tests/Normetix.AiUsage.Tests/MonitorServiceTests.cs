@@ -38,6 +38,22 @@ public sealed class MonitorServiceTests
     }
 
     [Fact]
+    public async Task TheOfficialRateCardIsSeededAndPricesEventsInItsWindow()
+    {
+        using var stand = new CodexStand();
+        await using var service = stand.Service();
+        await service.StartAsync();
+        var profile = Assert.Single(service.State.PricingProfiles);
+        Assert.Equal(new DateTimeOffset(2026, 8, 30, 20, 30, 0, TimeSpan.Zero), profile.LastVerifiedAtUtc);
+        var usage = new TokenUsageEvent
+        {
+            EventId = "e-1", TimestampUtc = new DateTimeOffset(2026, 10, 1, 0, 0, 0, TimeSpan.Zero), Model = "gpt-5.6-sol", ServiceTier = "standard", ContextClass = "short",
+            InputTokens = 1_000_000, CachedInputTokens = 0, CacheWriteTokens = 0, OutputTokens = 1_000_000
+        };
+        Assert.Equal(24m, UsageComparisonCalculator.PriceEvents([usage], service.State.PricingProfiles, CostCalculationMode.Exact).ApiEquivalentCost);
+    }
+
+    [Fact]
     public async Task FailuresKeepTheCachedSnapshotAsStaleWithAnError()
     {
         using var stand = new CodexStand();

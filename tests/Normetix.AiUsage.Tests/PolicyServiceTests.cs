@@ -73,6 +73,34 @@ public sealed class PolicyServiceTests
     }
 
     [Fact]
+    public async Task AHardRuleWithoutExactDataForItsIntervalRefusesWithItsOwnCategory()
+    {
+        using var stand = new CodexStand();
+        await using var service = await LiveService(stand);
+        // Managed-source coverage starts at the first live scan, so a rolling 24 h interval reaches before it.
+        await service.SaveLimitRuleAsync(TokenRule(40) with { Period = new() { Kind = UsageIntervalKind.RollingHours, Length = 24 } });
+
+        var refused = await Assert.ThrowsAsync<ManagedExecutionFailure>(() => service.RunManagedAsync(Run));
+        Assert.Equal("policy_data_insufficient", refused.Category);
+        Assert.Empty(service.State.PolicyLatches);
+        Assert.Empty(service.State.ManagedJobs);
+    }
+
+    [Fact]
+    public async Task ARunCancelledBeforeItsTurnStartsIsStoredCancelled()
+    {
+        using var stand = new CodexStand();
+        await using var service = await LiveService(stand);
+        using var cancel = new CancellationTokenSource();
+        service.StateChanged += (_, state) => { if (state.ManagedJobs.Any(job => job.Status == ManagedJobStatus.Starting)) cancel.Cancel(); };
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.RunManagedAsync(Run, cancel.Token));
+        var job = Assert.Single(new UsageStore(stand.Data).LoadManagedJobs(service.State.Snapshot!.Account.AccountKey));
+        Assert.Equal(ManagedJobStatus.Cancelled, job.Status);
+        Assert.NotNull(job.FinishedAtUtc);
+    }
+
+    [Fact]
     public async Task OverridesLetRunsThroughUntilTheyAreUsedOrExpire()
     {
         using var stand = new CodexStand();

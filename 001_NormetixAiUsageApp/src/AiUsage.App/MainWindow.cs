@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window, IDisposable
         if (combo.SelectedValue is not string key || string.IsNullOrWhiteSpace(key)) return;
         await _service.SaveSettingsAsync(_service.Settings with { CustomQuotaWindowKey = key });
         _operationNotice = "کارت سفارشی سهمیه از پنجرهٔ رسمی انتخاب‌شده ساخته شد.";
-        RenderState();
+        RenderPage();
     }
     private UIElement BuildCustomQuotaWindowCard(OfficialQuotaWindowChoice selected,
         IReadOnlyList<OfficialQuotaWindowChoice> choices, AccountSnapshot snapshot)

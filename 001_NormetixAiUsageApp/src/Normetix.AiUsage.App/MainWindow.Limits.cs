@@ -151,7 +151,12 @@ public sealed partial class MainWindow
         }
         catch (ManagedExecutionFailure failure)
         {
-            ShowMessage(failure.Category == "policy_blocked" ? "محافظ مصرف شروع این پردازش را متوقف کرد؛ یکی از قواعد به حد رسیده است." : "اجرای مدیریت\u200Cشده انجام نشد: " + failure.Category, "اجرا انجام نشد", MessageBoxImage.Warning);
+            ShowMessage(failure.Category switch
+            {
+                "policy_blocked" => "محافظ مصرف شروع این پردازش را متوقف کرد؛ یکی از قواعد به حد رسیده است.",
+                "policy_data_insufficient" => "محافظ مصرف شروع این پردازش را متوقف کرد؛ برای بازهٔ یک قاعدهٔ توقف سخت دادهٔ دقیق کافی نیست.",
+                _ => "اجرای مدیریت\u200Cشده انجام نشد: " + failure.Category
+            }, "اجرا انجام نشد", MessageBoxImage.Warning);
         }
         catch (OperationCanceledException)
         {

@@ -49,7 +49,7 @@ public sealed partial class MainWindow : Window, IDisposable
     private string? _chatSort;
     private string? _selectedThreadId;
     private string? _loadingThreadId;
-    private DateTimeOffset? _displayedSnapshotAt;
+    private AccountSnapshot? _displayedSnapshot;
     private string? _displayedDailyActivityDateKey;
     private string? _selectedScheduleId;
     private string? _historyBucket;

@@ -216,7 +216,7 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
             {
                 RecordPolicyDecision(account, null!, rules, metrics, decision);
                 Publish(WithPolicyState(State, account));
-                throw new ManagedExecutionFailure("policy_blocked");
+                throw new ManagedExecutionFailure(decision.Kind == PolicyDecisionKind.DataInsufficient ? "policy_data_insufficient" : "policy_blocked");
             }
             job = new ManagedJob
             {
@@ -260,10 +260,16 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
         {
             finished = claimed with { Status = ManagedJobStatus.Failed, FinishedAtUtc = DateTimeOffset.UtcNow, FinalReason = error is RpcFailure failure ? failure.Code : ((ManagedExecutionFailure)error).Category };
         }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            // Cancelled before its turn started: stored as cancelled here, and the caller learns it below.
+            finished = claimed with { Status = ManagedJobStatus.Cancelled, FinishedAtUtc = DateTimeOffset.UtcNow, FinalReason = "cancelled" };
+        }
         _launchOverrides.TryRemove(job.Id, out _);
         _store.SaveManagedJob(finished);
         Publish(WithPolicyState(State, account));
         _log.Write("managed_run_finished", finished.Status + " " + finished.FinalReason);
+        if (finished is { Status: ManagedJobStatus.Cancelled, TurnId: null }) throw new OperationCanceledException(cancellationToken);
         return finished;
     }
 

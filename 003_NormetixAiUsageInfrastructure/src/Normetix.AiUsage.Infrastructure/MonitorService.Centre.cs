@@ -43,6 +43,9 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
         catch (DurableStorageException exception) { _log.Write("replica_unavailable", exception.FailureCode); replica.Dispose(); }
         _store = new UsageStore(DataDirectory);
         _store.Initialize();
+        // The official rate card's profile is seeded once, verified as of the card's own date, not the time of seeding.
+        var seededPricing = InitialPricingProfiles.Gpt56SolStandard(new DateTimeOffset(2026, 8, 31, 0, 0, 0, TimeSpan.FromHours(3.5)));
+        if (_store.LoadPricingProfiles(seededPricing.Model).All(profile => profile.Id != seededPricing.Id)) _store.SavePricingProfile(seededPricing);
         _settings = _store.LoadSettings();
         var cached = _store.LoadLatestSnapshot(_settings.ExpectedAccountKey);
         _state = new MonitorState { StorageHealth = replica.Health, Connection = _settings.Paused ? ConnectionState.Paused : ConnectionState.Connecting };

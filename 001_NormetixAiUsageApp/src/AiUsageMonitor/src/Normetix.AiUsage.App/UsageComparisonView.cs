@@ -89,6 +89,7 @@ public sealed partial class MainWindow
             page.Children.Add(Notice("هنوز نمونهٔ رسمی حساب دریافت نشده است؛ مقدارهای ناموجود صفر فرض نمی‌شوند."));
             return page;
         }
+        if (snapshot.Buckets.All(bucket => bucket.LimitId != _comparisonBucketId)) _comparisonBucketId = snapshot.Buckets.FirstOrDefault()?.LimitId;
         var comparison = BuildCurrentComparison(snapshot);
         page.Children.Add(BuildComparisonDecisionSummary(snapshot, comparison));
         page.Children.Add(BuildQuotaWindowBreakdown(snapshot));
