@@ -81,6 +81,7 @@ public class CoreCalculationTests
         Assert.Equal(48m, Calculate(Event(""), Sol, ConservativeEstimate).ApiEquivalentCost); // unknown context: $30
 
         Assert.Equal(19.2m, Calculate(Event("short"), Sol, UserDefinedAllocationEstimate).ApiEquivalentCost);
+        Assert.Equal(Unavailable, Calculate(Event(""), Sol, UserDefinedAllocationEstimate).Mode); // no context class
         var partial = Calculate(Event("short"), Sol, UserDefinedAllocationEstimate, new TokenAllocation { InputShare = 0.6m, OutputShare = 0.3m });
         Assert.Equal((Unavailable, null), (partial.Mode, partial.ApiEquivalentCost));
     }

@@ -57,6 +57,7 @@ public class CorePolicyTests
         var usageOverride = new UsageOverride { AccountKey = Key, RuleId = "cap", StartUtc = Now.AddMinutes(-1), ExpiresAtUtc = Now.AddHours(1) };
         var overridden = EvaluatePolicy([rule], Measured(("cap", 10m, true)), [latch], [usageOverride]);
         Assert.Equal((OverrideActive, true), (overridden.Kind, overridden.CanLaunch));
+        Assert.Equal(Blocked, EvaluatePolicy([rule], Measured(("cap", 10m, true)), [latch], [usageOverride with { Active = false }]).Kind);
 
         // Reservations count toward the threshold; an interrupting action interrupts.
         var reserved = Measured(("cap", 900m, true)) with { ActiveReservedAmount = 150m, ActiveReservedMetric = TotalTokens };
@@ -92,6 +93,10 @@ public class CorePolicyTests
         Assert.Equal(DataInsufficient, EvaluatePolicy([Rule("cap")], Measured(), [], []).Kind);
         Assert.Equal(Blocked,
             EvaluatePolicy([Rule("cap") with { AllowEstimatedHardStop = true }], Measured(("cap", 1200m, false)), [], []).Kind);
+
+        // An override on the reached group does not lift the pause for another group without data.
+        var cover = new UsageOverride { AccountKey = Key, RuleId = "cap", StartUtc = Now.AddMinutes(-1) };
+        Assert.Equal(DataInsufficient, EvaluatePolicy([Rule("cap"), Rule("blind")], Measured(("cap", 1200m, true)), [], [cover]).Kind);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using Normetix.AiUsage.Core;
 using static Normetix.AiUsage.Core.UsageMetricKind;
@@ -140,8 +141,19 @@ public class CoreStoreTests
         using var temp = new CoreTempDir();
         var (_, network) = SeedAndBackUp(temp);
         var restored = temp.Sub("restored");
+        // A snapshot that fails its integrity check leaves nothing in place, so the good one restores later.
+        var current = Path.Combine(network, "current.json");
+        var manifest = File.ReadAllText(current);
+        var db = Directory.GetFiles(network, "usage.db", SearchOption.AllDirectories).Single();
+        var good = File.ReadAllBytes(db);
+        var junk = Enumerable.Repeat((byte)7, 4096).ToArray();
+        File.WriteAllBytes(db, junk);
+        File.WriteAllText(current, manifest.Replace(Convert.ToHexString(SHA256.HashData(good)), Convert.ToHexString(SHA256.HashData(junk))));
         using (var replica = new DurableReplica(restored, network))
         {
+            Assert.Equal("database_invalid", Assert.Throws<DurableStorageException>(() => replica.Open()).FailureCode);
+            File.WriteAllBytes(db, good);
+            File.WriteAllText(current, manifest);
             replica.Open();
             Assert.Equal(("connected", true), (replica.Health.Status, replica.Health.LastBackup.HasValue));
         }

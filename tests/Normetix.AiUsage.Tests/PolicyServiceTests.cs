@@ -67,6 +67,11 @@ public sealed class PolicyServiceTests
         Assert.InRange(events.Length, 1, 5);
         Assert.All(events, item => Assert.True(item.Exact && item.Managed));
 
+        // Priced, these events still leave an interval that began before managed coverage inexact.
+        new UsageStore(stand.Data).SavePricingProfile(InitialPricingProfiles.Gpt56SolStandard(DateTimeOffset.UtcNow) with { Model = "gpt-5", EffectiveAtUtc = DateTimeOffset.UtcNow.AddDays(-1), ExpiresAtUtc = null });
+        var spend = service.MeasureRule(new LimitRule { Metric = UsageMetricKind.ApiEquivalentUsd, Threshold = 50, Period = new() { Kind = UsageIntervalKind.RollingHours, Length = 24 } }, service.State.Snapshot!);
+        Assert.Equal((true, false), (spend.Value > 0, spend.Exact));
+
         var blocked = await Assert.ThrowsAsync<ManagedExecutionFailure>(() => service.RunManagedAsync(Run));
         Assert.Equal("policy_blocked", blocked.Category);
         Assert.Equal(ManagedJobStatus.Interrupted, Assert.Single(service.State.ManagedJobs).Status);

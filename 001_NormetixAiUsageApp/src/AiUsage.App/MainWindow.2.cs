@@ -32,7 +32,8 @@ public sealed partial class MainWindow : Window, IDisposable
   private decimal? RiskWindowRate(QuotaWindowSummary row)
   {
     return (decimal?)UsageMath.BuildForecast(_service.State.History.Where(item =>
-      string.Equals(item.LimitId, row.Bucket, StringComparison.Ordinal)
+      string.Equals(item.AccountKey, _service.State.Snapshot?.Account.AccountKey, StringComparison.Ordinal)
+      && string.Equals(item.LimitId, row.Bucket, StringComparison.Ordinal)
       && string.Equals(item.WindowKind, row.WindowKind, StringComparison.Ordinal)),
       DateTimeOffset.UtcNow).PercentPerHour;
   }
@@ -208,6 +209,7 @@ public sealed partial class MainWindow : Window, IDisposable
     stack.Children.Add(Text(
       "مصرف انباشتهٔ پنجرهٔ انتخابی: " + MetricUsed(comparison.QuotaPoints) + "؛ واحد pp، مستقل از درصد فعلی سهمیه",
       12));
+    stack.Children.Add(ComparisonBar("سهمیه", comparison.QuotaPoints));
     stack.Children.Add(ComparisonBar("تعداد توکن", comparison.Tokens));
     stack.Children.Add(ComparisonBar("هزینه دلاری", comparison.ApiEquivalentUsd));
     stack.Tag = "three-independent-comparison-bars";

@@ -211,7 +211,7 @@ public sealed partial class MainWindow : Window, IDisposable
         var empty = cards[fiveIndex];
         string[] text = VisualChildren<TextBlock>(empty).Select(x => x.Text.TrimStart('\u200F')).ToArray();
         if (!text.Contains("5 h") || !text.Contains("در منبع رسمی گزارش نشده")
-            || !text.Contains("نامشخص") || text.Any(x => x.Contains('%'))
+            || !text.Contains("—") || text.Any(x => x.Contains('%'))
             || VisualChildren<ProgressBar>(empty).Any()
             || VisualChildren<TextBlock>(empty).Any(x => Equals(x.Tag, "current-consumption-value")))
             throw new InvalidOperationException("Missing five-hour quota must show explicit absence, not invented metrics.");

@@ -58,11 +58,6 @@ public sealed partial class MainWindow : Window, IDisposable
         var originalClip = _root.Clip;
         var originalClipToBounds = _root.ClipToBounds;
         var originalBackground = _root.Background;
-        if (originalBackground is not SolidColorBrush canvasBrush || originalBackground.Opacity != 1
-            || canvasBrush.Color.A != byte.MaxValue)
-        {
-            throw new InvalidOperationException("The native dashboard canvas is not an opaque theme brush.");
-        }
 
         DependencyProperty[] inheritedProperties =
         [
@@ -86,6 +81,12 @@ public sealed partial class MainWindow : Window, IDisposable
         var captureStage = "prepare_sanitized_native_view";
         try
         {
+            if (originalBackground is not SolidColorBrush canvasBrush || originalBackground.Opacity != 1
+                || canvasBrush.Color.A != byte.MaxValue)
+            {
+                throw new InvalidOperationException("The native dashboard canvas is not an opaque theme brush.");
+            }
+
             // Render in software while the capture is taken.
             RenderOptions.ProcessRenderMode = RenderMode.SoftwareOnly;
 

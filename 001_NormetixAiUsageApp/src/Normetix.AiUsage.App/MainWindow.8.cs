@@ -79,7 +79,7 @@ public sealed partial class MainWindow : Window, IDisposable
         var rule = (existing ?? new LimitRule()) with
         {
             Id = _editingRuleId ?? Guid.NewGuid().ToString("N"),
-            AccountKey = _service.State.Snapshot?.Account.AccountKey ?? "",
+            AccountKey = _service.State.Snapshot?.Account.AccountKey ?? existing?.AccountKey ?? "",
             RuleName = _ruleNameDraft.Trim(),
             Enabled = _ruleEnabledDraft,
             Metric = _ruleMetricDraft,

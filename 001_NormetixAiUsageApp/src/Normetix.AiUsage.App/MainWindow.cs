@@ -137,7 +137,6 @@ public sealed partial class MainWindow : Window, IDisposable
 
     private UIElement BuildCompactBucket(RateBucket bucket, AccountSnapshot snapshot)
     {
-        _currentConsumptionViews.Clear();
         var stack = new StackPanel();
         var title = new DockPanel { LastChildFill = true };
         var indicator = Origin(CurrentOrigin(bucket.Origin));

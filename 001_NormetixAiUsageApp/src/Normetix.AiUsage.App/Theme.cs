@@ -111,9 +111,9 @@ public static class Theme
         headerStyle.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(10,9,10,9)));
         headerStyle.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(0,0,0,1)));
         headerStyle.Setters.Add(new Setter(Control.BorderBrushProperty, Ref("BorderBrush")));
-        headerStyle.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Right));
+        headerStyle.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Left));
         headerStyle.Setters.Add(new Setter(FrameworkElement.FlowDirectionProperty, FlowDirection.RightToLeft));
-        headerStyle.Setters.Add(new Setter(TextBlock.TextAlignmentProperty, TextAlignment.Right));
+        headerStyle.Setters.Add(new Setter(TextBlock.TextAlignmentProperty, TextAlignment.Left));
         target.Resources[typeof(DataGridColumnHeader)] = headerStyle;
 
         var rowStyle = new Style(typeof(DataGridRow));

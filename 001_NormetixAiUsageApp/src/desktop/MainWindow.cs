@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window, IDisposable
         IEnumerable<ThreadInfo> Sort(IEnumerable<ThreadInfo> values) => _chatSort switch { "tokens" => values.OrderByDescending(t => t.Tokens?.Total), "tokens72" => values.OrderByDescending(t => _service.State.ConversationTokens72Hours.ContainsKey(t.Id)).ThenByDescending(t => _service.State.ConversationTokens72Hours.GetValueOrDefault(t.Id)), "title" => values.OrderBy(t => t.Title, StringComparer.CurrentCultureIgnoreCase), "created" => values.OrderByDescending(t => t.CreatedAt), _ => values.OrderByDescending(t => t.UpdatedAt) };
         var added = new HashSet<string>(StringComparer.Ordinal);
         List<ChatRow> rows = [];
-        var matches = new HashSet<string>(_service.State.Threads.Select(t => t.Id), StringComparer.Ordinal);
+        var matches = new HashSet<string>(_service.State.Threads.Where(ThreadMatchesFilter).Select(t => t.Id), StringComparer.Ordinal);
         void Add(ThreadInfo thread, int depth)
         {
             if (!included.Contains(thread.Id) || !added.Add(thread.Id)) return;

@@ -59,10 +59,20 @@ public sealed class DurableReplica : IDisposable
                     else
                     {
                         operation = "restore";
-                        foreach (var name in manifest.Hashes.Keys) File.Copy(Path.Combine(_network, manifest.Generation, name), Path.Combine(_local, name), false);
-                        ValidateDatabase(Path.Combine(_local, "usage.db"));
-                        File.WriteAllText(ownerPath, manifest.Owner);
-                        File.WriteAllText(generationPath, manifest.Generation);
+                        var restored = new List<string>();
+                        try
+                        {
+                            foreach (var name in manifest.Hashes.Keys) { File.Copy(Path.Combine(_network, manifest.Generation, name), Path.Combine(_local, name), false); restored.Add(Path.Combine(_local, name)); }
+                            ValidateDatabase(Path.Combine(_local, "usage.db"));
+                            File.WriteAllText(ownerPath, manifest.Owner);
+                            File.WriteAllText(generationPath, manifest.Generation);
+                        }
+                        catch
+                        {
+                            // A failed restore leaves no copied file behind, so the next open restores again.
+                            foreach (var path in restored) File.Delete(path);
+                            throw;
+                        }
                     }
                     Health = Health with { LastBackup = manifest.At };
                 }

@@ -114,7 +114,7 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                 persistedRules,
                 metricSnapshot,
                 _store.LoadPolicyLatches(usage.AccountKey, true, 5000),
-                _store.LoadUsageOverrides(usage.AccountKey, true, null, 5000).Concat(_launchOverrides.GetValueOrDefault(usage.ManagedJobId) ?? []).ToArray());
+                _store.LoadUsageOverrides(usage.AccountKey, true, null, 5000).Concat((usage.ManagedJobId is null ? null : _launchOverrides.GetValueOrDefault(usage.ManagedJobId)) ?? []).ToArray());
             evaluation = ResolveLatchReleaseTimes(evaluation, persistedRules, account);
             foreach (PolicyLatch latch in evaluation.NewLatches)
                 latchedNow |= _store.LatchPolicy(latch);
@@ -237,7 +237,8 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
         }
         finally { _policyGate.Release(); }
 
-        ManagedJob claimed = _store.TryClaimManagedJob(job.Id) ?? throw new ManagedExecutionFailure("claim_lost");
+        ManagedJob? claimed = _store.TryClaimManagedJob(job.Id);
+        if (claimed is null) { _launchOverrides.TryRemove(job.Id, out _); throw new ManagedExecutionFailure("claim_lost"); }
         Publish(WithPolicyState(State, account));
         ManagedJob finished;
         try
@@ -256,9 +257,9 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                 FinalReason = stop is not null && status == TurnStates.Interrupted ? "policy_interrupt" : status
             };
         }
-        catch (Exception error) when (error is RpcFailure or ManagedExecutionFailure)
+        catch (Exception error) when (error is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
-            finished = claimed with { Status = ManagedJobStatus.Failed, FinishedAtUtc = DateTimeOffset.UtcNow, FinalReason = error is RpcFailure failure ? failure.Code : ((ManagedExecutionFailure)error).Category };
+            finished = claimed with { Status = ManagedJobStatus.Failed, FinishedAtUtc = DateTimeOffset.UtcNow, FinalReason = error switch { RpcFailure failure => failure.Code, ManagedExecutionFailure failure => failure.Category, _ => error.GetType().Name } };
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {

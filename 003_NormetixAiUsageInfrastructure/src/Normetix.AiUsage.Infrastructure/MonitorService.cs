@@ -124,11 +124,24 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                 appliedReasoning = false;
             }
 
-            var remote = await _rpc!.CallAsync("thread/read", new
+            JsonElement remote;
+            try
             {
-                threadId = request.ThreadId,
-                includeTurns = false,
-            }, cancellationToken);
+                remote = await _rpc!.CallAsync("thread/read", new
+                {
+                    threadId = request.ThreadId,
+                    includeTurns = false,
+                }, cancellationToken);
+            }
+            catch (Exception error)
+            {
+                // The resume already changed the thread, so it stays unverified rather than failed.
+                foreach (var item in group)
+                {
+                    results.Add(ModelApplyResult.FailedResult(item, error.Message, ModelApplyOutcome.AmbiguousVerification));
+                }
+                continue;
+            }
             if (!StateReducer.TryReadThread(remote, out var readThread, out var readError))
             {
                 _state = _state with
@@ -138,9 +151,6 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                         ValidationError = readError,
                         LastValidatedAt = DateTimeOffset.UtcNow,
                     },
-                    LastSuccessfulScanAt = DateTimeOffset.UtcNow,
-                    LastFreshness = ProductionFreshness.Fresh,
-                    LastFreshnessReason = null,
                 };
                 foreach (var item in group)
                 {
@@ -158,9 +168,6 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                         ValidationError = verificationError,
                         LastValidatedAt = DateTimeOffset.UtcNow,
                     },
-                    LastSuccessfulScanAt = DateTimeOffset.UtcNow,
-                    LastFreshness = ProductionFreshness.Fresh,
-                    LastFreshnessReason = null,
                 };
                 var message = verificationError switch
                 {

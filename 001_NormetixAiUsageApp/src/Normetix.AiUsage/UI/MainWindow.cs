@@ -122,6 +122,7 @@ public sealed partial class MainWindow : Window, IDisposable
         _ruleNameDraft = ""; _ruleThresholdDraft = ""; _ruleMetricDraft = UsageMetricKind.TotalTokens;
         _rulePeriodDraft = UsageIntervalKind.RollingHours; _ruleLengthDraft = 24;
         _ruleActionDraft = LimitAction.BlockNewManagedProcessing; _ruleGroupModeDraft = PolicyGroupMode.Any; _ruleGroupDraft = ""; _ruleNotesDraft = ""; _ruleEnabledDraft = true; _ruleCurrentTurnDraft = "continue"; _ruleWarningThresholdsDraft = "75,90"; _rulePreflightReserveDraft = "1"; _ruleMinimumRemainingDraft = "1"; _ruleSamplingSecondsDraft = "2"; _ruleLatencySecondsDraft = "3"; _ruleMaximumOvershootDraft = ""; _ruleAllowEstimatedHardStopDraft = false;
+        _rulePriorityDraft = 0; _ruleBucketIdDraft = null; _ruleQuotaWindowDraft = "primary"; _ruleTimeZoneDraft = "Asia/Tehran"; _ruleResetDraft = "automatic_at_interval_reset"; _ruleCustomStartDraft = _ruleCustomEndDraft = _ruleRecurrenceAnchorDraft = _ruleRecurrenceHoursDraft = null;
     }
 
     private void LoadRuleDraft(LimitRule rule)

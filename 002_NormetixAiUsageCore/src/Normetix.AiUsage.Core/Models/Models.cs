@@ -20,7 +20,7 @@ public sealed record UsageOverride
     public bool Active { get; init; } = true;
 
     public bool IsActive(DateTimeOffset at)
-        => at >= StartUtc && (!ExpiresAtUtc.HasValue || at < ExpiresAtUtc.Value) && (!RemainingManagedTasks.HasValue || RemainingManagedTasks.Value > 0);
+        => Active && at >= StartUtc && (!ExpiresAtUtc.HasValue || at < ExpiresAtUtc.Value) && (!RemainingManagedTasks.HasValue || RemainingManagedTasks.Value > 0);
 }
 
 public sealed record ManagedJob

@@ -94,7 +94,7 @@ public sealed class LocalCatalogReader
                 PreviousRun = metadata.PreviousRun,
                 NextRun = metadata.IsManifestNewer ? null : metadata.NextRun,
                 Project = metadata.Project,
-                Destination = metadata.Kind ?? metadata.Destination,
+                Destination = metadata.Destination ?? metadata.Kind,
                 Model = metadata.Model,
                 Runs = scheduleRuns,
                 Origin = DataOrigin.Local("Local schedule metadata", at, "\u200Fتنها فرادادهٔ مجاز تجزیه می\u200cشود؛ متن درخواست زمان\u200cبندی وارد دادهٔ خروجی یا ذخیره\u200cسازی نمی\u200cشود."),

@@ -124,7 +124,7 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                     events, _store.LoadPricingProfiles(null, 1000), CostCalculationMode.MixedExactAndEstimated);
             }
             value = cost.ApiEquivalentCost;
-            complete = cost.Mode == CostCalculationMode.Exact;
+            complete = cost.Mode == CostCalculationMode.Exact && firstCoverage is not null && interval.StartUtc >= firstCoverage;
             origin = cost.Origin;
         }
         else if (rule.Metric == UsageMetricKind.ActualApiSpendUsd)
@@ -151,7 +151,7 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
         else if (rule.Metric is UsageMetricKind.RecentBurnRate
             or UsageMetricKind.ForecastAtPeriodEnd)
         {
-            var history = state.History.Where(item => item.LimitId == rule.QuotaBucketId
+            var history = state.History.Where(item => item.AccountKey == snapshot.Account.AccountKey && item.LimitId == rule.QuotaBucketId
                 && item.WindowKind == rule.QuotaWindowKind);
             var forecast = UsageMath.BuildForecast(history, now);
             if (rule.Metric == UsageMetricKind.RecentBurnRate)

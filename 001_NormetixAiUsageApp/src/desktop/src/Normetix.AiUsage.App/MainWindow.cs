@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window, IDisposable
     private void AssertControlsFitHorizontally()
     {
         foreach (DataGridColumnHeader header in VisualChildren<DataGridColumnHeader>(_root))
-            if (header.FlowDirection != FlowDirection.RightToLeft || header.HorizontalContentAlignment != HorizontalAlignment.Right)
+            if (header.FlowDirection != FlowDirection.RightToLeft || header.HorizontalContentAlignment != HorizontalAlignment.Left)
                 throw new InvalidOperationException("A Persian table header is not RTL and right aligned.");
         var controls = VisualChildren<Control>(_root).Where(value => value is System.Windows.Controls.Button or TextBox or ComboBox or DatePicker or CheckBox or DataGrid).ToArray();
         foreach (var control in controls)

@@ -46,7 +46,8 @@ public sealed partial class UsageStore
             using var transaction = connection.BeginTransaction();
             Execute(connection, transaction,
                 "DELETE FROM snapshots WHERE account_key=$account; DELETE FROM threads WHERE account_key=$account; " +
-                "DELETE FROM schedules WHERE account_key=$account; DELETE FROM thread_observations WHERE account_key=$account;", ("$account", accountKey));
+                "DELETE FROM schedules WHERE account_key=$account; DELETE FROM thread_observations WHERE account_key=$account; " +
+                "DELETE FROM source_coverage WHERE account_key=$account; DELETE FROM data_gaps WHERE account_key=$account;", ("$account", accountKey));
             transaction.Commit();
             Checkpoint(connection);
         });

@@ -22,7 +22,7 @@ public static class InitialPricingProfiles
             LongContextCacheWriteRatePerMillion = 10.00m,
             LongContextOutputRatePerMillion = 30.00m,
             EffectiveAtUtc = new DateTimeOffset(2026, 8, 31, 0, 0, 0, tehran).ToUniversalTime(),
-            ExpiresAtUtc = new DateTimeOffset(2026, 11, 22, 0, 0, 0, TimeSpan.Zero),
+            ExpiresAtUtc = new DateTimeOffset(2026, 11, 22, 0, 0, 0, tehran).ToUniversalTime(),
             SourceUrl = "https://developers.openai.com/api/docs/pricing",
             LastVerifiedAtUtc = verifiedAtUtc.ToUniversalTime(),
             UserOverride = false,
