@@ -521,8 +521,8 @@ public sealed partial class MainWindow : Window, IDisposable
             throw new InvalidOperationException("The native rolling token value does not match the countable local-counter result.");
         }
 
-        var titleIndex = VisualChildren<TextBlock>(activityCard).Single(block => block.Text.TrimStart('\u200F') == "فعالیت توکنی قابل\u200Cشمارش در ۱۲ ساعت اخیر");
-        if (!titleIndex.Text.StartsWith('\u200F') || titleIndex.FlowDirection != FlowDirection.RightToLeft)
+        var title = VisualChildren<TextBlock>(activityCard).Single(block => block.Text.TrimStart('\u200F') == "فعالیت توکنی قابل\u200Cشمارش در ۱۲ ساعت اخیر");
+        if (!title.Text.StartsWith('\u200F') || title.FlowDirection != FlowDirection.RightToLeft)
         {
             throw new InvalidOperationException("The native rolling token title lost its Persian RTL direction.");
         }

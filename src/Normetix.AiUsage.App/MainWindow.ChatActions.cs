@@ -47,8 +47,8 @@ public sealed partial class MainWindow : Window, IDisposable
             if (!added.Add(thread.Id)) return;
             var recommendation = UsageMath.RecommendMinimumModel(thread, _service.State.ModelCatalog);
             var modelId = recommendation.Model;
-            var currentModel = modelId is null ? null : _service.State.ModelCatalog.FirstOrDefault(model => string.Equals(model.Id, modelId, StringComparison.OrdinalIgnoreCase))?.DisplayName;
-            rows.Add(new ChatRow(thread, recommendation, currentModel, Math.Min(depth, 12), !matches.Contains(thread.Id), _modelApplyRunning, CurrentOrigin(thread.Origin)) { Tokens72Value = Tokens72Of(thread) });
+            var recommendedModelDisplay = modelId is null ? null : _service.State.ModelCatalog.FirstOrDefault(model => string.Equals(model.Id, modelId, StringComparison.OrdinalIgnoreCase))?.DisplayName;
+            rows.Add(new ChatRow(thread, recommendation, recommendedModelDisplay, Math.Min(depth, 12), !matches.Contains(thread.Id), _modelApplyRunning, CurrentOrigin(thread.Origin)) { Tokens72Value = Tokens72Of(thread) });
             if (childGroups.TryGetValue(thread.Id, out var children))
             {
                 foreach (var child in OrderForDisplay(children))

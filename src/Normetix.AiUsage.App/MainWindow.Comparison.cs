@@ -215,8 +215,8 @@ public sealed partial class MainWindow
         var next = rows.Where(row => row.ResetUtc is not null)
             .OrderBy(row => row.ResetUtc)
             .FirstOrDefault();
-        decimal? safeRate = mostRisky is not null ? RiskWindowRate(mostRisky) : null;
-        double? currentRate = null;
+        decimal? currentRate = mostRisky is not null ? RiskWindowRate(mostRisky) : null;
+        double? safeRate = null;
         var forecast = "در دسترس نیست";
         var until = "در دسترس نیست";
         var action = "دادهٔ کافی برای تصمیم خودکار وجود ندارد.";
@@ -224,17 +224,17 @@ public sealed partial class MainWindow
         {
             var remaining = Math.Max(0, 100 - used);
             var hoursUntilReset = Math.Max((reset - DateTimeOffset.UtcNow).TotalHours, 0);
-            currentRate = hoursUntilReset > 0 ? remaining / hoursUntilReset : null;
-            if (safeRate is > 0)
+            safeRate = hoursUntilReset > 0 ? remaining / hoursUntilReset : null;
+            if (currentRate is > 0)
             {
-                var hoursToZero = remaining / (double)safeRate;
+                var hoursToZero = remaining / (double)currentRate;
                 var zeroAt = DateTimeOffset.UtcNow.AddHours(hoursToZero);
                 forecast = DateText(zeroAt);
                 until = FormatTime(reset - zeroAt);
-                if (zeroAt < reset && currentRate is >= 0)
+                if (zeroAt < reset && safeRate is >= 0)
                 {
-                    var save = safeRate.Value <= 0 ? 0 :
-                        Math.Clamp((1 - ((double)currentRate / (double)safeRate.Value)) * 100, 0, 100);
+                    var save = currentRate.Value <= 0 ? 0 :
+                        Math.Clamp((1 - ((double)safeRate / (double)currentRate.Value)) * 100, 0, 100);
                     action = $"مصرف را حدود {save:0}% کاهش دهید.";
                 }
                 else
@@ -255,8 +255,8 @@ public sealed partial class MainWindow
         metrics.Children.Add(InfoField("مصرف فعلی", mostRisky?.UsedPercent is { } u ? $"{u:0.##}%" : null, 125));
         metrics.Children.Add(InfoField("باقی‌مانده", mostRisky?.RemainingPercent is { } left ? $"{left:0.##}%" : null, 125));
         metrics.Children.Add(InfoField("نزدیک‌ترین بازنشانی", next is null ? null : $"{next.Bucket} — {DateText(next.ResetUtc)}", 250));
-        metrics.Children.Add(InfoField("نرخ فعلی", DecimalText(safeRate, "pp/h"), 130));
-        metrics.Children.Add(InfoField("نرخ ایمن", currentRate is null ? null : $"{currentRate.Value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)} pp/h", 130));
+        metrics.Children.Add(InfoField("نرخ فعلی", DecimalText(currentRate, "pp/h"), 130));
+        metrics.Children.Add(InfoField("نرخ ایمن", safeRate is null ? null : $"{safeRate.Value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)} pp/h", 130));
         metrics.Children.Add(InfoField("زمان احتمالی اتمام", forecast, 190));
         metrics.Children.Add(InfoField("فاصله اتمام تا بازنشانی", until, 190));
         panel.Children.Add(metrics);

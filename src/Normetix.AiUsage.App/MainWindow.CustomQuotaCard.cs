@@ -34,14 +34,14 @@ public sealed partial class MainWindow : Window, IDisposable
 {
     private async Task VerifyReadableChatsAsync(string directory)
     {
-        ji();
+        NavigateToChats();
         double oldWidth = Width, oldHeight = Height;
         try
         {
             Width = Math.Min(1280, SystemParameters.WorkArea.Width);
             Height = Math.Min(900, SystemParameters.WorkArea.Height);
             UpdateLayout();
-            ji();
+            NavigateToChats();
             DataGrid grid = _chatGrid!;
             ChatRow first = grid.Items.OfType<ChatRow>().First();
             grid.SelectedItem = first;
@@ -215,9 +215,9 @@ public sealed partial class MainWindow : Window, IDisposable
             || VisualChildren<ProgressBar>(empty).Any()
             || VisualChildren<TextBlock>(empty).Any(x => Equals(x.Tag, "current-consumption-value")))
             throw new InvalidOperationException("Missing five-hour quota must show explicit absence, not invented metrics.");
-        Rect a = cards[weeklyIndex].TransformToAncestor(outer).TransformBounds(new Rect(cards[weeklyIndex].RenderSize));
-        Rect b = empty.TransformToAncestor(outer).TransformBounds(new Rect(empty.RenderSize));
-        if (Math.Abs(a.Top - b.Top) > 2)
+        Rect weeklyBounds = cards[weeklyIndex].TransformToAncestor(outer).TransformBounds(new Rect(cards[weeklyIndex].RenderSize));
+        Rect fiveBounds = empty.TransformToAncestor(outer).TransformBounds(new Rect(empty.RenderSize));
+        if (Math.Abs(weeklyBounds.Top - fiveBounds.Top) > 2)
             throw new InvalidOperationException("Main quota cards must share the same row.");
     }
 }

@@ -35,8 +35,8 @@ public sealed partial class MainWindow : Window, IDisposable
             if (!included.Contains(thread.Id) || !added.Add(thread.Id)) return;
             var recommendation = UsageMath.RecommendMinimumModel(thread, _service.State.ModelCatalog);
             var modelId = recommendation.Model;
-            var currentModel = modelId is null ? null : _service.State.ModelCatalog.FirstOrDefault(model => string.Equals(model.Id, modelId, StringComparison.OrdinalIgnoreCase))?.DisplayName;
-            rows.Add(new ChatRow(thread, recommendation, currentModel, Math.Min(depth, 12), !matches.Contains(thread.Id), _modelApplyRunning, CurrentOrigin(thread.Origin)) { Tokens72Value = _service.State.ConversationTokens72Hours.TryGetValue(thread.Id, out var cached) ? cached : null });
+            var recommendedModelDisplay = modelId is null ? null : _service.State.ModelCatalog.FirstOrDefault(model => string.Equals(model.Id, modelId, StringComparison.OrdinalIgnoreCase))?.DisplayName;
+            rows.Add(new ChatRow(thread, recommendation, recommendedModelDisplay, Math.Min(depth, 12), !matches.Contains(thread.Id), _modelApplyRunning, CurrentOrigin(thread.Origin)) { Tokens72Value = _service.State.ConversationTokens72Hours.TryGetValue(thread.Id, out var cached) ? cached : null });
             if (childGroups.TryGetValue(thread.Id, out var children)) foreach (var child in Sort(children)) Add(child, depth + 1);
         }
         var roots = dictionary.Values.Where(t => t.ParentId is null || !dictionary.ContainsKey(t.ParentId));

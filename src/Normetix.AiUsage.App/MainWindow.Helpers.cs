@@ -14,9 +14,9 @@ namespace Normetix.AiUsage.App;
 
 public sealed partial class MainWindow : Window, IDisposable
 {
-    private sealed partial class ax
+    private sealed partial class HorizonPresetDialog
     {
-        public MainWindow abg; public AccountSnapshot? snapshot; public int hours; public (RateBucket bucket, string kind, LimitWindow window)[] candidates; public ComboBox select; public TextBox reserve; public StackPanel details; public TextBlock feedback; public Window dialog; public HorizonBudget? draft; public bool activating;
+        public MainWindow owner; public AccountSnapshot? snapshot; public int hours; public (RateBucket bucket, string kind, LimitWindow window)[] candidates; public ComboBox select; public TextBox reserve; public StackPanel details; public TextBlock feedback; public Window dialog; public HorizonBudget? draft; public bool activating;
         internal void Refresh()
         {
             draft = null;
@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window, IDisposable
             var selected = candidates[select.SelectedIndex];
             try
             {
-                draft = SafeHorizonBudget.Create(snapshot!.Account.AccountKey, selected.bucket.LimitId, selected.kind, selected.window, snapshot.CollectedAt, DateTimeOffset.UtcNow, hours, safetyReserve, abg._service.EstimateQuotaTokenRate(selected.bucket.LimitId, selected.kind));
+                draft = SafeHorizonBudget.Create(snapshot!.Account.AccountKey, selected.bucket.LimitId, selected.kind, selected.window, snapshot.CollectedAt, DateTimeOffset.UtcNow, hours, safetyReserve, owner._service.EstimateQuotaTokenRate(selected.bucket.LimitId, selected.kind));
                 details.Children.Add(Text($"سهمیهٔ باقی‌مانده: {draft.RemainingPoints:0.##}٪", 13));
                 details.Children.Add(Text($"بودجهٔ امن: {draft.AllowedPoints:0.##} واحد درصد", 15, bold: true));
                 details.Children.Add(Text("پایان محدودیت؛ حداکثر تا بازنشانی"));
@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window, IDisposable
             {
                 return;
             }
-            if (abg._service.State.Snapshot?.Account.AccountKey != snapshot!.Account.AccountKey)
+            if (owner._service.State.Snapshot?.Account.AccountKey != snapshot!.Account.AccountKey)
             {
                 feedback.Text = F("حساب تغییر کرده است؛ این پنجره را دوباره باز کنید.");
                 return;
@@ -86,15 +86,15 @@ public sealed partial class MainWindow : Window, IDisposable
             feedback.Text = F("در حال ذخیره و تأیید پشتیبان شبکه…");
             try
             {
-                await abg._service.SaveLimitRuleAsync(draft.Rule);
+                await owner._service.SaveLimitRuleAsync(draft.Rule);
                 var token = draft.TokenRule;
                 if (token is not null)
                 {
-                    await abg._service.SaveLimitRuleAsync(token);
+                    await owner._service.SaveLimitRuleAsync(token);
                 }
-                await abg._service.SaveSettingsAsync(abg._service.Settings with { HorizonSafetyReservePercent = draft.SafetyReserve });
+                await owner._service.SaveSettingsAsync(owner._service.Settings with { HorizonSafetyReservePercent = draft.SafetyReserve });
                 dialog.Close();
-                abg.RenderPage();
+                owner.RenderPage();
             }
             catch (Exception)
             {

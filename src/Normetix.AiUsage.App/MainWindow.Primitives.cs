@@ -26,13 +26,13 @@ public sealed partial class MainWindow : Window, IDisposable
         {
             if (control.Visibility != Visibility.Visible || control.ActualWidth <= 0) continue;
             DependencyObject? parent = VisualTreeHelper.GetParent(control);
-            bool human = false;
+            bool insideTable = false;
             while (parent is not null && !ReferenceEquals(parent, _root))
             {
-                if (parent is DataGrid) human = true;
+                if (parent is DataGrid) insideTable = true;
                 parent = VisualTreeHelper.GetParent(parent);
             }
-            if (human) continue; // Table content is intentionally wide and contained in its horizontal scroller.
+            if (insideTable) continue; // Table content is intentionally wide and contained in its horizontal scroller.
             var bounds = control.TransformToAncestor(_root).TransformBounds(new Rect(control.RenderSize));
             if (bounds.Left < -3 || bounds.Right > _root.ActualWidth + 3)
                 throw new InvalidOperationException($"Native {_page} control {control.GetType().Name} exceeds horizontal window bounds.");

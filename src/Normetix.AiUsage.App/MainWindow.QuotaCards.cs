@@ -60,7 +60,7 @@ public sealed partial class MainWindow : Window, IDisposable
         panel.Children.Add(select);
         panel.Children.Add(Field("ذخیرهٔ ایمنی؛ درصد", reserve));
         panel.Children.Add(details);
-        ax horizon = new() { abg = this, hours = hours, snapshot = snapshot, candidates = candidates, select = select, reserve = reserve, details = details, feedback = feedback, dialog = dialog };
+        HorizonPresetDialog horizon = new() { owner = this, hours = hours, snapshot = snapshot, candidates = candidates, select = select, reserve = reserve, details = details, feedback = feedback, dialog = dialog };
         void Refresh() => horizon.Refresh();
         select.SelectionChanged += (_, _) => Refresh();
         reserve.TextChanged += (_, _) => Refresh();

@@ -31,11 +31,11 @@ public sealed partial class MainWindow
 
     private sealed class ChatRow : ThreadRow
     {
-        public ChatRow(ThreadInfo thread, ModelRecommendation recommendation, string? currentModelDisplay, int depth, bool contextOnly, bool applyRunning, DataOrigin origin)
+        public ChatRow(ThreadInfo thread, ModelRecommendation recommendation, string? recommendedModelDisplay, int depth, bool contextOnly, bool applyRunning, DataOrigin origin)
             : base(thread, depth, origin)
         {
             Recommendation = recommendation;
-            CurrentModelDisplay = currentModelDisplay;
+            RecommendedModelDisplay = recommendedModelDisplay;
             ContextOnly = contextOnly;
             Tokens = Number(thread.Tokens?.Total);
             var changes = !string.Equals(recommendation.Model, thread.Model, StringComparison.OrdinalIgnoreCase) || !string.Equals(recommendation.ReasoningEffort, thread.ReasoningEffort, StringComparison.OrdinalIgnoreCase);
@@ -45,7 +45,7 @@ public sealed partial class MainWindow
         }
 
         public ModelRecommendation Recommendation { get; }
-        public string? CurrentModelDisplay { get; }
+        public string? RecommendedModelDisplay { get; }
         public bool ContextOnly { get; }
         public bool CanApply { get; }
         public bool CanReview { get; }
@@ -60,7 +60,7 @@ public sealed partial class MainWindow
         public string? Project => Thread.Project;
         public string Source => Thread.Source;
         public string TokenTooltip => Thread.Tokens is { } tokens ? F(tokens.Origin.PersianLabel + (tokens.MayIncludeInheritedHistory ? " — ممکن است سابقهٔ به‌ارث‌رسیده را شامل شود." : "")) : F("در دسترس نیست");
-        public string RecommendedModel => CurrentModelDisplay ?? Recommendation.Model ?? F("پیشنهادی نیست");
+        public string RecommendedModel => RecommendedModelDisplay ?? Recommendation.Model ?? F("پیشنهادی نیست");
         public string RecommendedEffort => Recommendation.ReasoningEffort is null ? "" : RecommendationEffort(Recommendation.ReasoningEffort);
         public string RecommendationAction => CanApply ? F("اعمال") : CanReview ? F("بررسی دوباره") : F("بدون تغییر");
         public string RecommendationTooltip => RecommendationReason(Recommendation.ReasonCode);

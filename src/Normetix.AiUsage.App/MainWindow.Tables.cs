@@ -73,15 +73,15 @@ public sealed partial class MainWindow : Window, IDisposable
         // Per-cell tooltip with the recommendation details.
         template.SetBinding(ToolTipProperty, new Binding(nameof(ChatRow.RecommendationTooltip)));
 
-        var effortText = new FrameworkElementFactory(typeof(TextBlock));
-        effortText.SetBinding(TextBlock.TextProperty, new Binding(nameof(ChatRow.RecommendedModel)));
-        effortText.SetValue(FrameworkElement.FlowDirectionProperty, FlowDirection.LeftToRight);
-        effortText.SetValue(TextBlock.TextAlignmentProperty, TextAlignment.Right);
-        effortText.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
-        effortText.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
-        effortText.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
-        effortText.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 0, 2));
-        template.AppendChild(effortText);
+        var modelText = new FrameworkElementFactory(typeof(TextBlock));
+        modelText.SetBinding(TextBlock.TextProperty, new Binding(nameof(ChatRow.RecommendedModel)));
+        modelText.SetValue(FrameworkElement.FlowDirectionProperty, FlowDirection.LeftToRight);
+        modelText.SetValue(TextBlock.TextAlignmentProperty, TextAlignment.Right);
+        modelText.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
+        modelText.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
+        modelText.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
+        modelText.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 0, 2));
+        template.AppendChild(modelText);
 
         // Second line: the reasoning effort just above the button (so the
         // user sees what setting the button will apply), in the row's

@@ -179,14 +179,14 @@ public sealed partial class MainWindow : Window, IDisposable
         var numbers = new Grid { FlowDirection = FlowDirection.LeftToRight };
         numbers.ColumnDefinitions.Add(new ColumnDefinition());
         numbers.ColumnDefinitions.Add(new ColumnDefinition());
-        numbers.Children.Add(Age("باقی‌مانده", Percent(window.RemainingPercent), CurrentOrigin(new DataOrigin
+        numbers.Children.Add(CaptionedValue("باقی‌مانده", Percent(window.RemainingPercent), CurrentOrigin(new DataOrigin
         {
             Kind = "Calculated from official snapshots",
             Source = "account/rateLimits/read",
             CollectedAt = bucket.Origin.CollectedAt,
             Formula = "remainingPercent = max(0, 100 - usedPercent)",
         })));
-        var used = Age("مصرف‌شده", Percent(window.UsedPercent), origin);
+        var used = CaptionedValue("مصرف‌شده", Percent(window.UsedPercent), origin);
         Grid.SetColumn(used, 1);
         numbers.Children.Add(used);
         panel.Children.Add(numbers);
