@@ -7,48 +7,22 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Normetix.AiUsage.Core;
-using QBrush = System.Windows.Media.Brush;
-using QBrushes = System.Windows.Media.Brushes;
-using QHorizontalAlignment = System.Windows.HorizontalAlignment;
-using QMessageBox = System.Windows.MessageBox;
-using QMessageBoxButton = System.Windows.MessageBoxButton;
-using QMessageBoxImage = System.Windows.MessageBoxImage;
-using QMessageBoxResult = System.Windows.MessageBoxResult;
-using QMessageBoxOptions = System.Windows.MessageBoxOptions;
-using QSize = System.Windows.Size;
-using QTextBox = System.Windows.Controls.TextBox;
-using QVerticalAlignment = System.Windows.VerticalAlignment;
-using QGlobalization = System.Globalization;
-using QDiagnostics = System.Diagnostics;
-using QPoint = System.Windows.Point;
-using QWindow = System.Windows.Window;
-using QCancellationToken = System.Threading.CancellationToken;
-using QBorderBrush = System.Windows.Media.Brush;
-using QThickness = System.Windows.Thickness;
-using QDependencyPropertyChangedEventArgs = System.Windows.DependencyPropertyChangedEventArgs;
-using QColor = System.Windows.Media.Color;
-using QKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using QKey = System.Windows.Input.Key;
-using QModifierKeys = System.Windows.Input.ModifierKeys;
-using QPath = System.Windows.Shapes.Path;
-using QClipboard = System.Windows.Clipboard;
-using QDataFormats = System.Windows.DataFormats;
 
 namespace Normetix.AiUsage.App;
 
-public sealed partial class MainWindow : QWindow, IDisposable
+public sealed partial class MainWindow : Window, IDisposable
 {
     private void BuildPlanEditorDialog(PlanPeriod? current)
     {
-        StackPanel panel = new() { Margin = new QThickness(16), FlowDirection = System.Windows.FlowDirection.RightToLeft };
-        QTextBox name = new() { Text = current?.PlanName ?? _service.State.Snapshot?.Account.PlanType ?? "", Width = 310 };
-        QTextBox tier = new() { Text = current?.PlanTier ?? _service.Settings.UserTier, Width = 310 };
-        QTextBox multiplier = new() { Text = current?.PlanMultiplier?.ToString(global::System.Globalization.CultureInfo.InvariantCulture) ?? "", Width = 150, FlowDirection = System.Windows.FlowDirection.LeftToRight };
-        QTextBox start = new() { Text = current == null ? _service.Settings.UserTierPurchaseDate : TehranDate(current.StartUtc), Width = 190, FlowDirection = System.Windows.FlowDirection.LeftToRight };
-        QTextBox end = new() { Text = current?.EndUtc == null ? "" : TehranDate(current.EndUtc.Value), Width = 190, FlowDirection = System.Windows.FlowDirection.LeftToRight };
-        QTextBox price = new() { Text = current?.SubscriptionPrice?.ToString(global::System.Globalization.CultureInfo.InvariantCulture) ?? "", Width = 150, FlowDirection = System.Windows.FlowDirection.LeftToRight };
-        QTextBox currency = new() { Text = current?.BillingCurrency ?? "USD", Width = 100, FlowDirection = System.Windows.FlowDirection.LeftToRight };
-        QTextBox source = new() { Text = current?.PlanSource ?? "user-confirmed", Width = 310, FlowDirection = System.Windows.FlowDirection.LeftToRight };
+        StackPanel panel = new() { Margin = new Thickness(16), FlowDirection = System.Windows.FlowDirection.RightToLeft };
+        TextBox name = new() { Text = current?.PlanName ?? _service.State.Snapshot?.Account.PlanType ?? "", Width = 310 };
+        TextBox tier = new() { Text = current?.PlanTier ?? _service.Settings.UserTier, Width = 310 };
+        TextBox multiplier = new() { Text = current?.PlanMultiplier?.ToString(global::System.Globalization.CultureInfo.InvariantCulture) ?? "", Width = 150, FlowDirection = System.Windows.FlowDirection.LeftToRight };
+        TextBox start = new() { Text = current == null ? _service.Settings.UserTierPurchaseDate : TehranDate(current.StartUtc), Width = 190, FlowDirection = System.Windows.FlowDirection.LeftToRight };
+        TextBox end = new() { Text = current?.EndUtc == null ? "" : TehranDate(current.EndUtc.Value), Width = 190, FlowDirection = System.Windows.FlowDirection.LeftToRight };
+        TextBox price = new() { Text = current?.SubscriptionPrice?.ToString(global::System.Globalization.CultureInfo.InvariantCulture) ?? "", Width = 150, FlowDirection = System.Windows.FlowDirection.LeftToRight };
+        TextBox currency = new() { Text = current?.BillingCurrency ?? "USD", Width = 100, FlowDirection = System.Windows.FlowDirection.LeftToRight };
+        TextBox source = new() { Text = current?.PlanSource ?? "user-confirmed", Width = 310, FlowDirection = System.Windows.FlowDirection.LeftToRight };
         panel.Children.Add(Field("نام طرح", name));
         panel.Children.Add(Field("سطح طرح", tier));
         panel.Children.Add(Field("ضریب طرح", multiplier));
@@ -59,7 +33,7 @@ public sealed partial class MainWindow : QWindow, IDisposable
         panel.Children.Add(Field("منبع طرح", source));
         panel.Children.Add(InfoField("زمان تأیید", DateText(current?.ConfirmationTimestampUtc ?? DateTimeOffset.UtcNow), 260));
         panel.Children.Add(Text("این ثبت، تأیید کاربر است. پایان دوره از زمان بازنشانی سهمیه استخراج نمی‌شود.", 11, muted: true));
-        QWindow dialog = new() { Owner = this, Title = F("ثبت دورهٔ اشتراک"), Width = 430, Height = 650, WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner, Content = new System.Windows.Controls.ScrollViewer { Content = panel }, FlowDirection = System.Windows.FlowDirection.RightToLeft, FontFamily = FontFamily, FontSize = FontSize };
+        Window dialog = new() { Owner = this, Title = F("ثبت دورهٔ اشتراک"), Width = 430, Height = 650, WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner, Content = new System.Windows.Controls.ScrollViewer { Content = panel }, FlowDirection = System.Windows.FlowDirection.RightToLeft, FontFamily = FontFamily, FontSize = FontSize };
         Theme.Apply(dialog, _dark);
         System.Windows.Controls.WrapPanel buttons = new();
         buttons.Children.Add(Button("ذخیره", async () =>
@@ -175,7 +149,7 @@ public sealed partial class MainWindow : QWindow, IDisposable
         _ => "جلوگیری از پردازش جدید و قطع پردازش جاری"
     };
 
-    private bool Confirm(string text, string title) => QMessageBox.Show(this, F(text), F(title), System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning, System.Windows.MessageBoxResult.No, QMessageBoxOptions.RightAlign | QMessageBoxOptions.RtlReading) == QMessageBoxResult.Yes;
+    private bool Confirm(string text, string title) => MessageBox.Show(this, F(text), F(title), System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning, System.Windows.MessageBoxResult.No, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading) == MessageBoxResult.Yes;
     private static IReadOnlyList<Option> IntervalOptions() => new Option[]
     {
         new("Today", "امروز"), new("CurrentRollingFiveHours", "پنجرهٔ پنج‌ساعتهٔ جاری"), new("CurrentOfficialWindow", "پنجرهٔ رسمی سهمیهٔ جاری"), new("Last24Hours", "بیست‌وچهار ساعت اخیر"), new("Last7Days", "هفت روز اخیر"), new("CurrentActivePlanPeriod", "دورهٔ فعال اشتراک"), new("RollingHours", "بازهٔ لغزان ساعتی"), new("RollingDays", "بازهٔ لغزان روزانه"), new("CustomFixed", "شروع و پایان سفارشی"), new("CustomRecurring", "بازهٔ تکرارشوندهٔ سفارشی")

@@ -7,8 +7,8 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using Forms = System.Windows.Forms;
-using CoreApp = Normetix.AiUsage.Core;
-using InfraApp = Normetix.AiUsage.Infrastructure;
+using Normetix.AiUsage.Core;
+using Normetix.AiUsage.Infrastructure;
 using TextBox = System.Windows.Controls.TextBox;
 
 namespace Normetix.AiUsage.App;
@@ -181,7 +181,7 @@ public sealed partial class MainWindow : Window, IDisposable
         MessageBox.Show(this, F(text), F(title), MessageBoxButton.OK, image,
             MessageBoxResult.OK, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
     private static string F(string text) => "\u200F" + text.TrimStart('\u200F');
-    private static string? RollingTokenDisplay(CoreApp.RollingTokenActivity value) =>
+    private static string? RollingTokenDisplay(RollingTokenActivity value) =>
         !value.IsAvailable ? null : !value.IsExact ? $"{Number(value.MinimumTokens)} - {Number(value.MaximumTokens)}" : Number(value.ExactTokens);
 
     private static string LocalClock(DateTimeOffset value) =>
@@ -206,10 +206,10 @@ public sealed partial class MainWindow : Window, IDisposable
         ? $"{minutes / 1_440} d" : minutes % 60 == 0 ? $"{minutes / 60} h" : $"{minutes} min";
     private static string Duration(long? milliseconds) => milliseconds is null or < 0 || milliseconds > TimeSpan.MaxValue.TotalMilliseconds
         ? F("در دسترس نیست") : TimeSpan.FromMilliseconds(milliseconds.Value).ToString(@"d\.hh\:mm\:ss", CultureInfo.InvariantCulture);
-    private static string ConnectionLabel(CoreApp.ConnectionState state) => F(state switch
+    private static string ConnectionLabel(ConnectionState state) => F(state switch
     {
-        CoreApp.ConnectionState.Live => "زنده و متصل", CoreApp.ConnectionState.Degraded => "دادهٔ قدیمی",
-        CoreApp.ConnectionState.Offline => "خطای ارتباط", CoreApp.ConnectionState.Paused => "پایش متوقف",
+        ConnectionState.Live => "زنده و متصل", ConnectionState.Degraded => "دادهٔ قدیمی",
+        ConnectionState.Offline => "خطای ارتباط", ConnectionState.Paused => "پایش متوقف",
         _ => "در حال اتصال"
     });
     private static string StatusText(string status) => F(status.ToLowerInvariant() switch
