@@ -180,7 +180,7 @@ public sealed class AppEntry : Application
                    state.Snapshot?.CollectedAt, accountEmail = state.Snapshot?.Account.MaskedEmail, planType = state.Snapshot?.Account.PlanType, bucketCount = state.Snapshot?.Buckets.Count, databasePresent = File.Exists(Path.Combine(dataDirectory, "usage.db")),
                    dataDirectory, screenshot = capturedStable ? screenshot : null, uiTestsRequested = _uiTests, uiTestsCompleted,
                    previousLocalDay = new { date = localDate, tokens = localTokens, source = "account/usage/read.dailyUsageBuckets" },
-                   rollingActivity = (object)MonitorService.RollingActivityReport(rolling, state.Connection),
+                   rollingActivity = MonitorService.RollingActivityReport(rolling, state.Connection),
                    uiChecks = checks, diagnostics = diagnosticsDocument };
                 File.WriteAllText(output, System.Text.Json.JsonSerializer.Serialize(document, ProductInfo.Json), new UTF8Encoding(false));
             }

@@ -43,10 +43,9 @@ public sealed partial class MainWindow : Window, IDisposable
     if (window.WindowDurationMins == 10_080) return "7d";
     if (window.WindowDurationMins is long minutes && minutes > 0)
     {
-      long value = minutes;
-      if (value % 1_440 == 0) return $"{value / 1_440}d";
-      if (value % 60 == 0) return $"{value / 60}h";
-      return $"{value}m";
+      if (minutes % 1_440 == 0) return $"{minutes / 1_440}d";
+      if (minutes % 60 == 0) return $"{minutes / 60}h";
+      return $"{minutes}m";
     }
     return fallback;
   }
@@ -84,18 +83,18 @@ public sealed partial class MainWindow : Window, IDisposable
       };
     }
     var quotaObserved = selectedBucket == null
-      ? ((decimal?)null, false)
+      ? (null, false)
       : UsagePolicyMath.ObservedQuotaPoints(
           _service.State.History, snapshot.Account.AccountKey, selectedBucket.LimitId,
           _comparisonWindowKind, resolved.StartUtc, resolved.EndUtc);
-    var quotaOrigin = quotaObserved.Item1 is decimal
+    var quotaOrigin = quotaObserved.UsedPoints is decimal
       ? new DataOrigin
       {
-        Kind = quotaObserved.Item2 ? "Calculated from official snapshots" : "Incomplete",
+        Kind = quotaObserved.CompleteBoundaryCoverage ? "Calculated from official snapshots" : "Incomplete",
         Source = "account/rateLimits/read snapshots",
         CollectedAt = snapshot.CollectedAt,
         Formula = "sum nonnegative used-percent deltas independently within each official reset segment",
-        Note = quotaObserved.Item2 ? null : "بخشی از بازه پیش از نخستین نمونهٔ محلی قرار دارد؛ مقدار صفر فرض نشده است."
+        Note = quotaObserved.CompleteBoundaryCoverage ? null : "بخشی از بازه پیش از نخستین نمونهٔ محلی قرار دارد؛ مقدار صفر فرض نشده است."
       }
       : DataOrigin.Missing("window_observations", "برای مرزهای بازهٔ انتخابی سابقهٔ سهمیه کافی نیست.");
     var tokenObserved = UsagePolicyMath.CounterChange(
@@ -105,15 +104,15 @@ public sealed partial class MainWindow : Window, IDisposable
     var tokenLimit = RuleLimit(rules, UsageMetricKind.TotalTokens, null, null, selection);
     var costLimit = RuleLimit(rules, UsageMetricKind.ApiEquivalentUsd, null, null, selection);
     var quotaPoints = UsageComparisonCalculator.Measure(
-      UsageMetricKind.QuotaPercentagePointsConsumed, quotaObserved.Item1, quotaLimit, "pp",
-      quotaObserved.Item2, quotaOrigin, resolved);
+      UsageMetricKind.QuotaPercentagePointsConsumed, quotaObserved.UsedPoints, quotaLimit, "pp",
+      quotaObserved.CompleteBoundaryCoverage, quotaOrigin, resolved);
     MetricMeasurement tokenMeasure;
-    if (tokenObserved.Item1 is { } tokenMin && tokenObserved.Item2 is { } tokenMax)
+    if (tokenObserved.Delta is { } tokenMin && tokenObserved.MinimumDelta is { } tokenMax)
     {
-      decimal? tokenUsed = tokenObserved.Item3 ? tokenMin : null;
+      decimal? tokenUsed = tokenObserved.Exact ? tokenMin : null;
       tokenMeasure = UsageComparisonCalculator.Measure(
-        UsageMetricKind.TotalTokens, tokenUsed, tokenLimit, "tokens", tokenObserved.Item3,
-        tokenObserved.Item4, resolved) with
+        UsageMetricKind.TotalTokens, tokenUsed, tokenLimit, "tokens", tokenObserved.Exact,
+        tokenObserved.Origin, resolved) with
       {
         Minimum = tokenMin,
         Maximum = tokenMax,
@@ -126,7 +125,7 @@ public sealed partial class MainWindow : Window, IDisposable
       {
         Metric = UsageMetricKind.TotalTokens,
         Unit = "tokens",
-        Origin = tokenObserved.Item4
+        Origin = tokenObserved.Origin
       };
     var events = _service.State.RecentTokenEvents.Where(item =>
       item.AccountKey == snapshot.Account.AccountKey
@@ -158,7 +157,7 @@ public sealed partial class MainWindow : Window, IDisposable
       RemainingTime = resolved.ForecastEndUtc is { } forecastEnd
         && forecastEnd > resolved.EndUtc
         ? forecastEnd - resolved.EndUtc : null,
-      DataQuality = quotaObserved.Item2 && tokenObserved.Item3 && cost.Mode == CostCalculationMode.Exact
+      DataQuality = quotaObserved.CompleteBoundaryCoverage && tokenObserved.Exact && cost.Mode == CostCalculationMode.Exact
         ? "کامل برای رکوردهای موجود" : "ناقص؛ منشأ هر ردیف را بررسی کنید",
       LastReceivedAtUtc = snapshot.CollectedAt,
       Coverage = _service.State.EnforcementCoverage
@@ -190,11 +189,7 @@ public sealed partial class MainWindow : Window, IDisposable
     }
     stack.Children.Add(Button(
       "ثبت یا اصلاح دورهٔ تأییدشده",
-      () =>
-      {
-        BuildPlanEditorDialog(plan);
-        return;
-      },
+      () => BuildPlanEditorDialog(plan),
       "ثبت دورهٔ اشتراک بدون استنتاج از بازنشانی سهمیه"));
     return Surface(stack, 18);
   }

@@ -193,16 +193,16 @@ public sealed partial class MainWindow : Window, IDisposable
         var cards = outer.Children.Cast<Border>().ToArray();
         RateBucket? codex = snapshot.Buckets.SingleOrDefault(x => x.LimitId == "codex");
         if (codex is null) return;
-        var windows = new[] { ("primary", codex.Primary), ("secondary", codex.Secondary) };
-        var weekly = windows.FirstOrDefault(x => x.Item2?.WindowDurationMins == 10_080);
-        if (weekly.Item2 is null) return;
-        var five = windows.FirstOrDefault(x => x.Item2?.WindowDurationMins == 300);
-        int weeklyIndex = Array.FindIndex(cards, x => x.Uid == "quota-card/codex/" + weekly.Item1);
-        string fiveKind = five.Item2 is null ? "requested-5h" : five.Item1;
+        var windows = new[] { (Kind: "primary", Window: codex.Primary), (Kind: "secondary", Window: codex.Secondary) };
+        var weekly = windows.FirstOrDefault(x => x.Window?.WindowDurationMins == 10_080);
+        if (weekly.Window is null) return;
+        var five = windows.FirstOrDefault(x => x.Window?.WindowDurationMins == 300);
+        int weeklyIndex = Array.FindIndex(cards, x => x.Uid == "quota-card/codex/" + weekly.Kind);
+        string fiveKind = five.Window is null ? "requested-5h" : five.Kind;
         int fiveIndex = Array.FindIndex(cards, x => x.Uid == "quota-card/codex/" + fiveKind);
         if (weeklyIndex < 0 || fiveIndex != weeklyIndex + 1 || !cards[fiveIndex].IsVisible)
             throw new InvalidOperationException("Main weekly and five-hour quota cards are not adjacent and visible.");
-        if (five.Item2 is not null)
+        if (five.Window is not null)
         {
             if (outer.Children.Cast<Border>().Any(x => x.Uid == "quota-card/codex/requested-5h"))
                 throw new InvalidOperationException("A real five-hour source has a duplicate placeholder.");

@@ -259,7 +259,7 @@ public sealed partial class MainWindow : Window, IDisposable
 
         internal (LimitRule Rule, MetricMeasurement Measurement) Measure(LimitRule rule)
         {
-            return (rule, owner._service.MeasureRule(rule, snapshot, (MonitorState?)null, (PlanPeriod?)null));
+            return (rule, owner._service.MeasureRule(rule, snapshot, null, null));
         }
     }
     private sealed class PlanPeriodEditor

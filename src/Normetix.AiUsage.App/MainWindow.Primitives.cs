@@ -137,17 +137,17 @@ public sealed partial class MainWindow : Window, IDisposable
     private ToolTip OriginTooltip(DataOrigin origin)
     {
         var panel = new StackPanel { MaxWidth = 510, FlowDirection = FlowDirection.RightToLeft };
-        panel.Children.Add(Text("منشأ دقیق داده", 12F, true)); 
+        panel.Children.Add(Text("منشأ دقیق داده", 12, true)); 
         panel.Children.Add(Technical(origin.Kind, 12, true));
-        panel.Children.Add(Text("منبع", 11F, false, true));
-        panel.Children.Add(Technical(string.IsNullOrWhiteSpace(origin.Source) ? "Unavailable" : origin.Source, 11F));
-        panel.Children.Add(Text("زمان گردآوری؛ زمان محلی ویندوز", 11F, false, true));
-        panel.Children.Add(Technical(DateText(origin.CollectedAt), 11F));
-        panel.Children.Add(Text("فرمول", 11F, false, true));
-        panel.Children.Add(origin.Formula is null ? Text("محاسبه\u200Cای اعمال نشده یا فرمول در دسترس نیست.", 11F, muted: false) : Technical(origin.Formula, 11F));
-        panel.Children.Add(Text("سطح اطمینان برآورد", 11F, false, true));
-        panel.Children.Add(origin.Confidence is null ? Text("برای این مقدار، برآورد اطمینان ارائه نشده است.", 11F, muted: false) : Technical(origin.Confidence.Value.ToString("P1", System.Globalization.CultureInfo.InvariantCulture), 11F));
-        if (!string.IsNullOrWhiteSpace(origin.Note)) foreach (var item in origin.Note.Split('\n')) panel.Children.Add(item.StartsWith("Original provenance:", StringComparison.Ordinal) ? Technical(item, 11F) : Text(item, 11F, muted: false));
+        panel.Children.Add(Text("منبع", 11, false, true));
+        panel.Children.Add(Technical(string.IsNullOrWhiteSpace(origin.Source) ? "Unavailable" : origin.Source, 11));
+        panel.Children.Add(Text("زمان گردآوری؛ زمان محلی ویندوز", 11, false, true));
+        panel.Children.Add(Technical(DateText(origin.CollectedAt), 11));
+        panel.Children.Add(Text("فرمول", 11, false, true));
+        panel.Children.Add(origin.Formula is null ? Text("محاسبه\u200Cای اعمال نشده یا فرمول در دسترس نیست.", 11, muted: false) : Technical(origin.Formula, 11));
+        panel.Children.Add(Text("سطح اطمینان برآورد", 11, false, true));
+        panel.Children.Add(origin.Confidence is null ? Text("برای این مقدار، برآورد اطمینان ارائه نشده است.", 11, muted: false) : Technical(origin.Confidence.Value.ToString("P1", System.Globalization.CultureInfo.InvariantCulture), 11));
+        if (!string.IsNullOrWhiteSpace(origin.Note)) foreach (var item in origin.Note.Split('\n')) panel.Children.Add(item.StartsWith("Original provenance:", StringComparison.Ordinal) ? Technical(item, 11) : Text(item, 11, muted: false));
         return new ToolTip { Content = panel, Padding = new Thickness(13), Background = (Brush)FindResource("SurfaceBrush"), Foreground = (Brush)FindResource("TextBrush"), BorderBrush = (Brush)FindResource("BorderBrush"), BorderThickness = new Thickness(1), FlowDirection = FlowDirection.RightToLeft };
     }
 
