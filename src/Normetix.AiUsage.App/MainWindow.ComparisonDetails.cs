@@ -107,7 +107,7 @@ public sealed partial class MainWindow : Window, IDisposable
       UsageMetricKind.QuotaPercentagePointsConsumed, quotaObserved.UsedPoints, quotaLimit, "pp",
       quotaObserved.CompleteBoundaryCoverage, quotaOrigin, resolved);
     MetricMeasurement tokenMeasure;
-    if (tokenObserved.Delta is { } tokenMin && tokenObserved.MinimumDelta is { } tokenMax)
+    if (tokenObserved.Delta is { } tokenMin && tokenObserved.MaximumDelta is { } tokenMax)
     {
       decimal? tokenUsed = tokenObserved.Exact ? tokenMin : null;
       tokenMeasure = UsageComparisonCalculator.Measure(

@@ -43,12 +43,12 @@ public static class ReadableUsage
             localNow.Hour, 0, 0, localNow.Offset);
         var result = new List<ReadableHour>();
         var earliest = rows.Min(x => x.At);
-        for (var h = end;
-             h > earliest && result.Count < requestedHours; h = h.AddHours(-1))
+        for (var hourEnd = end;
+             hourEnd > earliest && result.Count < requestedHours; hourEnd = hourEnd.AddHours(-1))
         {
-            var start = h.AddHours(-1);
-            var table = RollingThreads(rows, start, h);
-            if (table.Count > 0) { result.Add(new ReadableHour(start, h, table)); }
+            var start = hourEnd.AddHours(-1);
+            var threadDeltas = RollingThreads(rows, start, hourEnd);
+            if (threadDeltas.Count > 0) { result.Add(new ReadableHour(start, hourEnd, threadDeltas)); }
         }
         return result.OrderBy(x => x.Start).ToArray();
     }
@@ -86,27 +86,27 @@ public static class ReadableUsage
                          x.TotalTokens < 0) ||
                 span.Zip(span.Skip(1)).Any(
                     pair =>
-                        pair.Item2.TotalTokens <
-                        pair.Item1.TotalTokens ||
-                        (pair.Item2.At - pair.Item1.At) >
+                        pair.Second.TotalTokens <
+                        pair.First.TotalTokens ||
+                        (pair.Second.At - pair.First.At) >
                             TimeSpan.FromMinutes(30))) { continue; }
-            long? value(DateTimeOffset boundary)
+            long? TokensAt(DateTimeOffset boundary)
             {
-                var at = span.LastOrDefault(x => x.At <= boundary);
-                var after = span.FirstOrDefault(x => x.At >= boundary);
-                if (at?.At == boundary) { return at.TotalTokens; }
-                if (after?.At == boundary) { return after.TotalTokens; }
-                return at is not null &&
-                       after is not null && at.TotalTokens ==
-                                                after.TotalTokens
-                           ? at.TotalTokens
+                var atOrBefore = span.LastOrDefault(x => x.At <= boundary);
+                var atOrAfter = span.FirstOrDefault(x => x.At >= boundary);
+                if (atOrBefore?.At == boundary) { return atOrBefore.TotalTokens; }
+                if (atOrAfter?.At == boundary) { return atOrAfter.TotalTokens; }
+                return atOrBefore is not null &&
+                       atOrAfter is not null && atOrBefore.TotalTokens ==
+                                                atOrAfter.TotalTokens
+                           ? atOrBefore.TotalTokens
                            : null;
-            };
-            var first = value(start);
-            var second = value(end);
-            if (first is not null && second is not null &&
-                second >=
-                first) result[group.Key] = second.Value - first.Value;
+            }
+            var startTokens = TokensAt(start);
+            var endTokens = TokensAt(end);
+            if (startTokens is not null && endTokens is not null &&
+                endTokens >=
+                startTokens) result[group.Key] = endTokens.Value - startTokens.Value;
         }
         return result;
     }
@@ -118,14 +118,14 @@ public static class ReadableUsage
         IReadOnlyList<ReadableHour> hours) {
         if (hours.Count == 0) return new RollingTokenActivity {
             Origin = DataOrigin.Missing(
-                                   $"Local counter history; proven hourly boundaries; local attributable coverage only",
+                                   "Local counter history; proven hourly boundaries; local attributable coverage only",
                                    "\u200Fهنوز ساعت کاملی با مرزهای قابل\u200Cاثبات ثبت نشده است؛ ساعت ناقص و دادهٔ مفقود صفر نیست.")};
         var total = hours.SelectMany(h => h.Threads.Values).Aggregate(
             System.Numerics.BigInteger.Zero,
             (sum, value) => sum + value);
         if (total > long.MaxValue) return new RollingTokenActivity {
             Origin =
-                DataOrigin.Missing($"Local counter history; proven hourly boundaries; local attributable coverage only",
+                DataOrigin.Missing("Local counter history; proven hourly boundaries; local attributable coverage only",
                                    "\u200Fجمع از دامنهٔ عددی معتبر بیشتر است.")};
         return new RollingTokenActivity {
             ReadableHours = hours.Count,
@@ -138,7 +138,7 @@ public static class ReadableUsage
             ThreadDeltas = hours.SelectMany(h => h.Threads)
                                 .GroupBy(x => x.Key)
                                 .ToDictionary(g => g.Key, g => g.Sum(x => x.Value)), Origin = DataOrigin.Local(
-                $"Local counter history; proven hourly boundaries; local attributable coverage only",
+                "Local counter history; proven hourly boundaries; local attributable coverage only",
                                                         hours[^1].End,
                 "\u200Fجمع ساعت\u200Cهای کامل قابل\u200Cشمارش در پوشش محلی؛ ساعت\u200Cهای مفقود کنار گذاشته شده\u200Cاند، نه صفر. مصرف کل حساب یا پوشش همهٔ گفت\u200Cوگوها نیست.")};
     }
@@ -168,12 +168,12 @@ public static class ConversationIdentity
             .Split('/',
                    '\\')
             .LastOrDefault();
-        var suffix = current.Id.Length > 12 ? current.Id[..12] : current.Id;
-        var day = current.CreatedAt
+        var shortId = current.Id.Length > 12 ? current.Id[..12] : current.Id;
+        var createdAt = current.CreatedAt
                          ?.ToLocalTime()
                          .ToString("yyyy-MM-dd HH:mm");
         return current with {
-            Title = string.Join(" — ", new[] { "Codex", project, day, suffix }
+            Title = string.Join(" — ", new[] { "Codex", project, createdAt, shortId }
                                            .Where(x => !string.IsNullOrWhiteSpace(x))),
             TitleQuality = string.IsNullOrWhiteSpace(project) ? "fallback"
                                                               : "derived"

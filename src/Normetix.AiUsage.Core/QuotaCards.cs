@@ -15,8 +15,8 @@ public static class QuotaCardLayout
         var slots = new List<QuotaCardSlot>();
         foreach (var bucket in buckets.OrderBy(bucket => bucket.LimitId == "codex" ? 0 : 1))
         {
-            var cards = new[] { ("primary", bucket.Primary), ("secondary", bucket.Secondary) }
-                .Where(item => item.Item2 is not null).Select(item => new QuotaCardSlot(bucket, item.Item1, item.Item2)).ToList();
+            var cards = new[] { (Kind: "primary", Window: bucket.Primary), (Kind: "secondary", Window: bucket.Secondary) }
+                .Where(item => item.Window is not null).Select(item => new QuotaCardSlot(bucket, item.Kind, item.Window)).ToList();
             if (bucket.LimitId == "codex")
             {
                 cards = cards.OrderBy(card => card.Window!.WindowDurationMins switch { 10_080 => 0, 300 => 1, _ => 2 }).ToList();

@@ -68,13 +68,13 @@ public static class SubscriptionAdvisor
             .ToArray();
         var codexRows = rows.Where(o => o.LimitId == "codex").ToArray();
         if (codexRows.Length == 0 || !Fresh(codexRows[^1].At, now)) return advice with { Rationale = "‏حفظ موقت پلن فعلی؛ مشاهدهٔ تازه و قابل مقایسه در این دوره ثبت نشده است." };
-        var kinds = new[] { ("primary", bucket.Primary), ("secondary", bucket.Secondary) }
-            .Where(w => w.Item2 is not null).ToArray();
+        var kinds = new[] { (Kind: "primary", Window: bucket.Primary), (Kind: "secondary", Window: bucket.Secondary) }
+            .Where(w => w.Window is not null).ToArray();
         var cycles = new List<Cycle>();
         var reliable = kinds.Length != 0;
         var materiallyInconsistent = false;
         var demand = 0d;
-        var fiveHourIsUnknown = false;
+        var hasCredibleDemandSample = false;
         foreach (var (kind, window) in kinds)
         {
             var windowRows = codexRows.Where(r => r.WindowKind == kind).ToArray();
@@ -94,8 +94,8 @@ public static class SubscriptionAdvisor
                 {
                     demand = Math.Max(demand, cycle.Peak);
                 }
-                fiveHourIsUnknown |= credibleActivePartial;
-                if (cycle.End > now && cycle.End.ToUnixTimeSeconds() == window.ResetsAt && cycle.Rows.Length >= 4 && cycle.Span >= TimeSpan.FromTicks(cycle.Duration.Ticks / 4) && !HasGap(cycle.Rows, GapLimit(cycle.Duration)) && cycle.Rows[^1].At is var gapLast && Fresh(gapLast, now) && cycle.Rows[^1].UsedPercent is { } usedNow && cycle.Rows[0].UsedPercent is { } usedStart)
+                hasCredibleDemandSample |= credibleActivePartial;
+                if (cycle.End > now && cycle.End.ToUnixTimeSeconds() == window.ResetsAt && cycle.Rows.Length >= 4 && cycle.Span >= TimeSpan.FromTicks(cycle.Duration.Ticks / 4) && !HasGap(cycle.Rows, GapLimit(cycle.Duration)) && cycle.Rows[^1].At is var lastAt && Fresh(lastAt, now) && cycle.Rows[^1].UsedPercent is { } usedNow && cycle.Rows[0].UsedPercent is { } usedStart)
                 {
                     var spanHours = cycle.Span.TotalHours;
                     var rate = (usedNow - usedStart) / spanHours;
@@ -104,7 +104,7 @@ public static class SubscriptionAdvisor
                 }
             }
             var count = segmentCycles.Count(c => c.End <= now && c.End - c.Duration >= period.StartUtc && c.CredibleWholeCycle);
-            reliable &= count >= 2 && windowRows[^1].At - windowRows[0].At >= TimeSpan.FromDays(7) && windowRows[0].At - period.StartUtc <= TimeSpan.FromHours(48) && windowRows.Select(r => DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(r.At, zone).DateTime)).Distinct().Count() >= 3 && !HasGap(windowRows.ToArray(), GapLimit(TimeSpan.FromMinutes(window.WindowDurationMins.Value)));
+            reliable &= count >= 2 && windowRows[^1].At - windowRows[0].At >= TimeSpan.FromDays(7) && windowRows[0].At - period.StartUtc <= TimeSpan.FromHours(48) && windowRows.Select(r => DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(r.At, zone).DateTime)).Distinct().Count() >= 3 && !HasGap(windowRows, GapLimit(TimeSpan.FromMinutes(window.WindowDurationMins.Value)));
         }
         if (cycles.Count == 0) return advice with { Rationale = "‏حفظ موقت پلن فعلی؛ دادهٔ سهمیه ناقص یا ناسازگار است." };
         var knownBucketIds = buckets.Select(b => b.LimitId).ToHashSet(StringComparer.Ordinal);
@@ -113,7 +113,7 @@ public static class SubscriptionAdvisor
         foreach (var additive in buckets.Where(b => b.LimitId != "codex"))
         {
             var specialModel = new[] { additive.ModelIdentity, additive.Primary?.ModelIdentity, additive.Secondary?.ModelIdentity }
-                .Where(i => i is not null).ToArray().Any(i => !string.IsNullOrWhiteSpace(i!.SourceField) && string.Equals(i.Name, "gpt-5.3-codex-spark", StringComparison.OrdinalIgnoreCase));
+                .Where(i => i is not null).Any(i => !string.IsNullOrWhiteSpace(i!.SourceField) && string.Equals(i.Name, "gpt-5.3-codex-spark", StringComparison.OrdinalIgnoreCase));
             var used = rows.Any(r => r.LimitId == additive.LimitId && r.UsedPercent is { } percent && percent > 0 && percent <= 100)
                 || additive.Primary?.UsedPercent is > 0 and <= 100
                 || additive.Secondary?.UsedPercent is > 0 and <= 100;
@@ -136,16 +136,16 @@ public static class SubscriptionAdvisor
             SufficientCoverage = reliable,
             Coverage = $"‏پوشش این دوره: {observedDays} روز مشاهده، {cycles.Count} چرخهٔ مستقل؛ نمونه‌های ثبت‌نشده بازسازی نمی‌شوند."
         };
-        if (!fiveHourIsUnknown && !reliable) return advice with { Rationale = "‏حفظ موقت پلن فعلی؛ نمونه‌های مستقل کافی در چرخه‌های این دوره برای پیشنهاد مصرف‌محور موجود نیست." };
+        if (!hasCredibleDemandSample && !reliable) return advice with { Rationale = "‏حفظ موقت پلن فعلی؛ نمونه‌های مستقل کافی در چرخه‌های این دوره برای پیشنهاد مصرف‌محور موجود نیست." };
         var candidate = Tiers.FirstOrDefault(t => t.Multiplier >= (requiresPro ? 5 : 1) && demand * tier.Value.Multiplier / t.Multiplier <= 80) is { Tier: not null } selected ? selected : Tiers[^1];
         if (candidate.Multiplier < tier.Value.Multiplier && !reliable) return advice with { Rationale = unknownUsage ? "‏حفظ موقت پلن فعلی؛ سبد جداگانهٔ دارای ظرفیت نامشخص مانع پیشنهاد کاهش پلن است." : "‏حفظ موقت پلن فعلی؛ پوشش پیوستهٔ کافی و پایان دست‌کم دو چرخه برای کاهش پلن ثبت نشده است." };
         if (candidate.Multiplier < tier.Value.Multiplier && advice.PeakPercent is { } observedPeak && observedPeak * tier.Value.Multiplier / candidate.Multiplier > 80)
         {
-            var safeCurrent = Tiers.FirstOrDefault(t => t.Multiplier >= candidate.Multiplier && t.Multiplier < tier.Value.Multiplier && observedPeak * tier.Value.Multiplier / t.Multiplier <= 80) is { Tier: not null } safe ? safe : default;
-            if (safeCurrent.Tier is null) return advice with { Rationale = "‏حفظ موقت پلن فعلی؛ فشار مصرف مشاهده‌شده مانع کاهش پلن است، اما برای افزایش پلن نمونه‌های بیشتری لازم است." };
-            candidate = safeCurrent;
+            var safeDowngrade = Tiers.FirstOrDefault(t => t.Multiplier >= candidate.Multiplier && t.Multiplier < tier.Value.Multiplier && observedPeak * tier.Value.Multiplier / t.Multiplier <= 80) is { Tier: not null } safe ? safe : default;
+            if (safeDowngrade.Tier is null) return advice with { Rationale = "‏حفظ موقت پلن فعلی؛ فشار مصرف مشاهده‌شده مانع کاهش پلن است، اما برای افزایش پلن نمونه‌های بیشتری لازم است." };
+            candidate = safeDowngrade;
         }
-        if (candidate.Multiplier > tier.Value.Multiplier && !fiveHourIsUnknown) return advice with { Rationale = "‏حفظ موقت پلن فعلی؛ نمونه‌های کافی برای تأیید فشار مصرف موجود نیست." };
+        if (candidate.Multiplier > tier.Value.Multiplier && !hasCredibleDemandSample) return advice with { Rationale = "‏حفظ موقت پلن فعلی؛ نمونه‌های کافی برای تأیید فشار مصرف موجود نیست." };
         var rationale = "‏برآورد از بیشترین فشار هر پنجره و روند قابل‌اتکا، با هدف ۲۰٪ ظرفیت آزاد؛ درصد چرخه‌ها با هم جمع نشده‌اند.";
         if (!reliable) rationale += " پوشش دوره ناقص است و این پیشنهاد موقت است.";
         if (requiresPro) rationale += " استفادهٔ ثبت‌شده از مدل اختصاصی، حفظ دسترسی پلن پرو را نیز لازم می‌کند؛ ظرفیت آن سبد جداگانه مقیاس نشده است.";

@@ -109,7 +109,7 @@ public static class UsagePolicyMath
         }
         return (used, complete);
     }
-    public static (long? Delta, long? MinimumDelta, bool Exact, DataOrigin Origin) CounterChange(IEnumerable<ActivityObservation> history, string accountKey, DateTimeOffset startUtc, DateTimeOffset endUtc)
+    public static (long? Delta, long? MaximumDelta, bool Exact, DataOrigin Origin) CounterChange(IEnumerable<ActivityObservation> history, string accountKey, DateTimeOffset startUtc, DateTimeOffset endUtc)
     {
         var points = history.Where(x => x.AccountKey == accountKey && x.At <= endUtc && x.LifetimeTokens is >= 0 && x.Origin.Kind is "Official live" or "Calculated from official snapshots" or "Stale").OrderBy(x => x.At).ToArray();
         var end = points.LastOrDefault(); var before = points.LastOrDefault(x => x.At <= startUtc); var after = points.FirstOrDefault(x => x.At >= startUtc);
@@ -142,27 +142,27 @@ public static class UsagePolicyMath
         // Only hard-stop members form policy groups. Warning rules remain visible on their own row.
         var hardRules = applicable.Where(rule => rule.IsHardStop).ToArray();
         var hardGroups = hardRules.GroupBy(rule => string.IsNullOrWhiteSpace(rule.GroupId) ? rule.Id : rule.GroupId).ToArray();
-        var triggeredGroups = new HashSet<string>(StringComparer.Ordinal); var groupInsufficient = new HashSet<string>(StringComparer.Ordinal);
+        var triggeredRuleIds = new HashSet<string>(StringComparer.Ordinal); var groupInsufficient = new HashSet<string>(StringComparer.Ordinal);
         foreach (var group in hardGroups)
         {
             var members = group.ToArray();
             // ANY remains independent for each member rule. ALL needs a complete set of reached or insufficient members before it is finalized.
             if (members[0].GroupMode == PolicyGroupMode.All)
             {
-                if (members.All(rule => reached.Contains(rule.Id))) foreach (var rule in members) triggeredGroups.Add(rule.Id);
+                if (members.All(rule => reached.Contains(rule.Id))) foreach (var rule in members) triggeredRuleIds.Add(rule.Id);
                 else if (members.All(rule => reached.Contains(rule.Id) || insufficient.Contains(rule.Id)) && members.Any(rule => insufficient.Contains(rule.Id)))
                     foreach (var rule in members.Where(rule => insufficient.Contains(rule.Id))) groupInsufficient.Add(rule.Id);
             }
             else
             {
-                var anyMembers = members.Where(rule => reached.Contains(rule.Id)).ToArray();
-                if (anyMembers.Length > 0) foreach (var rule in anyMembers) triggeredGroups.Add(rule.Id);
+                var reachedMembers = members.Where(rule => reached.Contains(rule.Id)).ToArray();
+                if (reachedMembers.Length > 0) foreach (var rule in reachedMembers) triggeredRuleIds.Add(rule.Id);
                 else foreach (var rule in members.Where(rule => insufficient.Contains(rule.Id))) groupInsufficient.Add(rule.Id);
             }
         }
         var activeOverrideRules = overrides.Where(x => x.IsActive(snapshot.AtUtc)).Select(x => x.RuleId).ToHashSet(StringComparer.Ordinal);
         var blockedRules = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var group in hardGroups.Where(group => group.Any(rule => triggeredGroups.Contains(rule.Id))))
+        foreach (var group in hardGroups.Where(group => group.Any(rule => triggeredRuleIds.Contains(rule.Id))))
         {
             var members = group.ToArray();
             // A completed ALL group is released by an active override on any member. ANY members still block independently.
@@ -171,13 +171,13 @@ public static class UsagePolicyMath
                 if (members.All(rule => !activeOverrideRules.Contains(rule.Id))) foreach (var rule in members) blockedRules.Add(rule.Id);
                 continue;
             }
-            foreach (var rule in members.Where(rule => triggeredGroups.Contains(rule.Id) && !activeOverrideRules.Contains(rule.Id))) blockedRules.Add(rule.Id);
+            foreach (var rule in members.Where(rule => triggeredRuleIds.Contains(rule.Id) && !activeOverrideRules.Contains(rule.Id))) blockedRules.Add(rule.Id);
         }
-        var overridden = triggeredGroups.Count > 0 && blockedRules.Count == 0 && groupInsufficient.Count == 0;
+        var overridden = triggeredRuleIds.Count > 0 && blockedRules.Count == 0 && groupInsufficient.Count == 0;
         var triggeringBlockedRules = hardRules.Where(rule => blockedRules.Contains(rule.Id)).ToArray();
-        if (triggeringBlockedRules.Length > 0) return new PolicyDecision { Kind = PolicyDecisionKind.Blocked, CanLaunch = false, PauseManagedQueue = true, InterruptCurrentManagedTurn = triggeringBlockedRules.Any(rule => rule.EnforcementAction is LimitAction.ImmediatelyInterruptCurrentManagedTurn or LimitAction.BlockNewWorkAndInterruptCurrentWork), ReachedRuleIds = blockedRules.ToArray(), WarningRuleIds = warned.ToArray(), DataInsufficientRuleIds = groupInsufficient.ToArray(), NewLatches = latches.Values.Where(x => triggeredGroups.Contains(x.RuleId)).ToArray(), Reason = "One or more hard-stop groups reached their threshold or preflight reserve." };
-        if (overridden) return new PolicyDecision { Kind = PolicyDecisionKind.OverrideActive, CanLaunch = true, ReachedRuleIds = triggeredGroups.ToArray(), WarningRuleIds = warned.ToArray(), DataInsufficientRuleIds = groupInsufficient.ToArray(), NewLatches = latches.Values.Where(x => triggeredGroups.Contains(x.RuleId)).ToArray(), Reason = "A deliberate active override prevents every triggered hard-stop group from blocking this task." };
-        if (groupInsufficient.Count > 0) return new PolicyDecision { Kind = PolicyDecisionKind.DataInsufficient, CanLaunch = false, PauseManagedQueue = true, WarningRuleIds = warned.ToArray(), DataInsufficientRuleIds = groupInsufficient.ToArray(), NewLatches = latches.Values.Where(x => triggeredGroups.Contains(x.RuleId)).ToArray(), Reason = "A potentially triggering hard-stop group lacks exact or explicitly approved conservative data." };
+        if (triggeringBlockedRules.Length > 0) return new PolicyDecision { Kind = PolicyDecisionKind.Blocked, CanLaunch = false, PauseManagedQueue = true, InterruptCurrentManagedTurn = triggeringBlockedRules.Any(rule => rule.EnforcementAction is LimitAction.ImmediatelyInterruptCurrentManagedTurn or LimitAction.BlockNewWorkAndInterruptCurrentWork), ReachedRuleIds = blockedRules.ToArray(), WarningRuleIds = warned.ToArray(), DataInsufficientRuleIds = groupInsufficient.ToArray(), NewLatches = latches.Values.Where(x => triggeredRuleIds.Contains(x.RuleId)).ToArray(), Reason = "One or more hard-stop groups reached their threshold or preflight reserve." };
+        if (overridden) return new PolicyDecision { Kind = PolicyDecisionKind.OverrideActive, CanLaunch = true, ReachedRuleIds = triggeredRuleIds.ToArray(), WarningRuleIds = warned.ToArray(), DataInsufficientRuleIds = groupInsufficient.ToArray(), NewLatches = latches.Values.Where(x => triggeredRuleIds.Contains(x.RuleId)).ToArray(), Reason = "A deliberate active override prevents every triggered hard-stop group from blocking this task." };
+        if (groupInsufficient.Count > 0) return new PolicyDecision { Kind = PolicyDecisionKind.DataInsufficient, CanLaunch = false, PauseManagedQueue = true, WarningRuleIds = warned.ToArray(), DataInsufficientRuleIds = groupInsufficient.ToArray(), NewLatches = latches.Values.Where(x => triggeredRuleIds.Contains(x.RuleId)).ToArray(), Reason = "A potentially triggering hard-stop group lacks exact or explicitly approved conservative data." };
         if (warned.Count > 0 || reached.Count > 0)
             return new PolicyDecision { Kind = PolicyDecisionKind.AllowedWithWarning, CanLaunch = true, ReachedRuleIds = reached.ToArray(), WarningRuleIds = warned.ToArray(), NewLatches = [], Reason = "Only warning rules or an incomplete ALL group were reached." };
         return new PolicyDecision { Kind = PolicyDecisionKind.Allowed, CanLaunch = true, Reason = "All covered rules are below their reserve and warning thresholds." };
