@@ -6,7 +6,7 @@ public sealed record TokenAllocation
     public decimal CachedInputShare { get; init; }
     public decimal CacheWriteShare { get; init; }
     public decimal OutputShare { get; init; } = 0.5m;
-    public decimal Sum => (((InputShare + CachedInputShare) + CacheWriteShare) + OutputShare);
+    public decimal Sum => InputShare + CachedInputShare + CacheWriteShare + OutputShare;
 }
 
 public sealed record CostBreakdown
@@ -20,7 +20,7 @@ public sealed record CostBreakdown
     public CostCalculationMode Mode { get; init; }
     public string Assumptions { get; init; } = "";
     public DataOrigin Origin { get; init; } = new DataOrigin();
-    public bool CanEnforceExactDollarLimit => (Mode == CostCalculationMode.Exact && ApiEquivalentCost.HasValue && ApiEquivalentCost >= 0m);
+    public bool CanEnforceExactDollarLimit => Mode == CostCalculationMode.Exact && ApiEquivalentCost.HasValue && ApiEquivalentCost >= 0m;
 }
 
 public sealed record MetricMeasurement

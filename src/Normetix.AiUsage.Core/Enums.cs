@@ -32,7 +32,6 @@ public enum UsageIntervalKind
     CustomRecurring
 }
 
-// Member 0 only warns: LimitRule.IsHardStop is EnforcementAction != default.
 public enum LimitAction
 {
     WarningOnly,

@@ -31,7 +31,7 @@ public sealed record LimitRule
     public decimal? MaximumPossibleOvershoot{get;init;}
     public bool AllowEstimatedHardStop{get;init;}
     public DataOrigin Origin{get;init;}=new();
-    public bool IsHardStop=>EnforcementAction!=default(LimitAction);
+    public bool IsHardStop=>EnforcementAction!=LimitAction.WarningOnly;
     public bool IsActiveAt(DateTimeOffset at)
     {
         if(!Enabled)return false; return Period.Kind!=UsageIntervalKind.CustomFixed || (at>=Period.CustomStartUtc && at<Period.CustomEndUtc);

@@ -9,5 +9,5 @@ public sealed record ReadableHour(
     DateTimeOffset End,
     IReadOnlyDictionary<string, long> Threads)
 {
-    public long Tokens => Threads.Values.Aggregate(0L, (sum, value) => checked(sum + value));
+    public long Tokens => Threads.Values.Sum();
 }

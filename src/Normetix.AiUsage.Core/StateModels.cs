@@ -4,7 +4,7 @@ public sealed record MonitorState
 {
     public DurableStorageHealth StorageHealth { get; init; } =
         new("", "", "disabled", null, "memory only");
-    public ConnectionState Connection { get; init; } = new();
+    public ConnectionState Connection { get; init; }
     public AccountSnapshot? Snapshot { get; init; }
     public IReadOnlyList<ThreadInfo> Threads { get; init; } = Array.Empty<ThreadInfo>();
     public IReadOnlyList<ModelCatalogEntry> ModelCatalog { get; init; } = Array.Empty<ModelCatalogEntry>();

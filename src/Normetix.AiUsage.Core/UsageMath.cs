@@ -80,7 +80,7 @@ public static class UsageMath
         // official counter; conflicting duplicate instants are rejected.
         var groups = ordered
             .Where(static x => x.Origin.Kind == "Official live" &&
-                               x.LifetimeTokens is { } epochTokens && epochTokens >= 0)
+                               x.LifetimeTokens is >= 0)
             .GroupBy(static x => x.At)
             .ToArray();
         if (groups.Any(static group =>
@@ -653,7 +653,7 @@ public static class UsageMath
     public static string ArchiveDirectoryName(string version, DateTimeOffset at)
     {
         if (!IsSemanticVersion(version)) throw new FormatException("A valid previous product version is required.");
-        return $"Normetix-Ai_Usage_v{version}_{at.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture)}";
+        return $"{ProductInfo.BaseName}_v{version}_{at.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture)}";
     }
 
     public static string FileSha256(string path)

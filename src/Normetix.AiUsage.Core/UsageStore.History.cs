@@ -156,7 +156,7 @@ WHERE r.account_key=$account AND r.attribution_eligible=1 AND r.observed_delta I
             throw new ArgumentException("A plan period requires ordered UTC boundaries.", nameof(period));
         if (period.ClosedAtUtc is { } closed && closed < period.StartUtc)
             throw new ArgumentException("A plan period cannot close before it starts.", nameof(period));
-        if (period.PlanMultiplier is < 0m or < 0m || period.SubscriptionPrice is < 0m)
+        if (period.PlanMultiplier is < 0m || period.SubscriptionPrice is < 0m)
             throw new ArgumentOutOfRangeException(nameof(period), "Plan decimals must be nonnegative.");
         var clean = ProtectPlanPeriod(period); var active = clean.IsActiveAt(Clock());
         Write(connection =>

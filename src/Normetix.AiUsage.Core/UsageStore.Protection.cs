@@ -193,15 +193,14 @@ public sealed partial class UsageStore
     private static LimitWindow? ProtectWindow(LimitWindow? window)
     {
         if (window is null) return null;
-        var protectedWindow = window with {
+        return window with {
         UsedPercent = window.UsedPercent is { } value && double.IsFinite(value) && value >= 0 ? value : null,
         WindowDurationMins = window.WindowDurationMins > 0 ? window.WindowDurationMins : null,
-        ResetsAt = CountdownIsValid(window.ResetsAt) ? window.ResetsAt : null };
-        return protectedWindow;
+        ResetsAt = IsValidResetTimestamp(window.ResetsAt) ? window.ResetsAt : null };
     }
     private static AccountSnapshot ProtectSnapshot(AccountSnapshot snapshot)
     {
-        var protectedSnapshot = snapshot with
+        return snapshot with
         {
             Account = snapshot.Account with
             {
@@ -243,7 +242,6 @@ public sealed partial class UsageStore
             .ToArray() ?? [],
         CodexVersion = Metadata(snapshot.CodexVersion, 128)
         };
-        return protectedSnapshot;
     }
 
     private static ThreadInfo ProtectThread(ThreadInfo thread)
@@ -331,7 +329,7 @@ public sealed partial class UsageStore
             ("$account", accountKey), ("$thread", thread.Id), ("$at", at.UtcTicks), ("$total", currentTotal), ("$delta", delta), ("$eligible", eligible ? 1 : 0), ("$origin", JsonSerializer.Serialize(origin, ProductInfo.Json)));
     }
 
-    private static bool CountdownIsValid(long? resetsAt) => resetsAt is > 0 and < 32_503_680_000;
+    private static bool IsValidResetTimestamp(long? resetsAt) => resetsAt is > 0 and < 32_503_680_000;
 
     internal static long? MaximumKnown(long? first, long? second)
     {

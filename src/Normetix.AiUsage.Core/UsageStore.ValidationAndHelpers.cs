@@ -11,7 +11,7 @@ public sealed partial class UsageStore
 {
     private static void ValidateOwnership(SqliteConnection connection, int version, int owner)
     {
-        if (owner is not (0 or 1396787541)) throw new InvalidDataException("The database belongs to another application; it was not changed.");
+        if (owner is not (0 or ApplicationId)) throw new InvalidDataException("The database belongs to another application; it was not changed.");
         var tables = Convert.ToInt64(Scalar(connection, null, "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%';")!, CultureInfo.InvariantCulture);
         if (version == 0 && tables != 0) throw new InvalidDataException("An unrecognized local database was found; it was not changed.");
         if (version > 0 && Convert.ToInt64(Scalar(connection, null, "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name IN ('settings','snapshots','window_observations','threads','schedules');")!, CultureInfo.InvariantCulture) != 5) throw new InvalidDataException("The local database schema is not recognized; it was not changed.");
@@ -28,7 +28,7 @@ public sealed partial class UsageStore
     private static void ValidateSchema(SqliteConnection connection, SqliteTransaction? transaction = null)
     {
         var version = Convert.ToInt32(Scalar(connection, transaction, "PRAGMA user_version;")!, CultureInfo.InvariantCulture);
-        if (version != 3) throw new InvalidDataException("The migrated local database version is not correct.");
+        if (version != CurrentSchemaVersion) throw new InvalidDataException("The migrated local database version is not correct.");
         ValidateSchemaForVersion(connection, transaction, version);
         foreach (var table in new[] { "plan_periods", "token_events", "pricing_profiles", "cost_events", "limit_rules", "limit_events", "managed_jobs", "policy_latches", "usage_overrides", "data_gaps", "source_coverage" })
         {
@@ -63,9 +63,9 @@ public sealed partial class UsageStore
 
     private static void ValidateDecimalColumns(SqliteConnection connection, SqliteTransaction? transaction)
     {
-        foreach (var column in new[] { ("plan_periods", "plan_multiplier_text"), ("plan_periods", "subscription_price_text"), ("pricing_profiles", "input_rate_text"), ("pricing_profiles", "cached_input_rate_text"), ("pricing_profiles", "cache_write_rate_text"), ("pricing_profiles", "output_rate_text"), ("pricing_profiles", "long_input_rate_text"), ("pricing_profiles", "long_cached_input_rate_text"), ("pricing_profiles", "long_cache_write_rate_text"), ("pricing_profiles", "long_output_rate_text"), ("cost_events", "amount_text"), ("cost_events", "input_cost_text"), ("cost_events", "cached_input_cost_text"), ("cost_events", "cache_write_cost_text"), ("cost_events", "output_cost_text"), ("cost_events", "tool_cost_text"), ("cost_events", "api_equivalent_cost_text"), ("limit_rules", "threshold_text"), ("limit_rules", "preflight_reserve_text"), ("limit_rules", "maximum_output_allowance_text"), ("limit_rules", "minimum_remaining_budget_text"), ("limit_rules", "maximum_possible_overshoot_text"), ("limit_events", "metric_value_text"), ("limit_events", "threshold_text"), ("managed_jobs", "reserved_amount_text"), ("policy_latches", "metric_value_text"), ("policy_latches", "threshold_text") })
+        foreach (var (table, column) in new[] { ("plan_periods", "plan_multiplier_text"), ("plan_periods", "subscription_price_text"), ("pricing_profiles", "input_rate_text"), ("pricing_profiles", "cached_input_rate_text"), ("pricing_profiles", "cache_write_rate_text"), ("pricing_profiles", "output_rate_text"), ("pricing_profiles", "long_input_rate_text"), ("pricing_profiles", "long_cached_input_rate_text"), ("pricing_profiles", "long_cache_write_rate_text"), ("pricing_profiles", "long_output_rate_text"), ("cost_events", "amount_text"), ("cost_events", "input_cost_text"), ("cost_events", "cached_input_cost_text"), ("cost_events", "cache_write_cost_text"), ("cost_events", "output_cost_text"), ("cost_events", "tool_cost_text"), ("cost_events", "api_equivalent_cost_text"), ("limit_rules", "threshold_text"), ("limit_rules", "preflight_reserve_text"), ("limit_rules", "maximum_output_allowance_text"), ("limit_rules", "minimum_remaining_budget_text"), ("limit_rules", "maximum_possible_overshoot_text"), ("limit_events", "metric_value_text"), ("limit_events", "threshold_text"), ("managed_jobs", "reserved_amount_text"), ("policy_latches", "metric_value_text"), ("policy_latches", "threshold_text") })
         {
-            using var command = Command(connection, transaction, $"SELECT {column.Item2} FROM {column.Item1} WHERE {column.Item2} IS NOT NULL;");
+            using var command = Command(connection, transaction, $"SELECT {column} FROM {table} WHERE {column} IS NOT NULL;");
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {
@@ -206,7 +206,6 @@ public sealed partial class UsageStore
     private static TokenUsageEvent ProtectTokenEvent(TokenUsageEvent usage)
     {
         if (usage.TimestampUtc == default) throw new ArgumentException("A token event requires a receipt timestamp.", nameof(usage));
-        var accountKey = usage.AccountKey;
         var jobId = OptionalLocalId(usage.ManagedJobId);
         var threadId = OptionalLocalId(usage.ThreadId);
         var turnId = OptionalLocalId(usage.TurnId);
@@ -226,7 +225,6 @@ public sealed partial class UsageStore
             .GroupBy(static item => item.Key, StringComparer.Ordinal).ToDictionary(static group => group.Key, static group => group.Last().Value, StringComparer.Ordinal);
         var protectedUsage = usage with
         {
-            AccountKey = accountKey,
             ManagedJobId = jobId,
             ThreadId = threadId,
             TurnId = turnId,
