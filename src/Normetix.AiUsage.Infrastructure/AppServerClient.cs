@@ -30,11 +30,11 @@ public static class TurnStates
 /// <summary>`codex app-server` over stdio: JSON-RPC 2.0, one JSON object per line.</summary>
 internal sealed class AppServerClient : IAsyncDisposable
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(60);
     private readonly Process _process;
     private readonly ConcurrentDictionary<long, TaskCompletionSource<JsonElement>> _pending = new();
     private readonly SemaphoreSlim _writeLock = new(1, 1);
-    private readonly Task _reader;
+    private readonly Task _readLoop;
     private long _nextId;
 
     private AppServerClient(Process process, string path)
@@ -43,7 +43,7 @@ internal sealed class AppServerClient : IAsyncDisposable
         CodexPath = path;
         _process.ErrorDataReceived += (_, _) => { };
         _process.BeginErrorReadLine();
-        _reader = Task.Run(ReadLoopAsync);
+        _readLoop = Task.Run(ReadLoopAsync);
     }
 
     public string CodexPath { get; }
@@ -99,7 +99,7 @@ internal sealed class AppServerClient : IAsyncDisposable
         {
             if (_process.HasExited) throw new RpcFailure("app_server_exited", method);
             await SendAsync(new { jsonrpc = "2.0", id, method, @params = parameters ?? new { } }, cancellationToken);
-            return await completion.Task.WaitAsync(Timeout, cancellationToken);
+            return await completion.Task.WaitAsync(RequestTimeout, cancellationToken);
         }
         catch (TimeoutException) { throw new RpcFailure("timeout", method); }
         finally { _pending.TryRemove(id, out _); }
@@ -151,7 +151,7 @@ internal sealed class AppServerClient : IAsyncDisposable
             if (!_process.WaitForExit(2_000)) _process.Kill(entireProcessTree: true);
         }
         catch (InvalidOperationException) { }
-        await _reader.WaitAsync(TimeSpan.FromSeconds(5)).ContinueWith(_ => { });
+        await _readLoop.WaitAsync(TimeSpan.FromSeconds(5)).ContinueWith(_ => { });
         _process.Dispose();
         _writeLock.Dispose();
     }

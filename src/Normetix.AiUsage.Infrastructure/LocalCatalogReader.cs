@@ -245,9 +245,9 @@ FROM distinct_turns GROUP BY thread_id
             }
         }
 
-        var history = Columns(connection, "automation_runs", ct);
-        if (history.Count == 0) return;
-        if (!Has(history, "thread_id", "TEXT") || !Has(history, "automation_id", "TEXT") || !Has(history, "status", "TEXT")) { notes.Add("\u200Fساختار پیوند اجرای زمان\u200cبندی شناخته\u200cشده نیست؛ انتساب اجرا انجام نشد."); return; }
+        var runColumns = Columns(connection, "automation_runs", ct);
+        if (runColumns.Count == 0) return;
+        if (!Has(runColumns, "thread_id", "TEXT") || !Has(runColumns, "automation_id", "TEXT") || !Has(runColumns, "status", "TEXT")) { notes.Add("\u200Fساختار پیوند اجرای زمان\u200cبندی شناخته\u200cشده نیست؛ انتساب اجرا انجام نشد."); return; }
         using var runCommand = Query(connection, $"SELECT automation_id,thread_id,status FROM automation_runs ORDER BY automation_id,thread_id LIMIT {MaximumCatalogRows + 1}", ct);
         using var runReader = runCommand.ExecuteReader();
         int readRuns = 0;
@@ -300,12 +300,12 @@ FROM distinct_turns GROUP BY thread_id
         }
     }
 
-    private static void MergeSchedule(Dictionary<string, ScheduleMetadata> schedules, ScheduleMetadata row, bool manifest)
+    private static void MergeSchedule(Dictionary<string, ScheduleMetadata> schedules, ScheduleMetadata row, bool fromManifest)
     {
         if (!schedules.TryGetValue(row.Id, out var old)) { schedules[row.Id] = row; return; }
         var rowIsNewer = row.UpdatedAt is not null && (old.UpdatedAt is null || row.UpdatedAt.Value > old.UpdatedAt.Value);
-        if (!manifest && !rowIsNewer) return;
-        if (manifest && row.UpdatedAt is not null && old.UpdatedAt is not null && row.UpdatedAt.Value < old.UpdatedAt.Value)
+        if (!fromManifest && !rowIsNewer) return;
+        if (fromManifest && row.UpdatedAt is not null && old.UpdatedAt is not null && row.UpdatedAt.Value < old.UpdatedAt.Value)
         {
             schedules[row.Id] = new ScheduleMetadata { Id = old.Id, Title = old.Title, Status = old.Status, Recurrence = old.Recurrence, Model = old.Model, PreviousRun = old.PreviousRun, NextRun = old.NextRun, Project = old.Project, Destination = old.Destination, UpdatedAt = old.UpdatedAt, Kind = old.Kind ?? row.Kind, TargetThreadId = old.TargetThreadId ?? row.TargetThreadId, IsManifestNewer = old.IsManifestNewer };
             return;
@@ -324,7 +324,7 @@ FROM distinct_turns GROUP BY thread_id
             Kind = row.Kind ?? old.Kind,
             TargetThreadId = row.TargetThreadId ?? old.TargetThreadId,
             UpdatedAt = rowIsNewer ? row.UpdatedAt : old.UpdatedAt,
-            IsManifestNewer = old.IsManifestNewer || (manifest && rowIsNewer)
+            IsManifestNewer = old.IsManifestNewer || (fromManifest && rowIsNewer)
         };
     }
 
@@ -371,7 +371,7 @@ FROM distinct_turns GROUP BY thread_id
     private static string Parameters(int count) => string.Join(',', Enumerable.Range(0, count).Select(i => "@id" + i));
     private static void AddIds(SqliteCommand command, IReadOnlyList<string> ids) { for (int i = 0; i < ids.Count; i++) command.Parameters.AddWithValue("@id" + i, ids[i]); }
 
-    private static string? Text(SqliteDataReader reader, int ordinal, int maximumLength = 16 * 1024)
+    private static string? Text(SqliteDataReader reader, int ordinal, int maximumLength = MaximumMetadataLength)
         => reader.GetValue(ordinal) is string text && !string.IsNullOrWhiteSpace(text) && text.Length <= maximumLength ? text : null;
     private static long? NonnegativeInteger(SqliteDataReader reader, int ordinal)
         => reader.GetValue(ordinal) is long value && value >= 0 ? value : null;

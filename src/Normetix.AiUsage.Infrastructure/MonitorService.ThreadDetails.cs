@@ -34,7 +34,7 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
             var loaded = new Dictionary<string, TurnInfo>(StringComparer.Ordinal);
             string? cursor = null;
             var cursors = new HashSet<string>(StringComparer.Ordinal);
-            var cursorIntegrity = false;
+            var turnsTruncated = false;
             for (var page = 0; page < 50; page++)
             {
                 stage = "thread/turns/list";
@@ -45,11 +45,11 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                 if (cursor is null) break;
                 if (!cursors.Add(cursor) || page == 49)
                 {
-                    cursorIntegrity = true;
+                    turnsTruncated = true;
                     break;
                 }
             }
-            var updated = local with { TurnCount = cursorIntegrity ? local.TurnCount : loaded.Count };
+            var updated = local with { TurnCount = turnsTruncated ? local.TurnCount : loaded.Count };
             if (UsageParser.Text(thread, "id") == threadId)
             {
                 var official = UsageParser.Text(thread, "name");
@@ -61,7 +61,7 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                     ThreadSource = threadSource is null ? local.ThreadSource : ThreadSources.Classify(threadSource)
                 };
             }
-            if (!cursorIntegrity && loaded.Count > 0)
+            if (!turnsTruncated && loaded.Count > 0)
             {
                 var completeTurns = loaded.Values.Where(turn => turn.Status != TurnStates.InProgress).ToArray();
                 if (completeTurns.Length == loaded.Count)
@@ -105,7 +105,7 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
             {
                 Thread = updated,
                 Turns = loaded.Values.OrderByDescending(turn => turn.StartedAt).ToList(),
-                HasMoreTurns = cursorIntegrity,
+                HasMoreTurns = turnsTruncated,
                 Note = "\u200Fمتن ورودی و خروجی نوبت\u200Cها خوانده یا ذخیره نمی\u200Cشود. نبود توکن هر نوبت به معنی مصرف صفر نیست."
             };
         }
