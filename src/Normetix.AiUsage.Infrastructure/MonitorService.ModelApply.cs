@@ -209,13 +209,11 @@ public sealed partial class MonitorService : IMonitorService, IAsyncDisposable
                     Origin = readThread.Tokens?.Origin ?? new DataOrigin { Kind = "Estimated", Source = "thread/read" } });
             }
 
-            var threadId = request.ThreadId;
-            var updated = readThread;
-            if (_state.Threads.Any(item => item.Id == threadId))
+            if (_state.Threads.Any(item => item.Id == request.ThreadId))
             {
                 _state = _state with
                 {
-                    Threads = _state.Threads.Select(item => item.Id == threadId ? updated : item).ToArray(),
+                    Threads = _state.Threads.Select(item => item.Id == request.ThreadId ? readThread : item).ToArray(),
                 };
             }
 

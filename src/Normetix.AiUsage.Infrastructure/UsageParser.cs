@@ -9,10 +9,10 @@ public static class UsageParser {
  public static JsonElement Child(JsonElement value,string key)=>value.ValueKind==JsonValueKind.Object && value.TryGetProperty(key,out var v)?v:default;
  public static DateTimeOffset? Timestamp(long? value) { try { return value is null?null:DateTimeOffset.FromUnixTimeSeconds(value.Value); } catch(ArgumentOutOfRangeException) { return null; } }
  public static AccountInfo Account(JsonElement response,string salt,DateTimeOffset at) {
-  var a=Child(response,"account"); var type=Text(a,"type");
-  if(a.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null || type!="chatgpt") throw new RpcFailure("authentication",null);
-  var email=Text(a,"email"); if(string.IsNullOrWhiteSpace(email)||!email.Contains('@')) throw new RpcFailure("account_identity_unavailable",null);
-  return new(){AuthType=type!,MaskedEmail=Privacy.MaskEmail(email),PlanType=Text(a,"planType"),AccountKey=Privacy.AccountKey(email,salt),Origin=DataOrigin.Official("account/read",at)};
+  var account=Child(response,"account"); var type=Text(account,"type");
+  if(account.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null || type!="chatgpt") throw new RpcFailure("authentication",null);
+  var email=Text(account,"email"); if(string.IsNullOrWhiteSpace(email)||!email.Contains('@')) throw new RpcFailure("account_identity_unavailable",null);
+  return new(){AuthType=type!,MaskedEmail=Privacy.MaskEmail(email),PlanType=Text(account,"planType"),AccountKey=Privacy.AccountKey(email,salt),Origin=DataOrigin.Official("account/read",at)};
  }
  public static IReadOnlyList<RateBucket> Buckets(JsonElement response,DateTimeOffset at) {
   var buckets=new Dictionary<string,RateBucket>(StringComparer.Ordinal); var byLimit=Child(response,"rateLimitsByLimitId");
@@ -25,11 +25,10 @@ public static class UsageParser {
  static RateBucket Bucket(JsonElement value,string id,DateTimeOffset at) {
   var credits=Child(value,"credits"); var balance=Text(credits,"balance");
   if(balance is not null && (!decimal.TryParse(balance,NumberStyles.Number,CultureInfo.InvariantCulture,out var amount)||amount<0)) balance=null;
-  var result=new RateBucket{LimitId=id,LimitName=Privacy.Sanitize(Text(value,"limitName")),PlanType=Text(value,"planType"),ModelIdentity=QuotaModel(value),Primary=Window(Child(value,"primary")),Secondary=Window(Child(value,"secondary")),
+  return new RateBucket{LimitId=id,LimitName=Privacy.Sanitize(Text(value,"limitName")),PlanType=Text(value,"planType"),ModelIdentity=QuotaModel(value),Primary=Window(Child(value,"primary")),Secondary=Window(Child(value,"secondary")),
    Credits=credits.ValueKind==JsonValueKind.Object?new(){HasCredits=Boolean(credits,"hasCredits"),Unlimited=Boolean(credits,"unlimited"),Balance=balance}:null,ReachedType=Text(value,"rateLimitReachedType"),Origin=DataOrigin.Official("account/rateLimits/read",at)};
-  return result;
  }
- static LimitWindow? Window(JsonElement value)=>value.ValueKind!=JsonValueKind.Object?null:new(){UsedPercent=(Number(value,"usedPercent") is < 0 ? (double?)null : Number(value,"usedPercent")),WindowDurationMins=(Integer(value,"windowDurationMins") is <= 0 ? (long?)null : Integer(value,"windowDurationMins")),ResetsAt=(Integer(value,"resetsAt") is {} reset && Timestamp(reset) is null ? (long?)null : Integer(value,"resetsAt")),ModelIdentity=QuotaModel(value)};
+ static LimitWindow? Window(JsonElement value)=>value.ValueKind!=JsonValueKind.Object?null:new(){UsedPercent=(Number(value,"usedPercent") is < 0 ? null : Number(value,"usedPercent")),WindowDurationMins=(Integer(value,"windowDurationMins") is <= 0 ? null : Integer(value,"windowDurationMins")),ResetsAt=(Integer(value,"resetsAt") is {} reset && Timestamp(reset) is null ? null : Integer(value,"resetsAt")),ModelIdentity=QuotaModel(value)};
  static QuotaModelIdentity? QuotaModel(JsonElement value) {
   if(value.ValueKind!=JsonValueKind.Object) return null;
   var exactKeys=new[]{"model","model_id","modelId"}.Where(key=>value.TryGetProperty(key,out var raw)&&raw.ValueKind!=JsonValueKind.Null).ToArray();
@@ -38,8 +37,8 @@ public static class UsageParser {
   return named.Length==0?null:new(){Name=named.Select(pair=>pair.Name).Distinct(StringComparer.Ordinal).Count()==1?named[0].Name:null,SourceField=string.Join(", ",named.Select(pair=>pair.Key))};
  }
  public static long? ResetCredits(JsonElement response)=>Integer(Child(response,"rateLimitResetCredits"),"availableCount") is >=0 and var n ? n : null;
- public static ActivitySummary Activity(JsonElement response,DateTimeOffset at) { var s=Child(response,"summary"); if(s.ValueKind!=JsonValueKind.Object) return new(){Origin=DataOrigin.Missing("account/usage/read","\u200Fخلاصهٔ فعالیت در پاسخ موجود نیست.")};
-  return new(){LifetimeTokens=Nonnegative(s,"lifetimeTokens"),PeakDailyTokens=Nonnegative(s,"peakDailyTokens"),LongestRunningTurnSec=Nonnegative(s,"longestRunningTurnSec"),CurrentStreakDays=Nonnegative(s,"currentStreakDays"),LongestStreakDays=Nonnegative(s,"longestStreakDays"),Origin=DataOrigin.Official("account/usage/read",at)}; }
+ public static ActivitySummary Activity(JsonElement response,DateTimeOffset at) { var summary=Child(response,"summary"); if(summary.ValueKind!=JsonValueKind.Object) return new(){Origin=DataOrigin.Missing("account/usage/read","\u200Fخلاصهٔ فعالیت در پاسخ موجود نیست.")};
+  return new(){LifetimeTokens=Nonnegative(summary,"lifetimeTokens"),PeakDailyTokens=Nonnegative(summary,"peakDailyTokens"),LongestRunningTurnSec=Nonnegative(summary,"longestRunningTurnSec"),CurrentStreakDays=Nonnegative(summary,"currentStreakDays"),LongestStreakDays=Nonnegative(summary,"longestStreakDays"),Origin=DataOrigin.Official("account/usage/read",at)}; }
  static long? Nonnegative(JsonElement value,string key)=>Integer(value,key) is >=0 and var n ? n : null;
  /// <summary>سریال‌های روزانه باید تقویمی و یکتا باشند تا جمع نوار ثبت تغییری نکند.</summary>
  public static IReadOnlyList<DailyTokenBucket>? Daily(JsonElement response) {
@@ -54,7 +53,7 @@ public static class UsageParser {
  static string ProtocolThreadSource(JsonElement value)=>ThreadSources.Classify(Text(value,"threadSource"));
  static string Source(JsonElement value)=>value.ValueKind==JsonValueKind.String?value.GetString()!:value.ValueKind==JsonValueKind.Object&&(value.TryGetProperty("subAgent",out _)||value.TryGetProperty("sub_agent",out _))?"subAgent":"unknown";
  public static IReadOnlyList<TurnInfo> Turns(JsonElement response,DateTimeOffset at) { var data=Child(response,"data"); if(data.ValueKind!=JsonValueKind.Array) throw new RpcFailure("missing_turns",null); var result=new List<TurnInfo>();
-  foreach(var t in data.EnumerateArray()) { var id=Text(t,"id"); if(id is null) continue; result.Add(new(){Id=id,Status=Text(t,"status")??"unknown",StartedAt=Timestamp(Integer(t,"startedAt")),CompletedAt=Timestamp(Integer(t,"completedAt")),DurationMs=Nonnegative(t,"durationMs"),Origin=DataOrigin.Local("thread/turns/list (itemsView=notLoaded)",at,null)}); }
+  foreach(var turn in data.EnumerateArray()) { var id=Text(turn,"id"); if(id is null) continue; result.Add(new(){Id=id,Status=Text(turn,"status")??"unknown",StartedAt=Timestamp(Integer(turn,"startedAt")),CompletedAt=Timestamp(Integer(turn,"completedAt")),DurationMs=Nonnegative(turn,"durationMs"),Origin=DataOrigin.Local("thread/turns/list (itemsView=notLoaded)",at,null)}); }
   return result; }
  /// <summary>تفکیک ورودی/ذخیره/خروجی برآورد سرویس از درصد استفاده حساب متمایز می‌شود.</summary>
  public static TokenTotals? EstimatedThreadTokens(JsonElement response,DateTimeOffset at) {
