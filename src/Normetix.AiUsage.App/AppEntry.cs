@@ -76,7 +76,7 @@ public sealed class AppEntry : Application
         app.DispatcherUnhandledException += (_, e) =>
         {
             e.Handled = true;
-            MessageBox.Show("\u200Fخطایی در نمایش برنامه رخ داد. گزارش عیب\u200Cیابی را بررسی و برنامه را دوباره اجرا کنید.", "Normetix AI Usage", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show("\u200Fخطایی در نمایش برنامه رخ داد. گزارش عیب\u200Cیابی را بررسی و برنامه را دوباره اجرا کنید.", ProductInfo.Name, MessageBoxButton.OK, MessageBoxImage.Error);
             app.WriteVerificationFailure("ui_exception");
         };
         try { return app.Run(); }
@@ -175,7 +175,7 @@ public sealed class AppEntry : Application
                 var diagnosticsDocument = capturedStable && capturedDiagnostics.HasValue ? capturedDiagnostics.Value : System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(_service.Diagnostics());
                 var (localDate, localTokens) = UsageMath.PreviousLocalDayActivity(state.Snapshot?.DailyUsage, DateTimeOffset.UtcNow, TimeZoneInfo.Local);
                 var rolling = state.CountableRolling12HourActivity;
-                var document = new { product = "Normetix AI Usage", version = ProductInfo.Version, validatedAt = DateTimeOffset.UtcNow, ok, processPath = Environment.ProcessPath, processId = Environment.ProcessId, nativeWindowVisible = visible, dashboardVisible = dashboard, noConsole, elevated, accountSummaryPresent = account, lastSuccess = state.LastSuccess, connection = state.Connection.ToString(), state.IsRefreshing, quietStatePresent = settled, settledStatePresent = capturedStable,
+                var document = new { product = ProductInfo.Name, version = ProductInfo.Version, validatedAt = DateTimeOffset.UtcNow, ok, processPath = Environment.ProcessPath, processId = Environment.ProcessId, nativeWindowVisible = visible, dashboardVisible = dashboard, noConsole, elevated, accountSummaryPresent = account, lastSuccess = state.LastSuccess, connection = state.Connection.ToString(), state.IsRefreshing, quietStatePresent = settled, settledStatePresent = capturedStable,
                    settlingPeriodElapsed = capturedState is null && settleTimer.Elapsed >= settleLimit,
                    state.Snapshot?.CollectedAt, accountEmail = state.Snapshot?.Account.MaskedEmail, planType = state.Snapshot?.Account.PlanType, bucketCount = state.Snapshot?.Buckets.Count, databasePresent = File.Exists(Path.Combine(dataDirectory, "usage.db")),
                    dataDirectory, screenshot = capturedStable ? screenshot : null, uiTestsRequested = _uiTests, uiTestsCompleted,
@@ -202,7 +202,7 @@ public sealed class AppEntry : Application
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_verificationOutput))!);
-            File.WriteAllText(_verificationOutput, System.Text.Json.JsonSerializer.Serialize(new { product = "Normetix AI Usage", version = ProductInfo.Version, ok = false, error = code, detail, reason, processId = Environment.ProcessId }, ProductInfo.Json), new UTF8Encoding(false));
+            File.WriteAllText(_verificationOutput, System.Text.Json.JsonSerializer.Serialize(new { product = ProductInfo.Name, version = ProductInfo.Version, ok = false, error = code, detail, reason, processId = Environment.ProcessId }, ProductInfo.Json), new UTF8Encoding(false));
         }
         catch { }
     }

@@ -292,7 +292,7 @@ public sealed partial class MainWindow : Window, IDisposable
                 };
                 var detail = new
                 {
-                    Product = "Normetix AI Usage",
+                    Product = ProductInfo.Name,
                     Version = ProductInfo.Version,
                     Success = false,
                     Stage = captureStage,
@@ -469,7 +469,7 @@ public sealed partial class MainWindow : Window, IDisposable
 
         var visualText = VisualChildren<TextBlock>(_root).Select(t => t.Text)
             .ToHashSet(StringComparer.Ordinal);
-        if (!visualText.Contains("Normetix AI Usage"))
+        if (!visualText.Contains(ProductInfo.Name))
         {
             throw new InvalidOperationException("The real product label is missing from the visual tree.");
         }

@@ -27,7 +27,7 @@ public sealed class TrayController : IDisposable
         _icon = new NotifyIcon
         {
             Icon = _trayIcon,
-            Text = "Normetix AI Usage " + ProductInfo.Version,
+            Text = ProductInfo.Name + " " + ProductInfo.Version,
             ContextMenuStrip = _menu,
             Visible = true
         };
@@ -42,7 +42,7 @@ public sealed class TrayController : IDisposable
         _pause.Checked = paused;
         _icon.Icon = _trayIcon;
         var state = processingStopped ? "پردازش متوقف" : overrideActive ? "لغو موقت توقف فعال" : processingWarning ? "نزدیک حد" : "پردازش ایمن";
-        var text = "Normetix AI Usage" + " — " + status + " — " + state;
+        var text = ProductInfo.Name + " — " + status + " — " + state;
         _icon.Text = text.Length <= 63 ? text : text[..63];
     }
 
